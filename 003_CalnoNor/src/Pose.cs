@@ -81,8 +81,8 @@ namespace CalnoNor
             {
                 Pose otherPoint = (Pose)obj;
                 // Position must match within 1e-6 and rotation within 1e-4. The rotation check
-                // goes through LEOMath.IsRoughlyEqual rather than exact equality.
-                return LEOMath.IsRoughlyEqual(otherPoint.position, this.position, 1e-06f) && LEOMath.IsRoughlyEqual(otherPoint.rotation, this.rotation, 0.0001f);
+                // goes through BRAREVELMath.IsRoughlyEqual rather than exact equality.
+                return BRAREVELMath.IsRoughlyEqual(otherPoint.position, this.position, 1e-06f) && BRAREVELMath.IsRoughlyEqual(otherPoint.rotation, this.rotation, 0.0001f);
             }
             return false;
         }

@@ -361,7 +361,7 @@ public class Program
                     if (StaticData.localOpenVRDriverHandler.isPoseUpToDate)
                     {
                         var hmdPose = StaticData.localOpenVRDriverHandler.GetLastHMDPose();
-                        var upAxisInLocalFrame = CalnoNor.Utilities.LEOMath.GetWorldAxisInLocalFrame(Vector3.UnitY, hmdPose.rotation);
+                        var upAxisInLocalFrame = CalnoNor.Utilities.BRAREVELMath.GetWorldAxisInLocalFrame(Vector3.UnitY, hmdPose.rotation);
                         MasterLogger.Info($"HMD Up Axis in local frame: {upAxisInLocalFrame}");
                     }
                     else

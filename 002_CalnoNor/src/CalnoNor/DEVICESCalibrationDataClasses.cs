@@ -486,3 +486,94 @@ namespace CalnoNor
         }
     }
 }
+
+namespace CalnoNor
+{
+    /// <summary>
+    /// Temperature drift terms of an IMU sensor, per axis.
+    /// </summary>
+    public class IMUTemperatureCalibration
+    {
+        public Vector3 c1;
+        public Vector3 c2;
+    }
+
+    /// <summary>
+    /// Gyroscope calibration: a 3x3 sensitivity and crosstalk matrix, a bias and temperature
+    /// terms. Sent to the device as 18 ";"-joined values.
+    /// </summary>
+    public class GyroCalibrationData
+    {
+        public float SensitivityX = 1, CrosstalkXY, CrosstalkXZ;
+        public float CrosstalkYX, SensitivityY = 1, CrosstalkYZ;
+        public float CrosstalkZX, CrosstalkZY, SensitivityZ = 1;
+        public float BiasX, BiasY, BiasZ;
+        public IMUTemperatureCalibration temperatureCalibration = new IMUTemperatureCalibration();
+    }
+
+    /// <summary>
+    /// Accelerometer calibration: the gyroscope layout plus a non-linearity term per axis. Sent
+    /// to the device as 21 ";"-joined values.
+    /// </summary>
+    public class AccelCalibrationData : GyroCalibrationData
+    {
+        public float NonLinearityX, NonLinearityY, NonLinearityZ;
+    }
+
+    /// <summary>
+    /// Phase calibration of an emitter: the offsets of its second and third frequencies.
+    /// </summary>
+    public class TXPhaseCalibration
+    {
+        public TXPhaseCalibration(float freq1Offset, float freq2Offset)
+        {
+            this.freq1Offset = freq1Offset;
+            this.freq2Offset = freq2Offset;
+        }
+
+        public float freq1Offset;
+        public float freq2Offset;
+    }
+
+    /// <summary>
+    /// Phase calibration of a receiver: coil 2 and coil 3 phases at each of the three
+    /// frequencies, and the frequency offsets.
+    /// </summary>
+    public class RXPhaseCalibration
+    {
+        public float phaseC2_F1, phaseC2_F2, phaseC2_F3;
+        public float phaseC3_F1, phaseC3_F2, phaseC3_F3;
+        public float freq1Offset, freq2Offset;
+    }
+
+    /// <summary>
+    /// Reception settings of a magnetic receiver, sent to it as 19 bytes. A struct, so a read
+    /// of a subscribable's Value is a copy.
+    /// </summary>
+    public struct RXMagneticSettings
+    {
+        public float freq0, freq1, freq2;
+        public bool sendRawData, sendScopeDFT, applyAxisCorrection, enforceLEOPhaseLimits, sendDebugDataAndLogErrors, sendRawDataOnError, useLowPowerMode;
+        public byte minIdentificationSNR;
+        public byte recordingChunkCount;
+        public uint recordingMarginUS;
+
+        /// <summary>
+        /// The frequencies of TXMagneticSettings.Default, 4 chunks of 1 ms each, axis
+        /// correction and phase limits on, every debug output off.
+        /// </summary>
+        public static RXMagneticSettings Default()
+        {
+            return new RXMagneticSettings()
+            {
+                freq0 = 19000,
+                freq1 = 20000,
+                freq2 = 21000,
+                applyAxisCorrection = true,
+                enforceLEOPhaseLimits = true,
+                minIdentificationSNR = 10,
+                recordingChunkCount = 4,
+            };
+        }
+    }
+}

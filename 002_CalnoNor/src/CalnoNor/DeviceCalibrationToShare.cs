@@ -3,12 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace CalnoNor
 {
-    public enum CalibrationType
-    {
-        GIMBAL=0,
-        STATIONARY
-    }
-
     public class DeviceFinalCalibrationData
     {
         /// <summary>

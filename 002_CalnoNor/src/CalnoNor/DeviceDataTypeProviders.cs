@@ -1,4 +1,3 @@
-using WebSocketSharp;
 
 namespace CalnoNor
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using CyviTor.WrapperClasses;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using WebSocketSharp;
 
 namespace CalnoNor;
 
@@ -259,18 +257,18 @@ public class DeviceIdentifier {
         /// Note that the QC sensor is a type of SMART, but doesn't have a device ID
         /// </summary>
         private static readonly Dictionary<DeviceType, List<DeviceHandler>> deviceHandlersByDeviceType = new() {
-            {DeviceType.HMD, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.Emitter, DeviceHandler.Haptic, }},
+            {DeviceType.TX, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.Emitter, DeviceHandler.Haptic, }},
 
-            {DeviceType.CONTROLLER, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic }},
+            {DeviceType.RX, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic }},
 
             {DeviceType.HUB, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF, DeviceHandler.HUB_Charging }},
-            {DeviceType.TUNNEL, new() { }},
-            {DeviceType.GENERIC_TRACKER, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic, DeviceHandler.DepthCamera }}, 
-            {DeviceType.STATION, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF}},
+            {DeviceType.SPI_USB_Bridge, new() { }},
+            {DeviceType.RXDepth, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic, DeviceHandler.DepthCamera }}, 
+            {DeviceType.EdgeRF, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF}},
 
-            {DeviceType.SMART, new() {}}, // These types are treated as "HUB" for now, as they act through the dongle
+            {DeviceType.USBDongle, new() {}}, // These types are treated as "HUB" for now, as they act through the dongle
             
-            { DeviceType.HEADLESS, new() {}},
+            { DeviceType.Basic, new() {}},
         };
 
         public static List<DeviceHandler> GetDeviceHandlers(DeviceType deviceType) {

@@ -1,4 +1,3 @@
-using CyviTor.GameEnvironment.DeviceRoles.Tracking.HardwareInfo;
 using Newtonsoft.Json;
 
 namespace CalnoNor
@@ -14,7 +13,7 @@ namespace CalnoNor
 
         public class FPVersionRequirement
         {
-            public CyviTor.GameEnvironment.DeviceRoles.Tracking.HardwareInfo.HWInfo.HWId HWIdentifier;
+            public HWInfo.HWId HWIdentifier;
             public int minVersion;
         }
 

@@ -229,6 +229,7 @@ namespace CalnoNor.EndpointNetworking
                             pingPacket[5] = (byte)((timestamp >> 40) & 0xFF);
                             pingPacket[6] = (byte)((timestamp >> 48) & 0xFF);
                             pingPacket[7] = (byte)((timestamp >> 56) & 0xFF);
+                            cl.pingsMissed++;
                             cl.SendMessage(new EndpointMessage(EndpointConnectionMessageType.Ping, pingPacket));
 
                             lastTimestamp = Stopwatch.GetTimestamp();

@@ -163,6 +163,11 @@ namespace CalnoNor.EndpointNetworking
                     // Appends after the bytes left from the last pass; a return of 0 means the
                     // peer closed the connection.
                     int newbytesCount = tcpClient.Client.Receive(incomingDataBuffer, bytesAlreadyLeftInSpan, incomingDataSpan.Length - bytesAlreadyLeftInSpan, SocketFlags.None);
+                    if (newbytesCount == 0)
+                    {
+                        TryCloseAndCleanup("Connection closed by the remote side");
+                        return;
+                    }
 
                     stopwatch.Restart();
 
@@ -357,6 +362,36 @@ namespace CalnoNor.EndpointNetworking
         {
             Volatile.Write(ref totalByteRXCount, 0);
             Volatile.Write(ref totalPacketRXCount, 0);
+        }
+
+        private void HandleRequest(Span<byte> span)
+        {
+            // Request layout: 4-byte request ID in the machine's byte order, then the payload. The
+            // response echoes the ID and adds the result byte, as HandleResponse reads it.
+            Span<byte> responsePrePayload = stackalloc byte[5];
+            span.Slice(0, 4).CopyTo(responsePrePayload);
+            byte[] responseBuffer = requestHandlerResponseARrayPool.Rent(MAX_ENDPOINT_CONNECTION_PAYLOAD_SIZE);
+            try
+            {
+                EndpointConnectionRequestResult result;
+                int responseLength = 0;
+                try
+                {
+                    result = RequestReceived(BitConverter.ToInt32(span.Slice(0, 4)), span.Slice(4), new Span<byte>(responseBuffer, 0, MAX_ENDPOINT_CONNECTION_PAYLOAD_SIZE - 5), out responseLength);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"Exception when handling request: {e}");
+                    result = EndpointConnectionRequestResult.HandlerExpection;
+                    responseLength = 0;
+                }
+                responsePrePayload[4] = (byte)result;
+                SendMessage(new EndpointMessage(EndpointConnectionMessageType.Response, responsePrePayload, new ReadOnlySpan<byte>(responseBuffer, 0, responseLength)));
+            }
+            finally
+            {
+                requestHandlerResponseARrayPool.Return(responseBuffer);
+            }
         }
 
         private void HandleResponse(Span<byte> span)

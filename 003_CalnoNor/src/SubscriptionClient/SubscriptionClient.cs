@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using CalnoNor.EndpointNetworking;
 using CalnoNor.MasterAdvertiserReceiver;
 using CalnoNor.SubscriptionClient;
+using CyviTor.DataSubscription;
 using MessagePack;
 using MessagePack.Resolvers;
 using static CalnoNor.EndpointNetworking.EndpointConnection;
@@ -63,7 +64,7 @@ namespace CalnoNor.SubscriptionClient
                 if (isConnected)
                 {
                     Span<byte> requestPayload = new byte[1];
-                    requestPayload[0] = (byte)MasterSubscriptionRequestType.ClearSubscriptions;
+                    requestPayload[0] = (byte)SubscriptionMessageType.RemoveAllSubscriptions;
 
                     Span<byte> responsePayload = Span<byte>.Empty;
                     var requestResult = SendRequest(requestPayload, ref responsePayload, TimeSpan.FromMilliseconds(500));
@@ -126,9 +127,9 @@ namespace CalnoNor.SubscriptionClient
             {
                 return;
             }
-            var messageType = (MasterSubscriptionMessageType)payload[0];
+            var messageType = (SubscriptionMessageType)payload[0];
             var actualPayload = payload.Slice(1);
-            if (messageType == MasterSubscriptionMessageType.NewData)
+            if (messageType == SubscriptionMessageType.SubscriptionUpdated)
             {
                 if (actualPayload.Length < 1)
                 {
@@ -346,7 +347,7 @@ namespace CalnoNor.SubscriptionClient
         private bool SubscribeRemote(string subscriptionName)
         {
             Span<byte> requestPayload = stackalloc byte[1 + Encoding.UTF8.GetByteCount(subscriptionName)];
-            requestPayload[0] = (byte)MasterSubscriptionRequestType.Subscribe;
+            requestPayload[0] = (byte)SubscriptionMessageType.AddSubscription;
             Encoding.UTF8.GetBytes(subscriptionName).CopyTo(requestPayload.Slice(1));
 
             Span<byte> responsePayload = stackalloc byte[255];
@@ -369,7 +370,7 @@ namespace CalnoNor.SubscriptionClient
         public string[] GetTags()
         {
             Span<byte> requestPayload = new byte[1];
-            requestPayload[0] = (byte)MasterSubscriptionRequestType.GetTags;
+            requestPayload[0] = (byte)SubscriptionMessageType.ListTags;
 
             var actualArray = new byte[MAX_SUBSCRIPTION_PAYLOAD_SIZE];
             Span<byte> responsePayload = actualArray;
@@ -388,7 +389,7 @@ namespace CalnoNor.SubscriptionClient
         public string[] GetSubscriptionsWithTag(string tag)
         {
             Span<byte> requestPayload = new byte[1 + Encoding.UTF8.GetByteCount(tag)];
-            requestPayload[0] = (byte)MasterSubscriptionRequestType.GetSubscriptionsWithTag;
+            requestPayload[0] = (byte)SubscriptionMessageType.ListSubscriptionsWithTag;
             Encoding.UTF8.GetBytes(tag).CopyTo(requestPayload.Slice(1));
 
             var actualArray = new byte[MAX_SUBSCRIPTION_PAYLOAD_SIZE];
@@ -418,7 +419,7 @@ namespace CalnoNor.SubscriptionClient
         public T GetCurrentSubscriptionValue<T>(string subscription)
         {
             Span<byte> requestPayload = new byte[1 + Encoding.UTF8.GetByteCount(subscription)];
-            requestPayload[0] = (byte)MasterSubscriptionRequestType.GetCurrentSubscriptionValue;
+            requestPayload[0] = (byte)SubscriptionMessageType.GetCurrentSubscriptionValue;
             Encoding.UTF8.GetBytes(subscription).CopyTo(requestPayload.Slice(1));
 
             byte[] dataToSend = delayedEventsArrayPool.Rent(MAX_SUBSCRIPTION_PAYLOAD_SIZE);
@@ -448,7 +449,7 @@ namespace CalnoNor.SubscriptionClient
         public void GetCurrentSubscriptionValueRAW_SYNC(string subscription, Action<string, Memory<byte>> ephemeralCallback)
         {
             Span<byte> requestPayload = new byte[1 + Encoding.UTF8.GetByteCount(subscription)];
-            requestPayload[0] = (byte)MasterSubscriptionRequestType.GetCurrentSubscriptionValue;
+            requestPayload[0] = (byte)SubscriptionMessageType.GetCurrentSubscriptionValue;
             Encoding.UTF8.GetBytes(subscription).CopyTo(requestPayload.Slice(1));
 
             byte[] dataToSend = delayedEventsArrayPool.Rent(MAX_SUBSCRIPTION_PAYLOAD_SIZE);

@@ -175,12 +175,12 @@ namespace SolvaBex.ExternalIntegrations
             // DorteMex's and Virtual Motion Studio's rotations are based on every axis* pointing the same direction.
             // VRChat's rotations are based on X pointing left, Y pointing up and Z pointing forward.
             // This function converts from one to the other.
-            LEOMath.AxisAngle(input.rotation, out Vector3 axis, out float angle);
+            BRAREVELMath.AxisAngle(input.rotation, out Vector3 axis, out float angle);
             // Swapping two axes mirrors the space, which reverses rotation direction, so the angle
             // is negated along with the swapped axis.
             Quaternion actualQ = Quaternion.CreateFromAxisAngle(SwapCoordinateSystemVector(axis), -angle);
             // Euler angles are produced in ZXY order.
-            outputEuler = LEOMath.QuaternionToEulerUnity_ZXY(actualQ);
+            outputEuler = BRAREVELMath.QuaternionToEulerUnity_ZXY(actualQ);
         }
 
         /// <summary>

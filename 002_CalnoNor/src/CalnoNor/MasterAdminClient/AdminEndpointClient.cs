@@ -1,7 +1,7 @@
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using CalnoNor.EndpointNetworking;
 
-using CalnoNor.SharedAdminClasses;
+using static CalnoNor.MasterAdminClient.SharedAdminClasses;
 
 using System;
 using System.Buffers;
@@ -123,7 +123,7 @@ namespace CalnoNor.MasterAdminClient
         public override EndpointConnection.EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
         {
             responsePayloadSize = 0;
-            return EndpointConnection.EndpointConnectionRequestResult.OTHER_ERROR;
+            return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
         }
 
         public void WaitForConnection(TimeSpan timeout)
@@ -143,7 +143,7 @@ namespace CalnoNor.MasterAdminClient
         public List<AdminDeviceInfo> GetDevices(bool onlyConnected)
         {
             var requestBuffer = new Span<byte>(new byte[8]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Get_ConnectedDevicesList);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.ListDevices);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), onlyConnected);
 
             var responseBuffer = new Span<byte>(new byte[32768]);
@@ -162,7 +162,7 @@ namespace CalnoNor.MasterAdminClient
         public AdminDeviceInfo GetDetailedDeviceInfo(uint deviceID)
         {
             var requestBuffer = new Span<byte>(new byte[8]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Get_DeviceInfo);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.GetDeviceInfo);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -229,7 +229,7 @@ namespace CalnoNor.MasterAdminClient
         public void MakeDeviceSettingsBackup(uint deviceID)
         {
             var requestBuffer = new Span<byte>(new byte[8]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_SettingsBackup);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.MakeOnDeviceSettingsBackup);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -289,7 +289,7 @@ namespace CalnoNor.MasterAdminClient
                 settingNameBytes.CopyTo(requestSpan.Slice(8));
                 settingValueBytes.CopyTo(requestSpan.Slice(8 + settingNameBytes.Length));
 
-                return SendRequestEASY(AdminEndpointRequestType.Do_SetSetting, deviceID, requestSpan.Slice(0, 8 + settingNameBytes.Length + settingValueBytes.Length).ToArray()) == EndpointConnection.EndpointConnectionRequestResult.OK;
+                return SendRequestEASY(AdminEndpointRequestType.SetEditableSettingValue, deviceID, requestSpan.Slice(0, 8 + settingNameBytes.Length + settingValueBytes.Length).ToArray()) == EndpointConnection.EndpointConnectionRequestResult.OK;
             }
             finally
             {
@@ -300,7 +300,7 @@ namespace CalnoNor.MasterAdminClient
         public T GetEditableSettingValue<T>(uint deviceID, string settingName)
         {
             var requestBuffer = new Span<byte>(new byte[12 + settingName.Length]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_GetSetting);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.GetEditableSettingValue);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
             BitConverter.TryWriteBytes(requestBuffer.Slice(8), (int)settingName.Length);
             System.Text.Encoding.UTF8.GetBytes(settingName).CopyTo(requestBuffer.Slice(12));
@@ -328,7 +328,7 @@ namespace CalnoNor.MasterAdminClient
         public void SetDeviceFeetTrackingPoseDelta(uint deviceID, System.Numerics.Quaternion quaternion)
         {
             var requestBuffer = new Span<byte>(new byte[4 + 20]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_SetFeetTrackingFacingDelta);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.SetDeviceFeetTrackingPoseDelta);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
             BitConverter.TryWriteBytes(requestBuffer.Slice(8 + 0), quaternion.X);
             BitConverter.TryWriteBytes(requestBuffer.Slice(8 + 4), quaternion.Y);
@@ -347,7 +347,7 @@ namespace CalnoNor.MasterAdminClient
         public void ClearDynamicCalibration(uint deviceID)
         {
             var requestBuffer = new Span<byte>(new byte[8]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_ClearDynamicCalibration);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.ClearDynamicCalibration);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -364,7 +364,7 @@ namespace CalnoNor.MasterAdminClient
             Span<byte> identificationData = stackalloc byte[1];
             identificationData[0] = (byte)(quickIdentification ? 1 : 0);
 
-            var message = new DeviceMessageGroup.Message(DeviceMessageType.StartIdentify, identificationData);
+            var message = new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_IDENTIFY, identificationData);
             var requestResult = SendRemoteDeviceRequest(deviceID, message,
                 out var deviceResponseCode, out var responseMessage);
 
@@ -382,7 +382,7 @@ namespace CalnoNor.MasterAdminClient
         public void SendDirectToDCHBroadcast(DeviceMessageGroup.Message message)
         {
             var requestBuffer = new Span<byte>(new byte[4 + message.GetTotalMessageSize()]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_SendImmediateSpamToDCH);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.SendBroadcastMessageOnHUBs);
             message.WriteToSpan(requestBuffer.Slice(4), false);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -411,7 +411,7 @@ namespace CalnoNor.MasterAdminClient
             do
             {
                 var req = BitConverter.GetBytes((uint)ret.Count);
-                var messageResult = SendRemoteDeviceRequest(deviceID, new DeviceMessageGroup.Message(DeviceMessageType.TemperatureCalibrationDataRequest, req), out var outResponseCode, out var childMessages, 1000);
+                var messageResult = SendRemoteDeviceRequest(deviceID, new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_REQUEST_TEMPERATURE_CALIBRAITON_DATA, req), out var outResponseCode, out var childMessages, 1000);
                 if (messageResult != AdminEndpointDeviceRequestResponseCode.DeviceResponseOK)
                 {
                     throw new Exception("A request for temp cal data failed");
@@ -447,7 +447,7 @@ namespace CalnoNor.MasterAdminClient
         {
             var requestBuffer = new Span<byte>(new byte[4 + 8]);
             var timestampNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_GetHMDPose);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.GetHMDPosition);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), timestampNow);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -467,7 +467,7 @@ namespace CalnoNor.MasterAdminClient
         public void RequestMagneticNoFieldReadout(uint deviceID)
         {
             var requestBuffer = new Span<byte>(new byte[8]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_DoMagneticNoFieldReadout);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.RequestMagneticNoFieldReadout);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
@@ -481,7 +481,7 @@ namespace CalnoNor.MasterAdminClient
         public void SendPreventAutomaticDeviceSettingChangesThisSession()
         {
             var requestBuffer = new Span<byte>(new byte[4]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_PreventAutomaticDeviceSettingChangesThisSession);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.PreventAutomaticDeviceSettingChangesThisSession);
 
             var responseBuffer = new Span<byte>(new byte[8192]);
             var requestResult = SendRequest(requestBuffer, ref responseBuffer, TimeSpan.FromMilliseconds(500));
@@ -495,7 +495,7 @@ namespace CalnoNor.MasterAdminClient
         public void SendCustomHapticCommand(uint deviceID, float intensity, ushort timeMS)
         {
             var requestBuffer = new Span<byte>(new byte[4 + 10]);
-            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.Do_DoHapticPulse);
+            BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.SendCustomHapticCommand);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
             BitConverter.TryWriteBytes(requestBuffer.Slice(8), intensity);
             BitConverter.TryWriteBytes(requestBuffer.Slice(12), timeMS);

@@ -46,7 +46,7 @@ namespace CalnoNor.EndpointNetworking.Testing
 
         public override void OnServerStatsReady(EndpointServerStats stats)
         {
-            Console.WriteLine($"Server stats in BasicEndpointServer: {stats}");
+            Console.WriteLine($"Server stats in BasicEndpointServer: {stats.ToString()}");
         }
     }
 }

@@ -86,10 +86,10 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
 
                 if (SNRPositionBuffer.Count() > 10)
                 {
-                    var averagePosition = LEOMath.AverageVector3s(SNRPositionBuffer);
-                    var averageRotation = LEOMath.AverageQuaternions(SNRRotationBuffer);
-                    rotationErrorRMS = LEOMath.RMSQuaternion(SNRRotationBuffer, averageRotation);
-                    positionSTD = LEOMath.STDVector3(SNRPositionBuffer, averagePosition);
+                    var averagePosition = BRAREVELMath.AverageVector3s(SNRPositionBuffer);
+                    var averageRotation = BRAREVELMath.AverageQuaternions(SNRRotationBuffer);
+                    rotationErrorRMS = BRAREVELMath.RMSQuaternion(SNRRotationBuffer, averageRotation);
+                    positionSTD = BRAREVELMath.STDVector3(SNRPositionBuffer, averagePosition);
                     positionSTDLength = positionSTD.Length();
                 }
 

@@ -157,11 +157,11 @@ namespace SolvaBex.GameEnvironment.Helpers
                         // frame. The world-frame term is removed and the local-frame term added.
                         // With zero angular velocity both quaternions are identity and the
                         // rotation is unchanged.
-                        var magicQuaternion1 = LEOMath.QuaternionFromAngularVelocityAndTime(
+                        var magicQuaternion1 = BRAREVELMath.QuaternionFromAngularVelocityAndTime(
                         angularVelocity,
                         StaticData.gameEnvironmentHandler!.gameEnvironmentSettings.picoFixTimeMS / 1000f);
 
-                        var magicQuaternion2 = LEOMath.QuaternionFromAngularVelocityAndTime(
+                        var magicQuaternion2 = BRAREVELMath.QuaternionFromAngularVelocityAndTime(
                         Vector3.Transform(angularVelocity, Quaternion.Inverse(pose.rotation)),
                         StaticData.gameEnvironmentHandler.gameEnvironmentSettings.picoFixTimeMS / 1000f);
 
@@ -621,7 +621,7 @@ namespace SolvaBex.GameEnvironment.Helpers
                 // The cone points down from the headset with a half-angle of 0.785 rad (45°), and
                 // the waist must be more than 0.3 m along the axis. A waist seen above the head
                 // means it is in the wrong hemisphere, so a single flip is requested.
-                var conecheckHead = CheckDeviceCone(hmdPose, LEOMath.LocalAxisInWorldCoordinates(-HMD_UP_Vector, hmdPose), waistPose_normal!, 0.7853982f, 0.3f);
+                var conecheckHead = CheckDeviceCone(hmdPose, BRAREVELMath.LocalAxisInWorldCoordinates(-HMD_UP_Vector, hmdPose), waistPose_normal!, 0.7853982f, 0.3f);
 
                 if (conecheckHead == ZoneCheckResult.InsideZone)
                 {
@@ -867,7 +867,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             difference = Vector3.Normalize(difference);
             coneAxis = Vector3.Normalize(coneAxis);
 
-            var angle = LEOMath.DotProductVectorAngleAndDot(coneAxis, difference, out var dotProduct);
+            var angle = BRAREVELMath.DotProductVectorAngleAndDot(coneAxis, difference, out var dotProduct);
 
             if (dotProduct > 0)
             {
@@ -890,7 +890,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             {
                 // Measures the angle from the reverse axis. The helper's name says degrees, but
                 // both inputs are in radians.
-                if (Math.Abs(LEOMath.ShortestAngleDifferenceSignedDegrees(angle, MathF.PI)) < maxOneSidedAngleAllowed)
+                if (Math.Abs(BRAREVELMath.ShortestAngleDifferenceSignedDegrees(angle, MathF.PI)) < maxOneSidedAngleAllowed)
                 {
                     if (Math.Abs(Math.Cos(angle)) * differenceLength > minDistanceFromOrigin)
                     {

@@ -236,7 +236,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 					accelLinearValuesLP.Update(imuData.averageAccel.Length());
 					// Angle over deltaT gives angular speed in rad/s; a zero deltaT would feed
 					// infinity or NaN to the filter.
-					gyroLinearValuesLP.Update((float)((LEOMath.AxisAngleOnlyAngle(imuData.delta_q)) / imuData.deltaT.TotalSeconds));
+					gyroLinearValuesLP.Update((float)((BRAREVELMath.AxisAngleOnlyAngle(imuData.delta_q)) / imuData.deltaT.TotalSeconds));
 
 					// The bias estimator only learns while friction output is below the metal
 					// threshold; otherwise it is pulled toward zero so real motion is not taken as
@@ -248,7 +248,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 						float maxIMUMovementDrift = (float)(19.6133f / 100.0 * imuData.deltaT.TotalSeconds);
 						Vector3 imuLowpassToUse = imuData.d_v;
 						// Hack to force cut off the movement on static situation, in case pos and neg move aren't symmetrical
-						imuLowpassToUse = LEOMath.ClampVector(imuLowpassToUse, -maxIMUMovementDrift, maxIMUMovementDrift);
+						imuLowpassToUse = BRAREVELMath.ClampVector(imuLowpassToUse, -maxIMUMovementDrift, maxIMUMovementDrift);
 						accLowPassOnStaticOnlyToRemoveBias.Update(imuLowpassToUse);
 					}
 					else {
@@ -1167,15 +1167,15 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			// If the solved rotation is within 3° of the IMU prediction, the prediction is used
 			// for the gravity comparison, which keeps noise out.
-			if (LEOMath.QuaternionAbsoluteAngleDiff(oldTXCoilToRXCoilPose.rotation, newTXCoilToRXCoilPose.rotation) * (180f / MathF.PI) < 3) {
+			if (BRAREVELMath.QuaternionAbsoluteAngleDiff(oldTXCoilToRXCoilPose.rotation, newTXCoilToRXCoilPose.rotation) * (180f / MathF.PI) < 3) {
 				poseToUse = oldTXCoilToRXCoilPose.rotation;
 			}
 
 			Vector3 gravityOnTX2RXCoil = Vector3.Transform(gravityInTXCoil, Quaternion.Inverse(poseToUse));
 
-			Quaternion deltaRotationFromTostRotation = LEOMath.GetRotationBetweenVectors(gravityOnTX2RXCoil, gravityInRXCoil);
+			Quaternion deltaRotationFromTostRotation = BRAREVELMath.GetRotationBetweenVectors(gravityOnTX2RXCoil, gravityInRXCoil);
 
-			float angle = LEOMath.DotProductVectorAngle(gravityInRXCoil, gravityOnTX2RXCoil);
+			float angle = BRAREVELMath.DotProductVectorAngle(gravityInRXCoil, gravityOnTX2RXCoil);
 
 
 			toReturn.antiMetalFixAmount = angle * (180f / MathF.PI);
@@ -1189,7 +1189,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			toReturn.antiMetalFixApplyStrength = applyAmountPre;
 
-			Quaternion deltaApplied = LEOMath.QuaternionSlerpEfficient(Quaternion.Identity, deltaRotationFromTostRotation, applyAmountPre);
+			Quaternion deltaApplied = BRAREVELMath.QuaternionSlerpEfficient(Quaternion.Identity, deltaRotationFromTostRotation, applyAmountPre);
 
 			// Position is turned by half of the correction, applied in the TX frame, while
 			// rotation takes the full correction.
@@ -1203,7 +1203,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			if (StaticData.gameEnvironmentHandler.gameEnvironmentSettings.metalDistorsionCorrectionCorrectFinalRotation) {
 				finalRotationOption2 = PartialMadComplimentaryFilter.DoYawInputInteration(finalRotation, gravityInTXCoil, newTXCoilToRXCoilPose.rotation, 1f);
-				toReturn.antiMetalFixYawCorrection = LEOMath.QuaternionAbsoluteAngleDiff(finalRotation, finalRotationOption2) * (180f / MathF.PI);
+				toReturn.antiMetalFixYawCorrection = BRAREVELMath.QuaternionAbsoluteAngleDiff(finalRotation, finalRotationOption2) * (180f / MathF.PI);
 			}
 
 
@@ -1961,7 +1961,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			Vector3 tangent = default;
 			Vector3 bitangent = default;
-			LEOMath.CreateOrthogonalFrameFromSingleAxisVector(calibSample.gravityInLegFrame, ref tangent, ref bitangent);
+			BRAREVELMath.CreateOrthogonalFrameFromSingleAxisVector(calibSample.gravityInLegFrame, ref tangent, ref bitangent);
 
 			alglib.mindfoptimize(state, (double[] coeffs, double[] funcResult, object obj) => {
 				// THIS yaw is actually on the X axis...
@@ -1981,7 +1981,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 				Quaternion test90DegQuat = poseLegToFeetBeforeQuickCal.rotation;
 				Quaternion testActualQuat = new Pose(Vector3.Zero, pre_Madgwick_ChangeQuat).AddLocalPose(poseLegToFeetWithChanges.RemoveLocalPose(new Pose(Vector3.Zero, post_Madgwick_ChangeQuat))).rotation;
-				LEOMath.QuaternionAbsoluteAngleDiff(test90DegQuat, testActualQuat);
+				BRAREVELMath.QuaternionAbsoluteAngleDiff(test90DegQuat, testActualQuat);
 
 
 				Vector3 gravInCalib = runtimeData.saveData.rightAngleSample.gravityInLegFrame;	
@@ -1990,8 +1990,8 @@ namespace SolvaBex.GameEnvironment.Tracking {
 				Vector3 gravixCalibTu = Vector3.Transform(gravInCalib, Quaternion.Inverse(pre_Madgwick_ChangeQuat));
 				Vector3 gravInFeetTu = Vector3.Transform(gravInFeet, Quaternion.Inverse(post_Madgwick_ChangeQuat));
 
-				float angleErrLeg= LEOMath.DotProductVectorAngle(calibSample.gravityInLegFrame, gravixCalibTu);
-				float angleErrFeet = LEOMath.DotProductVectorAngle(calibSample.gravityInFeetFrame, gravInFeetTu);
+				float angleErrLeg= BRAREVELMath.DotProductVectorAngle(calibSample.gravityInLegFrame, gravixCalibTu);
+				float angleErrFeet = BRAREVELMath.DotProductVectorAngle(calibSample.gravityInFeetFrame, gravInFeetTu);
 
 
 				// Position in mm plus 10 × each gravity angle in radians; 1 mm weighs the same as

@@ -224,7 +224,7 @@ namespace SolvaBex.GameEnvironment.Tracking
             Matrix4x4 HDipolesNoCalibrations =
                 extraRXCalibration.extraRXMatrix
                 * RXCalibration.RXcrosstalkMatrix
-                * LEOMath.PointwiseMatrixMultiply(
+                * BRAREVELMath.PointwiseMatrixMultiply(
                     Hm * temperatureCorrectionExtraMultiplier,
                     RXCalibration.RXsensitivityMatrix_pointWise
                     );
@@ -246,9 +246,9 @@ namespace SolvaBex.GameEnvironment.Tracking
             // Kept so GetMetalErrorScore can inspect the coupling from the most recent step.
             lastSMatrix = _S;
 
-            Vector4 xUnitTransformed = LEOMath.TransformVector(new Vector4(1, 0, 0, 0), _S);
-            Vector4 yUnitTransformed = LEOMath.TransformVector(new Vector4(0, 1, 0, 0), _S);
-            Vector4 zUnitTransformed = LEOMath.TransformVector(new Vector4(0, 0, 1, 0), _S);
+            Vector4 xUnitTransformed = BRAREVELMath.TransformVector(new Vector4(1, 0, 0, 0), _S);
+            Vector4 yUnitTransformed = BRAREVELMath.TransformVector(new Vector4(0, 1, 0, 0), _S);
+            Vector4 zUnitTransformed = BRAREVELMath.TransformVector(new Vector4(0, 0, 1, 0), _S);
 
             // The X diagonal is counted twice and Y and Z are doubled, so each term estimates the
             // 1/r^3 scale on its own. The average of four terms is then taken.
@@ -279,7 +279,7 @@ namespace SolvaBex.GameEnvironment.Tracking
 
 
             Vector4 transformationDeltasVectorNoCos = new Vector4((float)epsilonXForPhi, (float)epsilonZForPsi, (float)epsilonYForPsi, 0);
-            Vector4 transformationDeltasVectorWithCos = LEOMath.TransformVector(transformationDeltasVectorNoCos, alphaBetaZTransform * CbetaFabricT);
+            Vector4 transformationDeltasVectorWithCos = BRAREVELMath.TransformVector(transformationDeltasVectorNoCos, alphaBetaZTransform * CbetaFabricT);
 
             // Divides by cos(theta), so this blows up as theta nears ±90 degrees.
             double alphaDelta = transformationDeltasVectorWithCos[0] / (double)Math.Cos((double)currentState.theta);
@@ -303,11 +303,11 @@ namespace SolvaBex.GameEnvironment.Tracking
 
             // All angles are wrapped into 0 to 2π after each step, so comparisons against the
             // previous state must allow for the wrap.
-            newCoordinates.alpha = LEOMath.WindownAngle0To2PI(newCoordinates.alpha);
-            newCoordinates.beta = LEOMath.WindownAngle0To2PI(newCoordinates.beta);
-            newCoordinates.psi = LEOMath.WindownAngle0To2PI(newCoordinates.psi);
-            newCoordinates.theta = LEOMath.WindownAngle0To2PI(newCoordinates.theta);
-            newCoordinates.phi = LEOMath.WindownAngle0To2PI(newCoordinates.phi);
+            newCoordinates.alpha = BRAREVELMath.WindownAngle0To2PI(newCoordinates.alpha);
+            newCoordinates.beta = BRAREVELMath.WindownAngle0To2PI(newCoordinates.beta);
+            newCoordinates.psi = BRAREVELMath.WindownAngle0To2PI(newCoordinates.psi);
+            newCoordinates.theta = BRAREVELMath.WindownAngle0To2PI(newCoordinates.theta);
+            newCoordinates.phi = BRAREVELMath.WindownAngle0To2PI(newCoordinates.phi);
 
             currentState = newCoordinates;
 
@@ -363,7 +363,7 @@ namespace SolvaBex.GameEnvironment.Tracking
             Matrix4x4 HDipolesNoCalibrations =
                 extraRXCalibration.extraRXMatrix
                 * RXCalibration.RXcrosstalkMatrix
-                * LEOMath.PointwiseMatrixMultiply(
+                * BRAREVELMath.PointwiseMatrixMultiply(
                     Hm,
                     RXCalibration.RXsensitivityMatrix_pointWise
                     );

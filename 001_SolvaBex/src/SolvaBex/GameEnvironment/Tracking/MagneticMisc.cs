@@ -67,7 +67,7 @@ namespace SolvaBex.GameEnvironment.Tracking
                 0, 0, 0, 1
                 );
 
-            Matrix4x4 T = LEOMath.MatrixInvertOrException(TXcalibration.TXSensCrossMatrix) * TXCurrentsMatrix;
+            Matrix4x4 T = BRAREVELMath.MatrixInvertOrException(TXcalibration.TXSensCrossMatrix) * TXCurrentsMatrix;
 
             // 1/r^3 falloff. For example, a distance of 2 gives 0.125. Zero distance gives
             // infinity.
@@ -96,9 +96,9 @@ namespace SolvaBex.GameEnvironment.Tracking
 
             // Undoes RX crosstalk and sensitivity in the reverse order the solver applies them.
             Matrix4x4 powersMatrix =
-                LEOMath.PointwiseMatrixMultiply(
-                    LEOMath.PointwiseInvert(RXcalibration.RXsensitivityMatrix_pointWise),
-                    LEOMath.MatrixInvertOrException(RXcalibration.RXcrosstalkMatrix)
+                BRAREVELMath.PointwiseMatrixMultiply(
+                    BRAREVELMath.PointwiseInvert(RXcalibration.RXsensitivityMatrix_pointWise),
+                    BRAREVELMath.MatrixInvertOrException(RXcalibration.RXcrosstalkMatrix)
 
                     * phiFabric
                     * thetaFabric

@@ -399,7 +399,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             // pointwise by the sensitivity matrix, undo the TX currents pointwise, then
             // left-multiply by the crosstalk matrix. Because the last step is a matrix product,
             // swapping it with the pointwise steps changes the result.
-            var calibratedMagneticFields = RXmagCalibration.Value.RXcrosstalkMatrix * LEOMath.PointwiseMatrixMultiply(txCurrents_undo, LEOMath.PointwiseMatrixMultiply(rawValues * tempFactor, RXmagCalibration.Value.RXsensitivityMatrix_pointWise));
+            var calibratedMagneticFields = RXmagCalibration.Value.RXcrosstalkMatrix * BRAREVELMath.PointwiseMatrixMultiply(txCurrents_undo, BRAREVELMath.PointwiseMatrixMultiply(rawValues * tempFactor, RXmagCalibration.Value.RXsensitivityMatrix_pointWise));
             magneticFieldsCalibrated.Value![0] = calibratedMagneticFields.M11;
             magneticFieldsCalibrated.Value![1] = calibratedMagneticFields.M12;
             magneticFieldsCalibrated.Value![2] = calibratedMagneticFields.M13;

@@ -82,7 +82,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
                 RotationKalmanIMUHistoryState newState = new RotationKalmanIMUHistoryState(delta_q, madwickRotation, timestamp, dt);
             
                 // Angular speed in rad/s. A dt of zero divides by zero here.
-                float gyroMagnitude = (float)(LEOMath.AxisAngleOnlyAngle(delta_q) / (float)dt.TotalSeconds);
+                float gyroMagnitude = (float)(BRAREVELMath.AxisAngleOnlyAngle(delta_q) / (float)dt.TotalSeconds);
                 
                 gyroMagnitudeFilter.Update(gyroMagnitude);
                 frictionRelaxer.UpdateGyro(gyroMagnitude);
@@ -159,7 +159,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
             {
                 Vector3 axis = default;
                 float angle = default;
-                LEOMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
                 float totalAngle = angle * ((float)travelTime.TotalSeconds / (float)stateBuffer[0].dt.TotalSeconds);
             
                 Quaternion targetDelta = Quaternion.CreateFromAxisAngle(axis, totalAngle);
@@ -227,7 +227,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
             {
                 Vector3 axis = default;
                 float angle = default;
-                LEOMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
                 float totalAngle = angle * (futureTimeTravelCurrentlyDoneInSeconds / (float)stateBuffer[0].dt.TotalSeconds);
             
                 Quaternion targetDelta = Quaternion.CreateFromAxisAngle(axis, totalAngle);
@@ -322,7 +322,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
                 
                     // Angle between the current estimate and the reference, wrapped to the range
                     // -pi to pi and smoothed. It feeds the gain estimator as the datum error.
-                    datumErrorFilter.Update(LEOMath.WindownAngleMinusPiToPi((float)LEOMath.AxisAngleOnlyAngle(Quaternion.Inverse(X) * measurement)));
+                    datumErrorFilter.Update(BRAREVELMath.WindownAngleMinusPiToPi((float)BRAREVELMath.AxisAngleOnlyAngle(Quaternion.Inverse(X) * measurement)));
 
                     KalmanGainEstimatorBase.GainEstimatorDirectInput input = new KalmanGainEstimatorBase.GainEstimatorDirectInput()
                     {
@@ -471,7 +471,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
                     
                     Vector3 axis = default;
                     float angle = default;
-                    LEOMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                    BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
                     float totalAngle = angle * (float)(timeFromState.TotalSeconds / stateBuffer[0].dt.TotalSeconds);
                     
                     madwickRotation = stateBuffer.Front().madwickRotation * Quaternion.CreateFromAxisAngle(axis, totalAngle);

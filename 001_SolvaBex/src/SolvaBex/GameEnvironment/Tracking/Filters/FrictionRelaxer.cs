@@ -45,9 +45,9 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
         public void UpdateAccel(Vector3 accel) {
             // Accel is halved and then clamped per component to 0..5. The second filter caps at
             // 5/3 instead, so its difference from the first reacts to small motions.
-            frictionRelaxerTotalAccelFiltered.Update(LEOMath.ClampVector(accel / 2f, 0, MAX_ACCEL));
-            frictionRelaxerTotalAccelFilteredVerLowFiltering.Update(LEOMath.ClampVector(accel / 2f, 0, MAX_ACCEL / 3));
-            frictionRelaxerTotalAccelFilteredVerLowFiltering_LOWCAP.Update(LEOMath.ClampVector(accel / 2f, 0, MAX_ACCEL));
+            frictionRelaxerTotalAccelFiltered.Update(BRAREVELMath.ClampVector(accel / 2f, 0, MAX_ACCEL));
+            frictionRelaxerTotalAccelFilteredVerLowFiltering.Update(BRAREVELMath.ClampVector(accel / 2f, 0, MAX_ACCEL / 3));
+            frictionRelaxerTotalAccelFilteredVerLowFiltering_LOWCAP.Update(BRAREVELMath.ClampVector(accel / 2f, 0, MAX_ACCEL));
             frictionRelaxerTotalAccelFeetStopFilter.Update(accel);
             lastAccelUpdate = new DualTimestamp(0);
         }

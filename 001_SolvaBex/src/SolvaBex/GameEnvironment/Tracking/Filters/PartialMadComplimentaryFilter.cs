@@ -85,12 +85,12 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters
             Vector3 targetY = Vector3.Transform(Vector3.UnitY, targetRotationWithYawInfo);
             Vector3 targetZ = Vector3.Transform(Vector3.UnitZ, targetRotationWithYawInfo);
 
-            Vector3 myX_proj = LEOMath.ProjectVectorIntoPlane(myX, gravityReferenceVector);
-            Vector3 myY_proj = LEOMath.ProjectVectorIntoPlane(myY, gravityReferenceVector);
-            Vector3 myZ_proj = LEOMath.ProjectVectorIntoPlane(myZ, gravityReferenceVector);
-            Vector3 targetX_proj = LEOMath.ProjectVectorIntoPlane(targetX, gravityReferenceVector);
-            Vector3 targetY_proj = LEOMath.ProjectVectorIntoPlane(targetY, gravityReferenceVector);
-            Vector3 targetZ_proj = LEOMath.ProjectVectorIntoPlane(targetZ, gravityReferenceVector);
+            Vector3 myX_proj = BRAREVELMath.ProjectVectorIntoPlane(myX, gravityReferenceVector);
+            Vector3 myY_proj = BRAREVELMath.ProjectVectorIntoPlane(myY, gravityReferenceVector);
+            Vector3 myZ_proj = BRAREVELMath.ProjectVectorIntoPlane(myZ, gravityReferenceVector);
+            Vector3 targetX_proj = BRAREVELMath.ProjectVectorIntoPlane(targetX, gravityReferenceVector);
+            Vector3 targetY_proj = BRAREVELMath.ProjectVectorIntoPlane(targetY, gravityReferenceVector);
+            Vector3 targetZ_proj = BRAREVELMath.ProjectVectorIntoPlane(targetZ, gravityReferenceVector);
 
             // An axis nearly parallel to gravity gives a meaningless projected angle, so its
             // weight falls toward zero; a unit axis along gravity gets weight 0.
@@ -98,9 +98,9 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters
             float weightY = 1.0f - MathF.Max(MathF.Abs(Vector3.Dot(myY, gravityReferenceVector)), MathF.Abs(Vector3.Dot(targetY, gravityReferenceVector)));
             float weightZ = 1.0f - MathF.Max(MathF.Abs(Vector3.Dot(myZ, gravityReferenceVector)), MathF.Abs(Vector3.Dot(targetZ, gravityReferenceVector)));
 
-            float angle_X = LEOMath.SignedAngleBetweenVectorsInPlane(myX_proj, targetX_proj, gravityReferenceVector, false);
-            float angle_Y = LEOMath.SignedAngleBetweenVectorsInPlane(myY_proj, targetY_proj, gravityReferenceVector, false);
-            float angle_Z = LEOMath.SignedAngleBetweenVectorsInPlane(myZ_proj, targetZ_proj, gravityReferenceVector, false);
+            float angle_X = BRAREVELMath.SignedAngleBetweenVectorsInPlane(myX_proj, targetX_proj, gravityReferenceVector, false);
+            float angle_Y = BRAREVELMath.SignedAngleBetweenVectorsInPlane(myY_proj, targetY_proj, gravityReferenceVector, false);
+            float angle_Z = BRAREVELMath.SignedAngleBetweenVectorsInPlane(myZ_proj, targetZ_proj, gravityReferenceVector, false);
 
             // If all three weights are zero the division yields NaN, which would spread into the
             // returned rotation.
