@@ -383,7 +383,7 @@ public class Program
                             // A device without a HapticDriver handler, or one whose handler is a
                             // different type, gets no pulse. The cast yields null and the call is
                             // skipped.
-                            if(device.hanlderByRole.TryGetValue(CalnoNor.DeviceHandler.HapticDriver, out var hapticHandler))
+                            if(device.hanlderByRole.TryGetValue(CalnoNor.DeviceHandler.Haptic, out var hapticHandler))
                             {
                                 (hapticHandler as SolvaBex.DeviceCommunication.RoleHandlers.Other.HapticRoleHandler)?.SendCustomPulse(intensity, timeMs);
                                 MasterLogger.Info($"Sent haptic impulse to device {device.Name} ({device.deviceID}) with time {timeMs}ms");

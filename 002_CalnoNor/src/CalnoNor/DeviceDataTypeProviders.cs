@@ -29,6 +29,12 @@ namespace CalnoNor
         USBDongle = 0x05,
         SPI_USB_Bridge = 0x06,
         Basic = 0x07,
+        // Types the master names that no device identifier table here gives a number to.
+        LHB = 0x08,
+        Hyperball = 0x09,
+        RemoteController1 = 0x0A,
+        HumanTracker = 0x0B,
+        Other = 0x0C,
     }
 
     public enum CalibrationType

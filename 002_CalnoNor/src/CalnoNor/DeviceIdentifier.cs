@@ -262,6 +262,8 @@ public class DeviceIdentifier {
             {DeviceType.RX, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic }},
 
             {DeviceType.HUB, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF, DeviceHandler.HUB_Charging }},
+            {DeviceType.LHB, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF, DeviceHandler.HUB_Charging }},
+            {DeviceType.Hyperball, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF }},
             {DeviceType.SPI_USB_Bridge, new() { }},
             {DeviceType.RXDepth, new() {DeviceHandler.Battery, DeviceHandler.TrackedDevice, DeviceHandler.MagneticReceiver, DeviceHandler.Haptic, DeviceHandler.DepthCamera }}, 
             {DeviceType.EdgeRF, new() {DeviceHandler.HUB_Common, DeviceHandler.HUB_RF}},

@@ -7,14 +7,12 @@ using System.Text;
 using SolvaBex.DeviceCommunication;
 using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.DeviceCommunication.RoleHandlers.Other;
-using SolvaBex.DeviceCommunication.RoleHandlers.Tracking;
 using SolvaBex.GameEnvironment;
 using SolvaBex.GameEnvironment.Helpers;
 using SolvaBex.GameEnvironment.Tracking;
-using SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
+using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
 using CyviTor;
 using CyviTor.DataSubscription;
-using CyviTor.DeviceEndpoint.DeviceRoleHandlers.MotionSense;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
 using CalnoNor.EndpointNetworking;
@@ -470,9 +468,9 @@ namespace CyviTor.AdminSystem
 
 
                     if (lastHomeState != null && device.Status == GameEnvironmentDevice.DeviceStatus.Connected &&
-                        device.roles.Contains(DeviceHandler.HUBCharging))
+                        device.roles.Contains(DeviceHandler.HUB_Charging))
                     {
-                        var hubCharging_dataHandler = device.hanlderByRole[DeviceHandler.HUBCharging] as HUB_Charging;
+                        var hubCharging_dataHandler = device.hanlderByRole[DeviceHandler.HUB_Charging] as HUB_Charging;
                         lastHomeState.newDevicesAvailableInHUBs += hubCharging_dataHandler != null ? hubCharging_dataHandler.numberOfDevicesNotAdded.Value : 0;
                     }
 
@@ -503,7 +501,7 @@ namespace CyviTor.AdminSystem
                     else
                     {
                         statusColorBarState = HomeStateDeviceStatusColorBarState.ConnectedNonTracking;
-                        if (device.tracking_RoleHandler != null && device.tracking_RoleHandler.debuggingOutputs.Value.summarizedTrackingQuality != TrackingDebuggingOutputs.SummarizedTrackingQualityEnum.NoDevice)
+                        if (device.tracking_RoleHandler != null && device.tracking_RoleHandler.debuggingOutputs.Value.summarizedTrackingQuality != TrackingDebuggingOutputs.SummarizedTrackingQualityEnum.NotTracking)
                         {
                             if (device.tracking_RoleHandler.debuggingOutputs.Value.summarizedTrackingQuality == TrackingDebuggingOutputs.SummarizedTrackingQualityEnum.Good)
                             {
@@ -538,7 +536,7 @@ namespace CyviTor.AdminSystem
             try
             {
                 var writer = new LeanArrayBinaryWriter(writeBuff);
-                writer.WriteInt32((int)GeneralMessageType.ButtonPressRelayTOAdmin);
+                writer.WriteInt32((int)AdminEndpointRequestType.Event_ButtonPress);
                 writer.WriteUInt32(deviceID);
                 var writtenSpan = writer.GetWrittenSpan();
                 // Broadcast must finish with the span before the finally returns the buffer to the

@@ -8,7 +8,6 @@ using System.Text;
 using CommunityToolkit.HighPerformance;
 using CommunityToolkit.HighPerformance.Buffers;
 using CalnoNor;
-using CalnoNor.EndpointMessages;
 using MessagePack;
 using MessagePack.Resolvers;
 

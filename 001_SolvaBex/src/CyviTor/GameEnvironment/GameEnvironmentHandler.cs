@@ -102,7 +102,7 @@ namespace CyviTor.GameEnvironment
                 return;
             }
 
-            if (currentMessage.messageType == (byte)DeviceMessageType.HUBConnectionInfo)
+            if (currentMessage.messageType == (byte)DeviceMessageType.DCH_MESSAGE_TYPE_HI_I_AM_A_USB_HUB)
             {
                 // Payload layout: bytes 0-3 are the hub ID, bytes 4-7 an optional dongle ID, byte
                 // 8 an optional flags byte. The length checks below read only the fields that are
@@ -136,7 +136,7 @@ namespace CyviTor.GameEnvironment
                             {
                             
                                 deviceID = dongleID,
-                                deviceType = DeviceType.Base,
+                                deviceType = DeviceType.USBDongle,
                                 remoteConnectionNeeded = false,
                                 isChild = true,
                             });
@@ -272,7 +272,7 @@ namespace CyviTor.GameEnvironment
             
             // Hub handlers recount which devices they see that are not in the register, because
             // that set has just grown.
-            foreach (var hubRH in GetRoleHandlersOfType<HUB_Charging>(DeviceHandler.Device_HUB))
+            foreach (var hubRH in GetRoleHandlersOfType<HUB_Charging>(DeviceHandler.HUB_Charging))
             {
                 hubRH?.RecalculateDevicesSeenNotInMaster();
             }
@@ -351,7 +351,7 @@ namespace CyviTor.GameEnvironment
             // group was added.
             StaticData.RFGlobalController.TriggerHUBRecalculation();
             
-            foreach (var hubRH in GetRoleHandlersOfType<HUB_Charging>(DeviceHandler.Device_HUB))
+            foreach (var hubRH in GetRoleHandlersOfType<HUB_Charging>(DeviceHandler.HUB_Charging))
             {
                 hubRH?.RecalculateDevicesSeenNotInMaster();
             }

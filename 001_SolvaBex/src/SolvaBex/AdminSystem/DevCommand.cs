@@ -39,7 +39,7 @@ namespace SolvaBex.AdminSystem
                         });
 
                         AdminEndpointServer.SerializeNoGarbage(identifier.ToIdentifierString(), responsePayload, out responsePayloadSize);
-                        return EndpointConnection.EndpointConnectionRequestResult.Success;
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
                     }
 
                 case "uploadFirmwareToAllDevices":
@@ -57,7 +57,7 @@ namespace SolvaBex.AdminSystem
                         if (!System.IO.File.Exists(filePath))
                         {
                             AdminEndpointServer.SerializeNoGarbage("File not found", responsePayload, out responsePayloadSize);
-                            return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
                         else
                         {
@@ -69,14 +69,14 @@ namespace SolvaBex.AdminSystem
 
                             AdminEndpointServer.SerializeNoGarbage($"Firmware upgrade to {devicesOfType.Count} device(s) started", responsePayload, out responsePayloadSize);
                         }
-                        return EndpointConnection.EndpointConnectionRequestResult.Success;
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
                     }
 
                 case "makeDeviceSettingBackup":
                     if (!queryObj.ContainsKey("Device ID") || queryObj["Device ID"].Type != JTokenType.Integer)
                     {
                         AdminEndpointServer.SerializeNoGarbage("Device ID not found", responsePayload, out responsePayloadSize);
-                        return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
                     else
                     {
@@ -87,18 +87,18 @@ namespace SolvaBex.AdminSystem
                             if (saveRes == true)
                             {
                                 AdminEndpointServer.SerializeNoGarbage("Settings backup created", responsePayload, out responsePayloadSize);
-                                return EndpointConnection.EndpointConnectionRequestResult.Success;
+                                return EndpointConnection.EndpointConnectionRequestResult.OK;
                             }
                             else
                             {
                                 AdminEndpointServer.SerializeNoGarbage("Failed to create settings backup", responsePayload, out responsePayloadSize);
-                                return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                                return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                             }
                         }
                         else
                         {
                             AdminEndpointServer.SerializeNoGarbage("Device not found", responsePayload, out responsePayloadSize);
-                            return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
                     }
                 case "runNetworkingStressTest":
@@ -106,13 +106,13 @@ namespace SolvaBex.AdminSystem
                         if (!queryObj.ContainsKey("Device ID") || queryObj["Device ID"].Type != JTokenType.Integer)
                         {
                             AdminEndpointServer.SerializeNoGarbage("Device ID not found", responsePayload, out responsePayloadSize);
-                            return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
 
                         if (!queryObj.ContainsKey("Test type") || queryObj["Test type"].Type != JTokenType.String)
                         {
                             AdminEndpointServer.SerializeNoGarbage("Test type not found", responsePayload, out responsePayloadSize);
-                            return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
 
                         var deviceID = (uint)queryObj["Device ID"];
@@ -134,7 +134,7 @@ namespace SolvaBex.AdminSystem
                                 break;
                             default:
                                 AdminEndpointServer.SerializeNoGarbage("Test type not found", responsePayload, out responsePayloadSize);
-                                return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                                return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
                         GameEnvironmentDevice device = null;
                         if (StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out device) || testTypeEnum == DeviceCommunication.NetworkingStressTests.NetworkStressTestType.AllDevicesRemoteMessageSpam)
@@ -149,13 +149,13 @@ namespace SolvaBex.AdminSystem
                         else
                         {
                             AdminEndpointServer.SerializeNoGarbage("Device not found", responsePayload, out responsePayloadSize);
-                            return EndpointConnection.EndpointConnectionRequestResult.UnknownError;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
                     }
-                    return EndpointConnection.EndpointConnectionRequestResult.Success;
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
                 default:
                     responsePayloadSize = 0;
-                    return EndpointConnection.EndpointConnectionRequestResult.InvalidResource;
+                    return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
             }
         }
     }

@@ -312,9 +312,9 @@ namespace SolvaBex.AdminSystem
             }
 
 
-            bool anyoneUpdatingNormalDevice = lastState.firmwareDevices.Any((p) => (p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.Uploading || p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.WaitingForReboot) && (p.deviceType != DeviceType.RemoteController1 && p.deviceType != DeviceType.HumanTracker && p.deviceType != DeviceType.RFHub));
-            bool anyoneUpdatingPCTrackerRF = lastState.firmwareDevices.Any((p) => (p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.Uploading || p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.WaitingForReboot) && (p.deviceType == DeviceType.RemoteController1 || p.deviceType == DeviceType.HumanTracker || p.deviceType == DeviceType.RFHub));
-            if (thisDevice.hanlderByRole.ContainsKey(DeviceHandler.RF_HUB))
+            bool anyoneUpdatingNormalDevice = lastState.firmwareDevices.Any((p) => (p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.Uploading || p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.WaitingForReboot) && (p.deviceType != DeviceType.RemoteController1 && p.deviceType != DeviceType.HumanTracker && p.deviceType != DeviceType.HUB));
+            bool anyoneUpdatingPCTrackerRF = lastState.firmwareDevices.Any((p) => (p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.Uploading || p.state == FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.WaitingForReboot) && (p.deviceType == DeviceType.RemoteController1 || p.deviceType == DeviceType.HumanTracker || p.deviceType == DeviceType.HUB));
+            if (thisDevice.hanlderByRole.ContainsKey(DeviceHandler.HUB_RF))
             {
                 if (anyoneUpdatingNormalDevice)
                 {
@@ -394,15 +394,15 @@ namespace SolvaBex.AdminSystem
                 {
                     switch (step)
                     {
-                        case DFUUpgrade.DFUUpgradeStep.Download:
+                        case DFUUpgrade.DFUUpgradeStep.Progress:
                             stateItem.percentage = percent;
                             break;
-                        case DFUUpgrade.DFUUpgradeStep.UploadDFU:
+                        case DFUUpgrade.DFUUpgradeStep.EndOK:
                             stateItem.waitingForRebootStart = DateTime.UtcNow;
                             stateItem.rebootDetectedTs = DateTime.MaxValue;
                             stateItem.state = FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.WaitingForReboot;
                             break;
-                        case DFUUpgrade.DFUUpgradeStep.EndError:
+                        case DFUUpgrade.DFUUpgradeStep.EndERROR:
                             stateItem.state = FirmwareUpdaterState.FirmwareUpdateStateItem.FirmwareUpdateState.Error;
                             stateItem.errorMessage = "Update failed: EndError";
                             break;

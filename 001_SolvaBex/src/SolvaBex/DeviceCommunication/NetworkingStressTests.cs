@@ -1,11 +1,8 @@
 using CyviTor;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using CyviTor.GameEnvironment.ClassDefinitions;
-using CalnoNor.LoggingUtils;
-using CalnoNor.LoggingUtils.Logging;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using static CyviTor.DeviceCommunication.ProtocolHandler;
 
 namespace SolvaBex.DeviceCommunication
 {
@@ -174,8 +171,8 @@ namespace SolvaBex.DeviceCommunication
                             }
                             // Each request waits at most 500 ms. A timeout counts as a failure
                             // through the else branch below.
-                            bool success = device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_STRESSTEEST, buffer.AsSpan(0, dataLen)), out DeviceResponseCode responseCode, out bool responseExists, out DeviceMessageGroup.Message response, TimeSpan.FromMilliseconds(500));
-                            if (success && responseExists && responseCode == DeviceResponseCode.RESPONSE_CODE_SUCCESS)
+                            bool success = device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST, buffer.AsSpan(0, dataLen)), out DeviceResponseCode responseCode, out bool responseExists, out DeviceMessageGroup.Message response, TimeSpan.FromMilliseconds(500));
+                            if (success && responseExists && responseCode == DeviceResponseCode.OK)
                             {
                                 var responseType = (DCHStressTestRequestTypeInner)response.ReadByte();
                                 // The reply must start with the ECHO inner type (0).
@@ -501,8 +498,8 @@ namespace SolvaBex.DeviceCommunication
             BitConverter.TryWriteBytes(bufferData.AsSpan(6), (uint)testDuration.TotalMicroseconds);
             BitConverter.TryWriteBytes(bufferData.AsSpan(10), (uint)burstCount);
             BitConverter.TryWriteBytes(bufferData.AsSpan(14), (uint)diff.TotalMicroseconds);
-            bool success = device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_STRESSTEEST, bufferData), out DeviceResponseCode responseCode, out bool responseExists, out DeviceMessageGroup.Message response, TimeSpan.FromMilliseconds(500));
-            if (!(success && responseCode == DeviceResponseCode.RESPONSE_CODE_SUCCESS))
+            bool success = device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST, bufferData), out DeviceResponseCode responseCode, out bool responseExists, out DeviceMessageGroup.Message response, TimeSpan.FromMilliseconds(500));
+            if (!(success && responseCode == DeviceResponseCode.OK))
             {
                 logWriter($"Error sending message: code={responseCode} responseExists={responseExists} timeoutDidntHappen={success}");
             }

@@ -1,15 +1,11 @@
 using CyviTor;
 using CyviTor.DeviceEndpoint;
-using CyviTor.DeviceEndpoint.Comms.RadioHelp.MessageTypes;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using CyviTor.GameEnvironment.ClassDefinitions;
-using CalnoNor.LoggingUtils.Logging;
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static CyviTor.DeviceCommunication.ProtocolHandler;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace SolvaBex.DeviceCommunication
 {

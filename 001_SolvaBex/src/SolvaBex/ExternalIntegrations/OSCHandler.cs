@@ -6,7 +6,6 @@ using SolvaBex.GameEnvironment.Helpers;
 using CyviTor;
 using CyviTor.DataSubscription;
 using CalnoNor;
-using CalnoNor.JSONSerializableData;
 using CalnoNor.Utilities;
 using VRChatOSCLib;
 
@@ -234,7 +233,7 @@ namespace SolvaBex.ExternalIntegrations
                 {
                     var deviceID = allDevices[i];
                     var deviceRole = assigned_devices.GetDeviceRole(deviceID);
-                    if (deviceRole == AssignedDevices.AssignedDeviceRole.None)
+                    if (deviceRole == AssignedDevices.AssignedDeviceRole.Unassigned)
                         continue;
 
                     bool isKneeTracking = assigned_devices.GetCurrentProfileWorkingMode() == AssignedDevices.TrackingWorkingProfile.FullBody;

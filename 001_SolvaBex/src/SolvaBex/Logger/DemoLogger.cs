@@ -1,18 +1,13 @@
 using CyviTor;
 using CyviTor.DataSubscription;
-using CalnoNor.MasterAdminClient.HTTP;
-using CalnoNor.Pose;
 using MessagePack;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.IO.Compression;
-using VRC.OSCQuery;
-using static SolvaBex.Workarounds.UltimateCombinedFilter.BasicExtendedKalmanFilter;
 using static CyviTor.MasterLogger;
 using System.Text;
 using System.Numerics;
-using CalnoNor.Trackers;
 using CalnoNor;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using SolvaBex.DeviceCommunication.RoleHandlers.RF;
@@ -72,7 +67,7 @@ namespace SolvaBex.Logger
             {
                 if(device.deviceType == CalnoNor.DeviceType.HUB || device.deviceType == CalnoNor.DeviceType.Hyperball)
                 {
-                    ((device.hanlderByRole[CalnoNor.DeviceHandler.RF_HUB_RX]) as SolvaBex.DeviceCommunication.RoleHandlers.RF.HUB_RX_RoleHandler).RemoteDeviceIDs.SubmitChanges();
+                    ((device.hanlderByRole[CalnoNor.DeviceHandler.HUB_RF]) as SolvaBex.DeviceCommunication.RoleHandlers.RF.HUB_RX_RoleHandler).RemoteDeviceIDs.SubmitChanges();
                 }
 
             }

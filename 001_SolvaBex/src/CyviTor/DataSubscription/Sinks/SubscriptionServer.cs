@@ -58,7 +58,7 @@ namespace CyviTor.DataSubscription.Sinks
             if (receivedPayload.Length < 1)
             {
                 responsePayloadSize = 0;
-                return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
             }
             // Wire layout: the first byte is the request type, and the remaining bytes are a UTF-8
             // path or tag, which may be empty.
@@ -66,7 +66,7 @@ namespace CyviTor.DataSubscription.Sinks
             var rawSubscriptionPath = receivedPayload.Slice(1);
             switch (requestType)
             {
-                case SubscriptionMessageType.ADD_SUBSCRIPTION:
+                case SubscriptionMessageType.AddSubscription:
                     // StringPool hands back the same string instance for repeated paths, so
                     // frequent requests for the same path do not allocate a new string each time.
                     string subscriptionPath = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);
@@ -74,7 +74,7 @@ namespace CyviTor.DataSubscription.Sinks
                     {
                         MasterLogger.Warn($"[Subscription server] Failed to AddSubscription from endpoint {localEndpointConnectionID} becasuse subscription {subscriptionPath} was not found");
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
                     // This lock serializes concurrent adds against each other. The remove paths
                     // and the readers do not take it.
@@ -90,8 +90,8 @@ namespace CyviTor.DataSubscription.Sinks
                         });
                     }
                     responsePayloadSize = 0;
-                    return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
-                case SubscriptionMessageType.REMOVE_SUBSCRIPTION:
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+                case SubscriptionMessageType.RemoveSubscription:
                     string subscriptionPathToRemove = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);
                     if(subscriptionSubscriberConnectionIDs.TryGetValue(subscriptionPathToRemove, out var value))
                     {
@@ -99,23 +99,23 @@ namespace CyviTor.DataSubscription.Sinks
                         // that has never been added to the outer map gives REMOTE_ERROR.
                         value.Remove(localEndpointConnectionID, out _);
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
                     }
                     else
                     {
                         MasterLogger.Warn($"[Subscription server] Failed to RemoveSubscription from endpoint {localEndpointConnectionID} becasuse subscription {subscriptionPathToRemove} was not found");
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                case SubscriptionMessageType.RESET_ALL_SUBSCRIPTIONS:
+                case SubscriptionMessageType.RemoveAllSubscriptions:
                     foreach (var val in subscriptionSubscriberConnectionIDs)
                     {
                         // Removes this connection from every path but keeps the outer entries.
                         val.Value.Remove(localEndpointConnectionID, out _);
                     }
                     responsePayloadSize = 0;
-                    return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
-                case SubscriptionMessageType.GET_LIST_OF_SUBSCRIPTION_TAGS:
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+                case SubscriptionMessageType.ListTags:
                     // 4096 is only the starting capacity, because the writer grows. The real limit
                     // is the length of responsePayload.
                     using (var writer = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096))
@@ -129,17 +129,17 @@ namespace CyviTor.DataSubscription.Sinks
                             Encoding.UTF8.GetBytes("\n".AsSpan(), writer);
                         }
                         if (!TryCopyResponse(writer.WrittenSpan, responsePayload, out responsePayloadSize))
-                            return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                    return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
-                case SubscriptionMessageType.LIST_SUBSCRIPTIONS_BY_TAG:
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+                case SubscriptionMessageType.ListSubscriptionsWithTag:
                     string tag = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);
                     // An unknown tag is an error. A known tag with no subscriptions gives an empty
                     // SUCCESS payload.
                     if (!StaticData.subscriptionHandler.subscriptionsByTag.ContainsKey(tag))
                     {
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
                     var curSendingWriter = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096);
                     foreach (var val in StaticData.subscriptionHandler.subscriptionsByTag[tag])
@@ -148,14 +148,14 @@ namespace CyviTor.DataSubscription.Sinks
                         Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter);
                     }
                     if (!TryCopyResponse(curSendingWriter.WrittenSpan, responsePayload, out responsePayloadSize))
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
-                    return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
-                case SubscriptionMessageType.LIST_VALUES_BY_TAG:
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+                case SubscriptionMessageType.ListAllSubscriptions:
                     string tag2 = Encoding.UTF8.GetString(rawSubscriptionPath);
                     if (!StaticData.subscriptionHandler.subscriptionsByTag.ContainsKey(tag2))
                     {
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
                     var curSendingWriter2 = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096);
                     foreach (var val in StaticData.subscriptionHandler.subscriptionsByTag)
@@ -167,9 +167,9 @@ namespace CyviTor.DataSubscription.Sinks
                         }
                     }
                     if (!TryCopyResponse(curSendingWriter2.WrittenSpan, responsePayload, out responsePayloadSize))
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
-                    return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
-                case SubscriptionMessageType.GET_VALUE:
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+                case SubscriptionMessageType.GetCurrentSubscriptionValue:
                     string subscriptionPath2 = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);
                     if (StaticData.subscriptionHandler.subscriptionInfoBySubscriptionName.TryGetValue(subscriptionPath2, out var subscriptionInfo))
                     {
@@ -187,32 +187,32 @@ namespace CyviTor.DataSubscription.Sinks
                                     // without MessagePack attributes on its type.
                                     MessagePackSerializer.Serialize(writer4, currentValue, ContractlessStandardResolver.Options);
                                     if (!TryCopyResponse(writer4.WrittenSpan, responsePayload, out responsePayloadSize))
-                                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                                 }
-                                return EndpointConnection.EndpointConnectionRequestResult.SUCCESS;
+                                return EndpointConnection.EndpointConnectionRequestResult.OK;
                             }
                             else
                             {
                                 responsePayloadSize = 0;
-                                return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                                return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                             }
                         }
                         else
                         {
                             responsePayloadSize = 0;
-                            return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                         }
                     }
                     else
                     {
                         responsePayloadSize = 0;
-                        return EndpointConnection.EndpointConnectionRequestResult.REMOTE_ERROR;
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
             }
             // Any request type byte not handled above ends up here and is answered as UNAUTHORIZED
             // rather than REMOTE_ERROR.
             responsePayloadSize = 0;
-            return EndpointConnection.EndpointConnectionRequestResult.UNAUTHORIZED;
+            return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
         }
 
         /// <summary>

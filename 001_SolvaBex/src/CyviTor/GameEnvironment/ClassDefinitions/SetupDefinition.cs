@@ -1,4 +1,4 @@
-using SolvaBex.GameEnvironment.Helpers.AssignedDevices;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices;
 using System.Collections.Generic;
 
 namespace CyviTor.GameEnvironment.ClassDefinitions

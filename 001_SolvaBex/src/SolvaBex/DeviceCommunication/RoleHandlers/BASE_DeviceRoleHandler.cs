@@ -2,9 +2,6 @@ using System.Reflection;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
-using CalnoNor.extensions.SpanExtension;
-using CalnoNor.LoggingUtils.HelpType;
-using CalnoNor.LoggingUtils.Logging;
 
 namespace  SolvaBex.DeviceCommunication.RoleHandlers
 {

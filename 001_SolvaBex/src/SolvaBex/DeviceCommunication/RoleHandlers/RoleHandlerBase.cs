@@ -1,18 +1,12 @@
 using SolvaBex;
-using SolvaBex.DataSubscriptions;
 using SolvaBex.DeviceCommunication.RoleHandlers;
-using SolvaBex.DeviceEndpoint;
-using SolvaBex.DeviceEndpoint.MessageDefinitions;
-using SolvaBex.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using SolvaBex.GameEnvironment;
-using SolvaBex.GameEnvironment.Interfaces;
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment;
 using CyviTor.GameEnvironment.ClassDefinitions;
-using CyviTor.RoleHandlers;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers
 {

@@ -85,8 +85,8 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                 {
                     try
                     {
-                        bool success = device.SendMessageAndAwaitResponse(new Message(DeviceMessageType.SetRawTrackingData, new byte[] { (byte)(newSubscriptionValue.Value ? 1 : 0) }), out var responseCode, out var wasRetried, out var response, TimeSpan.FromMilliseconds(250), 3);
-                        if (!success || responseCode != DeviceResponseCode.Success)
+                        bool success = device.SendMessageAndAwaitResponse(new Message(DeviceMessageType.DCH_MESSAGE_TYPE_ENABLE_RAW_IMU_DATA, new byte[] { (byte)(newSubscriptionValue.Value ? 1 : 0) }), out var responseCode, out var wasRetried, out var response, TimeSpan.FromMilliseconds(250), 3);
+                        if (!success || responseCode != DeviceResponseCode.OK)
                         {
                             throw new Exception("Error enabling raw tracking data. Success: " + success + " Code: " + responseCode);
                         }
@@ -100,7 +100,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
             });
         }
 
-        [DeviceRoleMessageHandler(DeviceMessageType.RawTrackingData, requiredDataLengths = new int[] { 72 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_RAW_IMU_DATA, requiredDataLengths = new int[] { 72 })]
         public void HandleRawTrackingData(Message message)
         {
             rawIMUTrackingData.Value.accel.X = message.ReadFloat();
@@ -124,7 +124,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
             rawIMUTrackingData.SubmitChanges();
         }
 
-        [DeviceRoleMessageHandler(DeviceMessageType.IMUData, requiredDataLengths = new int[] { 42 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, requiredDataLengths = new int[] { 42 })]
         public void HandleIMUData(Message message)
         {
             bool accelFS = false, gyroFS = false, HWinterference = false;
@@ -321,7 +321,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                             else
                                 pose.SubmitChanges(outputPose_unadapted);
 
-                            if (device.hanlderByRole.TryGetValue(DeviceHandler.DepthCameras, out BASE_DeviceRoleHandler feetHandlerInLock))
+                            if (device.hanlderByRole.TryGetValue(DeviceHandler.DepthCamera, out BASE_DeviceRoleHandler feetHandlerInLock))
                             {
                                 (feetHandlerInLock as DepthCameraRoleHandler).RefreshFeetTrackerPosition();
                             }
@@ -337,7 +337,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.IMUPacketNoPrevious);
             }
 
-            if (device.hanlderByRole.TryGetValue(DeviceHandler.DepthCameras, out BASE_DeviceRoleHandler feetHandlerBase))
+            if (device.hanlderByRole.TryGetValue(DeviceHandler.DepthCamera, out BASE_DeviceRoleHandler feetHandlerBase))
             {
                 (feetHandlerBase as DepthCameraRoleHandler).RefreshFeetTrackerPosition();
             }
@@ -442,7 +442,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
 
         private void UpdateRemoteTrackingQuality()
         {
-            device.SendMessage(new Message(DeviceMessageType.UpdateIMUTrackingQuality, [(byte)debuggingOutputs.Value.summarizedTrackingQuality]));
+            device.SendMessage(new Message(DeviceMessageType.DCH_MESSAGE_TYPE_TRACKING_QUALITY, [(byte)debuggingOutputs.Value.summarizedTrackingQuality]));
         }
 
         public override void OnNewDeviceSessionStarted()

@@ -4,30 +4,18 @@ using System.Numerics;
 using CyviTor;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
-using static CalnoNor.ProtocolStructs.Tracking;
 using CyviTor.GameEnvironment.DeviceRoles.Tracking;
-using SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm.Filters;
 using CalnoNor.Utilities;
 using Newtonsoft.Json;
 using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm.MagneticInputResults;
-using SolvaBex.GameEnvironment.Helpers.AssignedDevices;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices;
 using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
-using static CalnoNor.ProtocolStructs.GameEnvironment.RoleOSCUpdate;
 using static SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDevicesProfile.EditableSettings;
-using CalnoNor.Utilities.FileManagers;
-using static SolvaBex.GameEnvironment.Tracking.AdvancedTracking.RotationEstimator;
 using SolvaBex.GameEnvironment.Tracking;
-using SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
-using CalnoNor.Vendor_Protocols;
-using CalnoNor.DeviceClassification;
+using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
 using MessagePack;
 using System.Collections.Concurrent;
-using SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm.Filters.FrictionRelaxer;
-using SolvaBex.GameEnvironment.Tracking.AdvancedTracking;
-using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm.RadialMap;
-using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm.RadialMap.RadialMapResult;
 using SolvaBex.GameEnvironment.Tracking.Filters;
-using SolvaBex.GameEnvironment.Tracking.Filters.LegacyFilter;
 
 #if Android_BUILD
 using Quaternion = CalnoNor.Utilities.LEOQuaternion;
@@ -148,7 +136,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                 trackingErrors = CalculateTrackingErrors();
 
                 bool isFoot = AssignedDevicesProfile.IsRoleFoot(deviceRole);
-                bool bypassNotEnoughReferenceUpdates = deviceRole == AssignedDeviceRole.TrackingOrigin || deviceRole == AssignedDeviceRole.UNINITIALIZED;
+                bool bypassNotEnoughReferenceUpdates = deviceRole == AssignedDeviceRole.TrackingOrigin || deviceRole == AssignedDeviceRole.Unassigned;
                 bool bypassTooMuchMetal = StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() == ProfileWorkingMode.DOF6PLUS && isFoot;
                 var _summarizedTrackingQuality = GetSummarizedTrackingQuality(trackingErrors, needsMovementForTrackingRecovery, bypassNotEnoughReferenceUpdates, bypassTooMuchMetal);
                 if (_summarizedTrackingQuality != summarizedTrackingQuality)
@@ -230,7 +218,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                 return SummarizedTrackingQualityEnum.InvalidRange;
             }
 
-            bool NoTransmitterIsRunning = !StaticData.gameEnvironmentHandler.GetDevicesByType(DeviceType.MAGNETIC_SENSOR).Any(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected && (p.hanlderByRole[CalnoNor.DeviceHandler.EMITTER] as EmmiterRoleHandler).IsTrackingEnabledAndRunning(10f));
+            bool NoTransmitterIsRunning = !StaticData.gameEnvironmentHandler.GetDevicesByType(DeviceType.TX).Any(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected && (p.hanlderByRole[CalnoNor.DeviceHandler.Emitter] as EmmiterRoleHandler).IsTrackingEnabledAndRunning(10f));
             if (NoTransmitterIsRunning)
             {
                 return SummarizedTrackingQualityEnum.NotTracking;

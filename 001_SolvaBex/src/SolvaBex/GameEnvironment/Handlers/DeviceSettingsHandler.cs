@@ -251,7 +251,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                             // One 1-second attempt per pass. A timeout re-enqueues the request at
                             // the tail with one retry fewer, so with retriesLeft = 3 a setting
                             // gets 4 attempts in total before it is marked errored.
-                            if (!device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.GetSettings, Encoding.UTF8.GetBytes(request.objectInfo.subscriptionName)), out DeviceResponseCode respCode, out bool respExists, out DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 1))
+                            if (!device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_GET_SETTING, Encoding.UTF8.GetBytes(request.objectInfo.subscriptionName)), out DeviceResponseCode respCode, out bool respExists, out DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 1))
                             {
                                 if (request.retriesLeft > 0)
                                 {
@@ -671,7 +671,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                 // this throws, leaving any delayed copy registered by the caller in place.
                 if (device.Status == GameEnvironmentDevice.DeviceStatus.Connected)
                 {
-                    if (!device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.SetSetting, Encoding.UTF8.GetBytes(settingName + "=" + newData)), out DeviceResponseCode respCode, out bool respExists, out DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 3))
+                    if (!device.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_SET_SETTING, Encoding.UTF8.GetBytes(settingName + "=" + newData)), out DeviceResponseCode respCode, out bool respExists, out DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 3))
                     {
                         throw new Exception($"Failed to set setting value for {settingName} on device {deviceID}. Device didn't answer in time");
                     }

@@ -100,7 +100,7 @@ namespace SolvaBex.GameEnvironment.Handlers
             // This serializes the worker thread with any other caller of RecalculateAllHUBStuff.
             lock (this)
             {
-                List<GameEnvironmentDevice> allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesWithFilter((p) => p.roles.Contains(DeviceHandler.HUB_Acting_as_RX)).ToList();
+                List<GameEnvironmentDevice> allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesWithFilter((p) => p.roles.Contains(DeviceHandler.HUB_RF)).ToList();
                 List<GameEnvironmentDevice> devicesThatRequireRF = StaticData.gameEnvironmentHandler.GetDevicesWithFilter((device) => device.remoteConnectionNeeded && device.Enabled).ToList();
 
                 // Inactive hubs are cleared first. Channels are then assigned before devices,
@@ -117,7 +117,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                 // CleanNonActiveHUBs.
                 foreach (var hub in allHUBDevices)
                 {
-                    var hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                    var hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
                     hubHandler.RemoteDeviceIDs.SubmitChangesIfNeccesary();
                 }
             }
@@ -133,7 +133,7 @@ namespace SolvaBex.GameEnvironment.Handlers
 
             foreach (var hub in readyHUBDevices)
             {
-                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
 
                 int usedSlots = 0;
 
@@ -164,7 +164,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                 if (hub.Status != GameEnvironmentDevice.DeviceStatus.Connected || hub.Enabled == false)
                 {
                     //Clean it up
-                    HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                    HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
                     for (int i = 0; i < hubHandler.RemoteDeviceIDs.Value.deviceIDs.Length; i++)
                     {
                         if (!hubHandler.RemoteDeviceIDs.Value.deviceIDs[i].IsEmpty)
@@ -195,7 +195,7 @@ namespace SolvaBex.GameEnvironment.Handlers
             for (int i = 0; i < readyHUBDevices.Count; i++)
             {
                 //Remove devices that are assigned to the right HUBs
-                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)readyHUBDevices[i].hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)readyHUBDevices[i].hanlderByRole[DeviceHandler.HUB_RF];
 
                 // A hub with RF off keeps no devices. They go back into the pool to be assigned to
                 // other hubs.
@@ -256,7 +256,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                 int hubSelectedScore = int.MaxValue;
                 for (int i = 0; i < readyHUBDevices.Count; i++)
                 {
-                    HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)readyHUBDevices[i].hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                    HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)readyHUBDevices[i].hanlderByRole[DeviceHandler.HUB_RF];
                     if (hubHandler.AssignedChannelSettings.Value.RFenabled)
                     {
                         int usedSlots = hubHandler.RemoteDeviceIDs.Value.GetNumUsedSlots();
@@ -333,7 +333,7 @@ namespace SolvaBex.GameEnvironment.Handlers
             // so auto selection sees them as used.
             foreach (var hub in readyHUBDevices)
             {
-                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
                 Subscribable<RFChannelSettings> RFChannelSettings = hubHandler.RFChannelSettings;
                 if (RFChannelSettings.Value.RFenabled)
                 {
@@ -406,7 +406,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                     tempChannelsWithPower[i].power = 0;
                 }
 
-                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
                 Subscribable<RFChannelSettings> RFChannelSettings = hubHandler.RFChannelSettings;
                 Subscribable<MeasuredChannelEnergy> MeasuredChannelEnergy = hubHandler.MeasuredChannelEnergy;
 
@@ -578,7 +578,7 @@ namespace SolvaBex.GameEnvironment.Handlers
             // at the send makes IDs repeat every 256 messages.
             int nextRandomUID = Interlocked.Increment(ref lastHUBBroadcastMessageID);
 
-            var allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesByType(DeviceType.HUB_Acting_as_RX).Where((p) => p.Status == GameEnvironmentDevice.DeviceStatus.Connected).ToList();
+            var allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesByType(DeviceType.HUB).Where((p) => p.Status == GameEnvironmentDevice.DeviceStatus.Connected).ToList();
 
             // Throws before renting a buffer, so nothing needs returning on this path.
             if (allHUBDevices.Count == 0)
@@ -607,7 +607,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                         // disconnected since the list was built.
                         if (hub.Status == GameEnvironmentDevice.DeviceStatus.Connected)
                         {
-                            HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_Acting_as_RX];
+                            HUB_RX_RoleHandler hubHandler = (HUB_RX_RoleHandler)hub.hanlderByRole[DeviceHandler.HUB_RF];
                             if (hubHandler != null)
                             {
                                 hubHandler.SendSingleMessageBroadcastMessage(message, (byte)nextRandomUID);

@@ -95,7 +95,7 @@ public class RemoteLogging
                         // sends 0 in the first byte instead.
                         byte[] data = [1, (byte)pair.Value.minLogLevel];
 
-                        device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageType.LoggingControl, data));
+                        device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_SET_LOG_ENABLE, data));
                         CyviTor.MasterLogger.Debug($"RemoteLoggerKeepAliveThread: Sent keep alive for device: {pair.Key}", "RemoteLoggerKeepAliveThread");
                         
                         pair.Value.lastTimeKeepAliveSent = DateTime.UtcNow;
@@ -191,7 +191,7 @@ public class RemoteLogging
             // can still be found.
             byte[] data = [0, (byte)0];
 
-            device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageType.LoggingControl, data));
+            device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_SET_LOG_ENABLE, data));
         }
     }
     

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SolvaBex.GameEnvironment.Tracking.StereoHMDCalibration;
 using SolvaBex.OpenVR;
 using CyviTor;
 using CalnoNor;

@@ -1,5 +1,4 @@
 using CyviTor.GameEnvironment.ClassDefinitions;
-using CyviTor.OpenVRDriverHandlerStuff;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

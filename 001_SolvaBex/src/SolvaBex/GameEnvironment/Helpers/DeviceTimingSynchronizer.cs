@@ -70,11 +70,11 @@ namespace SolvaBex.GameEnvironment.Helpers
                     foreach (var item in deviceSamplesByTX)
                     {
                         if (gameEnvironmentHandler.TryGetDeviceByID(item.Key, out GameEnvironmentDevice txDevice) && 
-                            (txDevice.hanlderByRole[DeviceHandler.EMMITER] as EmmiterRoleHandler).magneticPeriodicSettings.Value.enabled)
+                            (txDevice.hanlderByRole[DeviceHandler.Emitter] as EmmiterRoleHandler).magneticPeriodicSettings.Value.enabled)
                         {
 
-                            float txFreqHz = (txDevice.hanlderByRole[DeviceHandler.EMMITER] as EmmiterRoleHandler).magneticPeriodicSettings.Value.frequencyHz;
-                            float txEmmitTimeSeconds = (txDevice.hanlderByRole[DeviceHandler.EMMITER] as EmmiterRoleHandler).magneticSettings.Value.emmitTimeSeconds;
+                            float txFreqHz = (txDevice.hanlderByRole[DeviceHandler.Emitter] as EmmiterRoleHandler).magneticPeriodicSettings.Value.frequencyHz;
+                            float txEmmitTimeSeconds = (txDevice.hanlderByRole[DeviceHandler.Emitter] as EmmiterRoleHandler).magneticSettings.Value.emmitTimeSeconds;
                             // The duty cycle is frequency times emission time. For example, 5 Hz
                             // with 0.15 s gives 0.75, which exceeds 0.65, so this TX is skipped
                             // for this pass.
@@ -385,12 +385,12 @@ namespace SolvaBex.GameEnvironment.Helpers
         public bool TryConvertLocalTimestampToAnotherDeviceWithDeviceTypes(uint sourceDeviceID, DualTimestamp sourceTimestamp, DeviceType sourceDeviceType, uint destinationDeviceID, ref DualTimestamp destinationTimestamp, DeviceType destinationDeviceType)
         {
 
-            if (sourceDeviceType == DeviceType.RECEIVER && destinationDeviceType == DeviceType.RECEIVER)
+            if (sourceDeviceType == DeviceType.RX && destinationDeviceType == DeviceType.RX)
             { //RXRX
                 return TryConvertLocalTimestampToAnotherDeviceRXandRX(sourceDeviceID, sourceTimestamp, destinationDeviceID, ref destinationTimestamp);
             }
-            else if ((sourceDeviceType == DeviceType.EMITTER && destinationDeviceType == DeviceType.RECEIVER) ||
-                     (sourceDeviceType == DeviceType.RECEIVER && destinationDeviceType == DeviceType.EMITTER))
+            else if ((sourceDeviceType == DeviceType.TX && destinationDeviceType == DeviceType.RX) ||
+                     (sourceDeviceType == DeviceType.RX && destinationDeviceType == DeviceType.TX))
             { //TXRX
                 return TryConvertLocalTimestampToAnotherDeviceTXandRX(sourceDeviceID, sourceTimestamp, destinationDeviceID, ref destinationTimestamp);
             }

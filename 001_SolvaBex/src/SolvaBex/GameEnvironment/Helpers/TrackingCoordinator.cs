@@ -15,9 +15,8 @@ using CyviTor;
 
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CyviTor.GameEnvironment;
-using static AssignedDevices.AssignedDevicesProfile.EditableSettings;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDevicesProfile.EditableSettings;
 using Newtonsoft.Json;
-using CyviTor.GameEnvironment.Storage;
 
 namespace SolvaBex.GameEnvironment.Helpers
 {
@@ -201,7 +200,7 @@ namespace SolvaBex.GameEnvironment.Helpers
                 {
                     continue;
                 }
-                if (device!.deviceType == DeviceType.SlimeVRTrackerTXMagnetic)
+                if (device!.deviceType == DeviceType.TX)
                 {
                     SetTXSettings(device, gameEnvironmentHandler.assignedDevices.GetCurrentProfilePowerMode(), !obtainedTX);
                     obtainedTX = true;
@@ -209,11 +208,11 @@ namespace SolvaBex.GameEnvironment.Helpers
                 }
 
                 // ToF receivers get the plain RX settings first, then the ToF-specific ones.
-                if (device.deviceType == DeviceType.SlimeVRTrackerRXMagnetic || device.deviceType == DeviceType.SlimeVRTrackerRXMagneticToF)
+                if (device.deviceType == DeviceType.RX || device.deviceType == DeviceType.RXDepth)
                 {
                     SetRXSettings(device, gameEnvironmentHandler.assignedDevices.GetCurrentProfilePowerMode());
 
-                    if (device.deviceType == DeviceType.SlimeVRTrackerRXMagneticToF)
+                    if (device.deviceType == DeviceType.RXDepth)
                     {
                         SetRXToFSettings(device, gameEnvironmentHandler.assignedDevices.GetCurrentProfilePowerMode());
                     }
@@ -229,7 +228,7 @@ namespace SolvaBex.GameEnvironment.Helpers
         /// </summary>
         void SetRXToFSettings(GameEnvironmentDevice device, AssignedDevices.AssignedDevicesProfile.EditableSettings.ProfilePowerMode powerMode)
         {
-            if (device.deviceType != DeviceType.SlimeVRTrackerRXMagneticToF)
+            if (device.deviceType != DeviceType.RXDepth)
             {
                 throw new Exception("Device is not a RXDepth");
             }
@@ -244,7 +243,7 @@ namespace SolvaBex.GameEnvironment.Helpers
 
         void SetRXSettings(GameEnvironmentDevice device, AssignedDevices.AssignedDevicesProfile.EditableSettings.ProfilePowerMode powerMode)
         {
-            if (device.deviceType != DeviceType.SlimeVRTrackerRXMagnetic && device.deviceType != DeviceType.SlimeVRTrackerRXMagneticToF)
+            if (device.deviceType != DeviceType.RX && device.deviceType != DeviceType.RXDepth)
             {
                 throw new Exception("Device is not a RX");
             }
@@ -258,7 +257,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             // powerModeDefinitions.
             var powerModeDefinition = powerModeDefinitions[powerMode];
 
-            var roleHandler = device.hanlderByRole[DeviceHandler.Magnetic_MagneticReceiverRoleHandler] as MagneticReceiverRoleHandler;
+            var roleHandler = device.hanlderByRole[DeviceHandler.MagneticReceiver] as MagneticReceiverRoleHandler;
 
             // The settings value is a copy. It is changed locally and only takes effect through
             // the serialized JSON sent below.
@@ -281,7 +280,7 @@ namespace SolvaBex.GameEnvironment.Helpers
 
         void SetTXSettings(GameEnvironmentDevice device, AssignedDevices.AssignedDevicesProfile.EditableSettings.ProfilePowerMode powerMode, bool isFirstTX)
         {
-            if (device.deviceType != DeviceType.SlimeVRTrackerTXMagnetic)
+            if (device.deviceType != DeviceType.TX)
             {
                 throw new Exception("Device is not a TX");
             }
@@ -293,7 +292,7 @@ namespace SolvaBex.GameEnvironment.Helpers
 
             var powerModeDefinition = powerModeDefinitions[powerMode];
 
-            var roleHandler = device.hanlderByRole[DeviceHandler.Magnetic_MagneticTransmitterRoleHandler] as EmmiterRoleHandler;
+            var roleHandler = device.hanlderByRole[DeviceHandler.Emitter] as EmmiterRoleHandler;
 
             // The emit duration and power are compared and sent separately from the periodic
             // settings, so each group is only written when that group differs.
@@ -533,7 +532,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             {
                 if (gameEnvironmentHandler.TryGetDeviceByRole(AssignedDevices.AssignedDeviceRole.Chest, out var device3))
                 {
-                    if (device3!.hanlderByRole.TryGetValue(DeviceHandler.Haptics_HapticRoleHandler, out var hapticRoleHandler))
+                    if (device3!.hanlderByRole.TryGetValue(DeviceHandler.Haptic, out var hapticRoleHandler))
                     {
                         if (hapticRoleHandler is HapticRoleHandler haptic)
                         {
@@ -546,14 +545,14 @@ namespace SolvaBex.GameEnvironment.Helpers
                 {
                     // device and device1 come from the foot lookups above, so a foot vibrates only
                     // if it was found at calibration time.
-                    if (device != null && device.hanlderByRole.TryGetValue(DeviceHandler.Haptics_HapticRoleHandler, out var hapticRoleHandler))
+                    if (device != null && device.hanlderByRole.TryGetValue(DeviceHandler.Haptic, out var hapticRoleHandler))
                     {
                         if (hapticRoleHandler is HapticRoleHandler haptic)
                         {
                             haptic.DoShortPulse(0.5f);
                         }
                     }
-                    if (device1 != null && device1.hanlderByRole.TryGetValue(DeviceHandler.Haptics_HapticRoleHandler, out var hapticRoleHandler1))
+                    if (device1 != null && device1.hanlderByRole.TryGetValue(DeviceHandler.Haptic, out var hapticRoleHandler1))
                     {
                         if (hapticRoleHandler1 is HapticRoleHandler haptic)
                         {
@@ -596,7 +595,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             if (!headDevice.exists || !headDevice.connected || !headDevice.isTracking || !headDevice.isFound)
                 return;
 
-            if (headDevice.deviceType != DeviceType.SlimeVRTrackerRXMagnetic)
+            if (headDevice.deviceType != DeviceType.RX)
                 return;
 
             if (!GetDevicePoseAndTrackingObjectByRole(AssignedDevices.AssignedDeviceRole.Head, out Pose? headPose_normal, out Pose? headPose_OtherHemisphere, out DeviceTrackingAlgorithm? head_tracking))
@@ -609,7 +608,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             if (!waistDevice.exists || !waistDevice.connected || !waistDevice.isTracking)
                 return;
 
-            if (waistDevice.deviceType != DeviceType.SlimeVRTrackerTXMagnetic)
+            if (waistDevice.deviceType != DeviceType.TX)
                 return;
 
             if (!GetDevicePoseAndTrackingObjectByRole(AssignedDevices.AssignedDeviceRole.Waist, out Pose? waistPose_normal, out Pose? waistPose_OtherHemisphere, out DeviceTrackingAlgorithm? waist_tracking))
@@ -982,8 +981,8 @@ namespace SolvaBex.GameEnvironment.Helpers
                     }
 
                     var allValidControllers = gameEnvironmentHandler.GetDevicesWithFilter((p => p.Enabled && (
-                                                  p.deviceType == DeviceType.SlimeVRTrackerRXMagnetic
-                                              ||  p.deviceType == DeviceType.SlimeVRTrackerRXMagneticToF)));
+                                                  p.deviceType == DeviceType.RX
+                                              ||  p.deviceType == DeviceType.RXDepth)));
 
                     foreach (var device in allValidControllers)
                     {

@@ -1,11 +1,10 @@
 using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
 using SolvaBex.DeviceCommunication.RoleHandlers.Other;
-using SolvaBex.GameEnvironment.Helpers.AssignedDevices;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices;
 using SolvaBex.GameEnvironment.Tracking.Filters;
 using SolvaBex.GameEnvironment.Tracking.Filters.KalmanGainEstimators;
 using CyviTor;
-using CyviTor.DeviceCommunication.RoleHandlers;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CyviTor.GameEnvironment.DeviceRoles.Tracking;
 using CalnoNor;
@@ -315,7 +314,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 		/// </summary>
 		bool ShouldLowPassIMUIfFrictionExists() {
 			if (StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() == EditableSettings.ProfileWorkingMode.DOF6 || StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() == EditableSettings.ProfileWorkingMode.DOF6PLUS) {
-				if (device.deviceType == DeviceType.HMD) {
+				if (device.deviceType == DeviceType.TX) {
 					return false;
 				}
 				if (StaticData.gameEnvironmentHandler.assignedDevices.GetDeviceRole(device.deviceID) == AssignedDeviceRole.Floating) {
@@ -333,7 +332,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 		/// before that work is done.
 		/// </summary>
 		public bool DoUserQuickCalibrationWork() {
-			if (device.deviceType == DeviceType.HMD) {
+			if (device.deviceType == DeviceType.TX) {
 				List<Task> tasks = new List<Task>();
 				if (StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() == EditableSettings.ProfileWorkingMode.DOF6PLUS) {
 					if (StaticData.gameEnvironmentHandler.assignedDevices.TryGetSingleDeviceFromRole(AssignedDeviceRole.LeftFoot, out uint leftFoot) && StaticData.gameEnvironmentHandler.TryGetDeviceByID(leftFoot, out GameEnvironmentDevice leftFootDevice) && leftFootDevice.Status == GameEnvironmentDevice.DeviceStatus.Connected && leftFootDevice?.tracking_RoleHandler?.trackingSystem?.Is6DOFPlusFeetTracker() == true) {
@@ -687,7 +686,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 						// hmdBasedOnCurrentCalculation is the other end of the link: the receiver
 						// when this device is the HMD, or the sender otherwise.
-						DeviceTrackingAlgorithm hmdBasedOnCurrentCalculation = this.device.deviceType == DeviceType.HMD ? receiverDevice : senderDevice;
+						DeviceTrackingAlgorithm hmdBasedOnCurrentCalculation = this.device.deviceType == DeviceType.TX ? receiverDevice : senderDevice;
 						AssignedDeviceRole assignedRoleForActiveListener = hmdBasedOnCurrentCalculation.device.AssignedRole;
 
 						DualTimestamp receiverTimestamp = magneticTrackingUpdateData.timestamp;
@@ -711,12 +710,12 @@ namespace SolvaBex.GameEnvironment.Tracking {
 						DualTimestamp timestampToUseForControllerEstimation;
 						// The HMD is the emitter here, so the HMD estimate uses the sender time.
 						// Only HMD and controllers are handled; any other type throws.
-						if (this.device.deviceType == DeviceType.HMD) {
+						if (this.device.deviceType == DeviceType.TX) {
 							// Emitter is hmd and Emitter is accurate
 							timestampToUseForHMDEstimation = senderTimestamp;
 							timestampToUseForControllerEstimation = receiverTimestamp;
 						}
-						else if (this.device.deviceType == DeviceType.LeftController || this.device.deviceType == DeviceType.RightController) {
+						else if (this.device.deviceType == DeviceType.RX || this.device.deviceType == DeviceType.RXDepth) {
 							timestampToUseForHMDEstimation = receiverTimestamp;
 							timestampToUseForControllerEstimation = senderTimestamp;
 						}
@@ -930,11 +929,11 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 
 						Pose chosenIMUPoseForNextOperations;
-						if (this.device.deviceType == DeviceType.HMD)
+						if (this.device.deviceType == DeviceType.TX)
 						{
 							chosenIMUPoseForNextOperations = currentRXCoilPose;
 						}
-						else if (this.device.deviceType == DeviceType.LeftController || this.device.deviceType == DeviceType.RightController)
+						else if (this.device.deviceType == DeviceType.RX || this.device.deviceType == DeviceType.RXDepth)
 						{
 							chosenIMUPoseForNextOperations = currentSenderCoilGlobalPose;
 						}
@@ -1092,7 +1091,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 						// updates happen here only during calibration or for other devices.
 						if (!applyMadgwickTo6dofPlus || in6DofPlusCalibrationMode) {
 							TimeSpan samplingTime;
-							MagneticReceiverRoleHandler magRX = receiverRoleHandler.device.hanlderByRole.GetValueOrDefault(DeviceHandler.Magnetic_Receiver) as MagneticReceiverRoleHandler;
+							MagneticReceiverRoleHandler magRX = receiverRoleHandler.device.hanlderByRole.GetValueOrDefault(DeviceHandler.MagneticReceiver) as MagneticReceiverRoleHandler;
 							if (magRX == null) {
 								MasterLogger.Warn(this, "RX role handler is null on HandleMagneticData_INTERNAL");
 								samplingTime = TimeSpan.FromMilliseconds(4);
@@ -1226,11 +1225,11 @@ namespace SolvaBex.GameEnvironment.Tracking {
 		/// </summary>
 		Pose CalculateFinalMovementDestinationIMUPose(EmmiterRoleHandler emmiterRoleHandler, MagneticReceiverRoleHandler receiverRoleHandler, Pose currentTXCoilPose, Pose currentRXCoilPose, Pose TXCoilToRXCoilPose) {
 			Pose chosenIMUPoseForNextOperations_;
-			if (this.device.deviceType == DeviceType.HMD) {
+			if (this.device.deviceType == DeviceType.TX) {
 				Pose unrotatedRXCoilGlobalPose = currentRXCoilPose.RemoveLocalPose(TXCoilToRXCoilPose);
 				chosenIMUPoseForNextOperations_ = unrotatedRXCoilGlobalPose.RemoveLocalPose(emmiterRoleHandler.IMUtoCoilPose.Value);
 			}
-			else if (this.device.deviceType == DeviceType.LeftController || this.device.deviceType == DeviceType.RightController) {
+			else if (this.device.deviceType == DeviceType.RX || this.device.deviceType == DeviceType.RXDepth) {
 				Pose unrotatedTXCoilGlobalPose = currentTXCoilPose.AddLocalPose(TXCoilToRXCoilPose);
 				chosenIMUPoseForNextOperations_ = unrotatedTXCoilGlobalPose.RemoveLocalPose(receiverRoleHandler.IMUtoCoilPose.Value);
 			}
@@ -1463,7 +1462,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 				if (IsFixedAtOrigin()) {
 					return true;
 				}
-				if (StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() != EditableSettings.ProfileWorkingMode.DIY && StaticData.gameEnvironmentHandler.assignedDevices.GetDeviceRole(device.deviceID) == AssignedDeviceRole.HMD) {
+				if (StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileWorkingMode() != EditableSettings.ProfileWorkingMode.DIY && StaticData.gameEnvironmentHandler.assignedDevices.GetDeviceRole(device.deviceID) == AssignedDeviceRole.Head) {
 					return true;
 				}
 				return false;
@@ -1540,7 +1539,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 						else if (assignment == AssignedDeviceRole.LeftController || assignment == AssignedDeviceRole.RightController) {
 							output = FrictionRelaxer.RelaxerMode.Light;
 						}
-						else if (device.deviceType == DeviceType.HMD) {
+						else if (device.deviceType == DeviceType.TX) {
 							output = FrictionRelaxer.RelaxerMode.Light;
 						}
 						else {

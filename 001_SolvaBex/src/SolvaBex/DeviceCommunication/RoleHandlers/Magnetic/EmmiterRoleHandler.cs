@@ -1,5 +1,4 @@
 using SolvaBex.DeviceCommunication;
-using SolvaBex.DeviceCommunication.RoleHandlers.Frames.FrameCorrectors;
 using CyviTor;
 using CyviTor.DataSubscription;
 using CyviTor.GameEnvironment.ClassDefinitions;
@@ -10,7 +9,7 @@ using GameEnvironment = CyviTor.GameEnvironment;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
 
-[DeviceRole(DeviceHandler.EmmiterRole)]
+[DeviceRole(DeviceHandler.Emitter)]
 public class EmmiterRoleHandler : BASE_DeviceRoleHandler
 {
     [SubscribableDetails(true, SubscribableItemType.LocalSetting, SubscribableUIControl.NotDefined, false)]
@@ -82,7 +81,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
                 // The old results are marked as not updated before the request, so the chart shows
                 // stale data until the device sends a fresh result message.
                 frequencyCalibrationResults.InvalidateValueAsNotUpdated();
-                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.StartFrequencyCalibration);
+                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_START_CURRENT_CALIBRATION);
                 // Each request waits one second for a reply with three attempts; only an OK
                 // response code counts as success, and any other code or exception is logged only.
                 if (device.SendMessageAndAwaitResponse(message, out DeviceEndpoint.MessageDefinitions.DeviceResponseCode responseCode, out bool acknowledged, out DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 3)
@@ -109,7 +108,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
             {
                 // The buffer holds eight floats of four bytes each, 32 bytes, and the write order
                 // below is the order the device reads them.
-                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.SetMagneticEmitterSetting, stackalloc byte[32]);
+                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_SETTINGS, stackalloc byte[32]);
                 message.WriteFloat(subscribable.Value.emmitTimeSeconds);
                 message.WriteFloat(subscribable.Value.emmitFreqSetMain_0_Hz);
                 message.WriteFloat(subscribable.Value.emmitFreqSetMain_1_Hz);
@@ -144,7 +143,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
             {
                 // The payload is five bytes: one enabled flag followed by one float frequency,
                 // written in that order.
-                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.SetMagneticPeriodicEmissionSetting, stackalloc byte[5]);
+                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_STARTSTOP_PERIODIC, stackalloc byte[5]);
                 message.WriteBool(subscribable.Value.enabled);
                 message.WriteFloat(subscribable.Value.frequencyHz);
                 if (device.SendMessageAndAwaitResponse(message, out DeviceEndpoint.MessageDefinitions.DeviceResponseCode responseCode, out bool acknowledged, out DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 3)
@@ -164,7 +163,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
         {
             try
             {
-                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.StartSingleMagneticEmission);
+                DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = new(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_DO_SINGLE);
                 if (device.SendMessageAndAwaitResponse(message, out DeviceEndpoint.MessageDefinitions.DeviceResponseCode responseCode, out bool acknowledged, out DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message response, TimeSpan.FromSeconds(1), 3)
                     && responseCode == DeviceEndpoint.MessageDefinitions.DeviceResponseCode.OK)
                 {
@@ -180,14 +179,14 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
     /// The two-byte sync value is wrapped as a timestamp and handed to the shared timing
     /// synchronizer keyed by this device's ID.
     /// </summary>
-    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.MagneticTxSyncSample, requiredDataLengths = [2])]
+    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_SYNC, requiredDataLengths = [2])]
     public void HandleMagneticSync(DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message)
     {
         ushort syncVal = message.ReadUInt16();
         StaticData.gameEnvironmentHandler.deviceTimingSynchronizer.AddTXSync(device.deviceID, new GameEnvironment.DeviceRoles.Tracking.DualTimestamp(syncVal));
     }
 
-    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.MagneticCurrentFeedback)]
+    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_CURRENT_FEEDBACK)]
     public void HandleMagneticCurrentFeedback(DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message)
     {
         // Feedback arrives as raw 16-bit counts scaled so that 65535 maps to 2 A; for example a
@@ -259,7 +258,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
     /// The payload is 75 bytes per axis, X block first, then Y, then Z, which is why the length
     /// check requires exactly 225 bytes.
     /// </summary>
-    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.EmitterCurrentCalibrationResults, requiredDataLengths = [3 * 75])]
+    [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_CURRENT_CALIBRATION_RESULTS, requiredDataLengths = [3 * 75])]
     public void HandleCurrentCalibrationResults(DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message)
     {
 

@@ -15,11 +15,10 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using static SolvaBex.DeviceCommunication.RoleHandlers.Magnetic.MagneticReceiverRoleHandler;
 using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
-using Subscribable = CyviTor.DataSubscription.Subscribable;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 {
-    [DeviceRole(DeviceHandler.Magnetic_Receiver)]
+    [DeviceRole(DeviceHandler.MagneticReceiver)]
     public class MagneticReceiverRoleHandler : BASE_DeviceRoleHandler
     {
         public enum MagneticSystemRequestType : byte
@@ -145,7 +144,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             });
         }
 
-        [DeviceRoleRequestHandler(DeviceMessageType.MAGNETIC_SYSTEM_REQUEST)]
+        [DeviceRoleRequestHandler(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_SYSTEM_REQUEST)]
         public DeviceResponseCode HandleMagneticSystemRequest(DeviceMessageGroup.Message message, out bool includeResponseMessage, ref DeviceMessageGroup.Message responseMessage)
         {
             // The first byte selects the request, and any payload follows it.
@@ -177,7 +176,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
                 // rejected here.
                 default:
                     MasterLogger.Warn(this, $"Unknown magnetic system request type: {requestType}");
-                    return DeviceResponseCode.GENERIC_ERROR;
+                    return DeviceResponseCode.ERROR;
             }
         }
 
@@ -185,7 +184,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
         /// The six bytes are errors (1), the last error code (4) and good receptions (1), read in
         /// that order.
         /// </summary>
-        [DeviceRoleMessageHandler(DeviceMessageType.MAGNETIC_PERIODIC_STATS, null, requiredDataLengths = new int[] { 6 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_PERIODIC_STATS, null, requiredDataLengths = new int[] { 6 })]
         public void HandleMagneticPeriodicStats(DeviceMessageGroup.Message message)
         {
             message.ResetReader();
@@ -195,7 +194,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             periodicMagneticDebugFeedback.SubmitChanges();
         }
 
-        [DeviceRoleRequestHandler(DeviceMessageType.MAGNETIC_OSCILOSCOPE_DATA)]
+        [DeviceRoleRequestHandler(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_RX_SCOPE_RESULTS)]
         public DeviceResponseCode HandleOsciloscopeData(DeviceMessageGroup.Message message, out bool includeResponseMessage, ref DeviceMessageGroup.Message responseMessage)
         {
             message.ResetReader();
@@ -220,7 +219,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             return (96000 / 2) / (float)binCount * bin;
         }
 
-        [DeviceRoleRequestHandler(DeviceMessageType.MAGNETIC_OSCILOSCOPE_DFT_DATA)]
+        [DeviceRoleRequestHandler(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_RX_SCOPEDFT_RESULTS)]
         public DeviceResponseCode HandleOsciloscopeDFTData(DeviceMessageGroup.Message message, out bool includeResponseMessage, ref DeviceMessageGroup.Message responseMessage)
         {
             message.ResetReader();
@@ -265,7 +264,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             return DeviceResponseCode.OK;
         }
 
-        [DeviceRoleMessageHandler(DeviceMessageType.MAGNETIC_RECEPTION_DATA)]
+        [DeviceRoleMessageHandler(DeviceMessageType.MAGNETIC_SYSTEM_DATA)]
         public void HandleMagneticData(DeviceMessageGroup.Message message)
         {
             message.ResetReader();
@@ -352,7 +351,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             // Only connected tracking devices whose emitter has periodic mode enabled count. The
             // cast assumes every tracking device has a Magnetic_Emitter handler.
-            var txDevices = StaticData.gameEnvironmentHandler!.GetDevicesByType(DeviceType.TrackingDevice).Where(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected && ((EmmiterRoleHandler)p.hanlderByRole[DeviceHandler.Magnetic_Emitter]).magneticPeriodicSettings.Value.enabled).ToList();
+            var txDevices = StaticData.gameEnvironmentHandler!.GetDevicesByType(DeviceType.TX).Where(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected && ((EmmiterRoleHandler)p.hanlderByRole[DeviceHandler.Emitter]).magneticPeriodicSettings.Value.enabled).ToList();
 
             if (!txDevices.Any())
             {
@@ -362,7 +361,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             // When several emitters qualify, only the first in the list is paired with this
             // reading.
-            StaticData.gameEnvironmentHandler.trackingCoordinator!.HandleMagneticData(magneticOutput.Value, (EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Magnetic_Emitter]!, this);
+            StaticData.gameEnvironmentHandler.trackingCoordinator!.HandleMagneticData(magneticOutput.Value, (EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Emitter]!, this);
 
             // Row i of the matrix holds fields 3i..3i+2, and the fourth row and column are
             // identity padding so a Matrix4x4 can carry the 3x3 block.
@@ -375,7 +374,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
             // Currents come from the same first enabled emitter that was handed to the tracking
             // coordinator. A zero current component turns the matching column of the undo matrix
             // into infinity.
-            var txCurrents = ((EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Magnetic_Emitter]).currentFeedback.Value!.averageCurrents;
+            var txCurrents = ((EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Emitter]).currentFeedback.Value!.averageCurrents;
             //We need to revert the multiplication by tx currents so we will match when on the remote device
             Matrix4x4 txCurrents_undo = new(
                  1f / txCurrents.X,       1f / txCurrents.Y,   1f / txCurrents.Z,     0,
@@ -430,7 +429,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             // Success needs only the send to succeed and an OK code, so any response content is
             // ignored.
-            return device.SendMessageAndAwaitResponse(new(DeviceMessageType.MAGNETIC_SYSTEM_REQUEST, commandData), out var responseCode, out var responseWithAwait, out _, awaitTimeout: TimeSpan.FromMilliseconds(250), attemptCount: 3) && responseCode == DeviceResponseCode.OK;
+            return device.SendMessageAndAwaitResponse(new(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_SYSTEM_REQUEST, commandData), out var responseCode, out var responseWithAwait, out _, awaitTimeout: TimeSpan.FromMilliseconds(250), attemptCount: 3) && responseCode == DeviceResponseCode.OK;
         }
 
         public bool SendMagneticSystemRequest(MagneticSystemRequestType requestType, Span<byte> data, out DeviceMessageGroup.Message responseMessage)
@@ -441,7 +440,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             // Unlike the no-response variant, this also requires that a response message actually
             // arrived.
-            return device.SendMessageAndAwaitResponse(new(DeviceMessageType.MAGNETIC_SYSTEM_REQUEST, commandData), out var responseCode, out var responseWithAwait, out responseMessage, awaitTimeout: TimeSpan.FromMilliseconds(250), attemptCount: 3) && responseWithAwait && responseCode == DeviceResponseCode.OK;
+            return device.SendMessageAndAwaitResponse(new(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_SYSTEM_REQUEST, commandData), out var responseCode, out var responseWithAwait, out responseMessage, awaitTimeout: TimeSpan.FromMilliseconds(250), attemptCount: 3) && responseWithAwait && responseCode == DeviceResponseCode.OK;
         }
 
         public override void OnDeviceConnecting()

@@ -1,6 +1,6 @@
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using static CyviTor.MasterLogger;
@@ -9,13 +9,11 @@ using System.Security.Cryptography;
 using CalnoNor;
 using CalnoNor.DeviceEndpoint;
 using CyviTor;
-using CyviTor.HardwareEndpoints;
 using System.Buffers.Text;
-using CyviTor.GameEnvironment.ClassDefinitions.DeviceBridge;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.Other;
 
-[DeviceRole(DeviceHandler.USB_BRIDGE_ACCESSORY_FW)]
+[DeviceRole(DeviceHandler.Battery)]
 public class BatteryRoleHanlder : BASE_DeviceRoleHandler
 {
     public Subscribable<CommonRoleHandler.BatteryState> battery = new Subscribable<CommonRoleHandler.BatteryState>();
@@ -24,7 +22,7 @@ public class BatteryRoleHanlder : BASE_DeviceRoleHandler
     {
     }
 
-    [DeviceRoleMessageHandler(DeviceMessageType.BATTERY_STATUS, [2, 5, 6])]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_BATTERY_STATUS, [2, 5, 6])]
     public void HandlePINGMessage(DeviceMessageGroup.Message message)
     {
         byte lastPercent = message.ReadByte();

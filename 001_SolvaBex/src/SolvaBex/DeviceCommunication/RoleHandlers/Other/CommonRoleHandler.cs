@@ -1,6 +1,6 @@
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using static CyviTor.MasterLogger;
@@ -9,19 +9,17 @@ using System.Security.Cryptography;
 using CalnoNor;
 using CalnoNor.DeviceEndpoint;
 using CyviTor;
-using CyviTor.HardwareEndpoints;
 using System.Buffers.Text;
-using CyviTor.GameEnvironment.ClassDefinitions.DeviceBridge;
 using System.Diagnostics;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.Other;
 
-[DeviceRole(DeviceHandler.COMMON)]
+[DeviceRole(DeviceHandler.Common)]
 public class CommonRoleHandler : BASE_DeviceRoleHandler
 {
     Subscribable<uint> deviceID = new(0);
 
-    [SubscribableDetails(changesShouldSignalAdminPanel: true, type: SubscribableItemType.RemoteSetting)]
+    [SubscribableDetails(allowEdit: true, type: SubscribableItemType.RemoteSetting)]
     public Subscribable<string> screenText = new("HELLO");
 
     public Subscribable<DeviceVersionInfo> versionInfo = new Subscribable<DeviceVersionInfo>(new DeviceVersionInfo());
@@ -47,7 +45,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
 
     public CircularBuffer<DateTime> buttonPressTimesTrackerForTripleClick = new CircularBuffer<DateTime>(3);
 
-    [DeviceRoleMessageHandler(DeviceMessageType.MESSAGE_TYPE_ID_MESSAGE_BUTTON_STATE_UPDATE, null)]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_MAIN_BUTTON_PRESSED, null)]
     public void HandleMainButtonPressed(DeviceMessageGroup.Message message)
     {
         LogEvent(device.deviceID, MasterLoggerEventType.ButtonPress);
@@ -71,7 +69,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
                     // reports success.
                     if ((device.tracking_RoleHandler?.trackingSystem.DoUserQuickCalibrationWork() ?? false))
                     {
-                        (device.hanlderByRole.GetValueOrDefault(DeviceHandler.HAPTIC) as HapticRoleHandler)?.shortPulse.SubmitChanges();
+                        (device.hanlderByRole.GetValueOrDefault(DeviceHandler.Haptic) as HapticRoleHandler)?.shortPulse.SubmitChanges();
                     }
                 }
             }
@@ -94,7 +92,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
 
         // The first 4 bytes are echoed back as the acknowledgement, and the device matches the
         // reply on them.
-        Message pingOK = new Message(DeviceMessageType.PING_OK, message.messageData[..4]);
+        Message pingOK = new Message(DeviceMessageType.PONG, message.messageData[..4]);
         device.SendMessage(pingOK);
 
         uint crcResponse = BitConverter.ToUInt32(message.messageData);
@@ -131,17 +129,17 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
             capabilities.SubmitChanges();
     }
 
-    [DeviceRoleRequestHandler(DeviceMessageType.TESTING_REQUEST, (int)TestingRequestTypes.REQ_SIMPLE_ECHO_TEST)]
+    [DeviceRoleRequestHandler(DeviceMessageType.DCH_MESSAGE_TYPE_TEST_1, (int)TestingRequestTypes.REQ_SIMPLE_ECHO_TEST)]
     public DeviceResponseCode HandleTestRequest(DeviceMessageGroup.Message message, out bool includeResponseMessage, ref DeviceMessageGroup.Message responseMessage)
     {
         includeResponseMessage = true;
 
-        responseMessage = new Message(DeviceMessageType.TESTING_RESPONSE, message.messageData);
+        responseMessage = new Message(DeviceMessageType.DCH_MESSAGE_TYPE_TEST_2, message.messageData);
 
         return DeviceResponseCode.OK;
     }
 
-    [DeviceRoleMessageHandler(DeviceMessageType.VERSION_INFO, [5])]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_VERSION_INFO, [5])]
     public void HandleVersionInfoMessage(DeviceMessageGroup.Message message)
     {
         uint raw_version = message.ReadUInt32();
@@ -162,7 +160,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
     int lastRestartCount = -1;
     int lastRestartCountNoErase = -1;
 
-    [DeviceRoleMessageHandler(DeviceMessageType.DEVICE_LIFETIME_INFO, [8])]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, [8])]
     public void HandleDeviceLifetimeMessage(DeviceMessageGroup.Message message)
     {
         receivedDeviceLifetimeInfoSinceLastReset = true;
@@ -182,7 +180,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
     }
 
 
-    [DeviceRoleMessageHandler(DeviceMessageType.TESTING_REQUEST, [(int)TestingRequestTypes.REQ_SIMPLE_ECHO_TEST])]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_TEST_1, [(int)TestingRequestTypes.REQ_SIMPLE_ECHO_TEST])]
     public void HandleTestMessage(DeviceMessageGroup.Message message)
     { 
         // Echo test payloads should count up by exactly 1; any gap is logged as that many lost
@@ -216,7 +214,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
         }
     }
 
-    [DeviceRoleMessageHandler(DeviceMessageType.LOG_MESSAGE, null)]
+    [DeviceRoleMessageHandler(DeviceMessageType.LOG, null)]
     public void HandleLogMessage(DeviceMessageGroup.Message message)
     {
         SolvaBex.GameEnvironment.Handlers.RemoteLogging.LogLine.LogLevel type = (SolvaBex.GameEnvironment.Handlers.RemoteLogging.LogLine.LogLevel)message.ReadByte();
@@ -225,7 +223,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
         StaticData.remoteLogging.AddLogLine(device.deviceID, type, stringData);
     }
 
-    [DeviceRoleMessageHandler(DeviceMessageType.REMOTE_SETTING_UPDATED, null)]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_REMOTE_SETTING_UPDATED, null)]
     public void HandleRemoteSettingUpdated(DeviceMessageGroup.Message message)
     {
         // The payload is the setting name in ASCII, with no length prefix.
@@ -238,7 +236,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
         }
         else MasterLogger.Warn("Remote setting updated, but setting not found: " + name);
     }
-    [DeviceRoleMessageHandler(DeviceMessageType.NETWORKING_STRESS_TEST_MESSAGE, null)]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST, null)]
     public void HandleStressTestMessage(DeviceMessageGroup.Message message)
     {
         NetworkingStressTests.SignalStressTestMessageReceived(device, message);
@@ -281,26 +279,26 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
     public bool TurnOffDevice()
     {
         // Success requires both a response within 150 ms and an OK code; a timeout returns false.
-        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.POWER_OFF, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
+        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_POWER_REQUEST_OFF, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
     }
 
     public bool RestartDevice()
     {
-        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.RESTART, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
+        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_RESTART_SYSTEM, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
     }
     public bool CreateSettingsBackup()
     {
-        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.RC_CREATE_BACKUP, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
+        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_CREATE_SETTINGS_BACKUP, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
     }
     public bool RestoreSettingsBackup()
     {
-        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.RC_RESTORE_BACKUP, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
+        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_RESTORE_SETTINGS_BACKUP, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150)) && restult == DeviceResponseCode.OK;
     }
 
     public bool IdentifyDevice()
     {
         // rounds: 0 is passed here, while the other commands use the call's default.
-        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.REQUEST_IDENTIFICATION, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150), rounds: 0) && restult == DeviceResponseCode.OK;
+        return device.SendMessageAndAwaitResponse(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_IDENTIFY, []), out var restult, out var didReceiveResponse, out var responseMsg, TimeSpan.FromMilliseconds(150), rounds: 0) && restult == DeviceResponseCode.OK;
     }
 
     internal void SendScreenDisableMessage(TimeSpan timeSpan)
@@ -314,6 +312,6 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
         Span<byte> data = stackalloc byte[2];
         // Written as 2 bytes in host byte order.
         BitConverter.TryWriteBytes(data, (ushort)disableTime);
-        device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.SCREEN_DISABLE, data));
+        device.SendMessage(new CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_SCREEN_DISABLE, data));
     }
 }

@@ -4,7 +4,7 @@ using SolvaBex.GameEnvironment.Tracking.Filters.KalmanGainEstimators;
 using CyviTor;
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CyviTor.GameEnvironment.DeviceRoles.Tracking;
 using CalnoNor;
@@ -16,7 +16,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
     /// Handles the foot depth sensor: applies its settings, decodes zone range samples, starts
     /// calibration and produces the estimated foot pose.
     /// </summary>
-    [DeviceRole(DeviceHandler.DEPTH_CAMERA)]
+    [DeviceRole(DeviceHandler.DepthCamera)]
     public class DepthCameraRoleHandler : BASE_DeviceRoleHandler
     {
         /// <summary>
@@ -56,8 +56,8 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
                 {
                     try
                     {
-                        Message requestMsg = new(DeviceMessageType.DEPTH_CAMERA_START_CALIBRATION);
-                        if (!device.SendMessageAndAwaitResponse(requestMsg, out DeviceResponseCode responseCode, out _, out _, TimeSpan.FromSeconds(1), 3) || responseCode != DeviceResponseCode.SUCCESS)
+                        Message requestMsg = new(DeviceMessageType.DCH_MESSAGE_TYPE_TOF_START_XTAL_CALIBRATION);
+                        if (!device.SendMessageAndAwaitResponse(requestMsg, out DeviceResponseCode responseCode, out _, out _, TimeSpan.FromSeconds(1), 3) || responseCode != DeviceResponseCode.OK)
                         {
                             MasterLogger.Error($"Failed to start XTALK calibration for device {device.deviceID}! Response code: {responseCode}");
                             return;
@@ -77,14 +77,14 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         /// A sample payload is a 2-byte timestamp plus 12 bits per zone: 2 + 64*1.5 = 98 bytes at
         /// high resolution, 2 + 16*1.5 = 26 at low resolution.
         /// </summary>
-        [DeviceRoleMessageHandler(DeviceMessageType.DEPTH_CAMERA_SAMPLE, requiredDataLengths = [98, 26])]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_TOF_SAMPLE, requiredDataLengths = [98, 26])]
         public void HandleDepthCameraSample(Message message)
         {
             DualTimestamp timestamp = new(message.ReadUInt16());
 
             // Resolution is inferred only from message size; any size other than 98 is treated as
             // the low resolution layout.
-            DepthCameraRAWCapture.DepthCameraSampleResolution resolution = message.messageSize == 98 ? DepthCameraRAWCapture.DepthCameraSampleResolution.HIGH_RES : DepthCameraRAWCapture.DepthCameraSampleResolution.LQ;
+            DepthCameraRAWCapture.DepthCameraSampleResolution resolution = message.messageSize == 98 ? DepthCameraRAWCapture.DepthCameraSampleResolution._8x8 : DepthCameraRAWCapture.DepthCameraSampleResolution._4x4;
 
             int numZones = GetNumZonesFromDepthCameraEnum(resolution);
 
@@ -121,8 +121,8 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         {
             return resolution switch
             {
-                DepthCameraRAWCapture.DepthCameraSampleResolution.HIGH_RES => 64,
-                DepthCameraRAWCapture.DepthCameraSampleResolution.LQ => 16,
+                DepthCameraRAWCapture.DepthCameraSampleResolution._8x8 => 64,
+                DepthCameraRAWCapture.DepthCameraSampleResolution._4x4 => 16,
                 _ => throw new NotImplementedException(),
             };
         }
@@ -204,7 +204,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
             {
                 try
                 {
-                    Message requestMsg = new(DeviceMessageType.DEPTH_CAMERA_SET_OPERATION_MODE, stackalloc byte[4]);
+                    Message requestMsg = new(DeviceMessageType.DCH_MESSAGE_TYPE_TOF_SETTINGS, stackalloc byte[4]);
 
                     // Bit 0 is enabled, bit 1 is low resolution mode; the other bits stay zero.
                     byte byte0 = 0x00;
@@ -216,7 +216,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
                     requestMsg.WriteByte(data.Value.integrationTimeMS);
                     requestMsg.WriteByte(data.Value.sharpenerStrengthPercent);
 
-                    if (!device.SendMessageAndAwaitResponse(requestMsg, out DeviceResponseCode responseCode, out _, out _, TimeSpan.FromSeconds(1), 3) || responseCode != DeviceResponseCode.SUCCESS)
+                    if (!device.SendMessageAndAwaitResponse(requestMsg, out DeviceResponseCode responseCode, out _, out _, TimeSpan.FromSeconds(1), 3) || responseCode != DeviceResponseCode.OK)
                     {
                         MasterLogger.Error($"Failed to set depth camera settings for device {device.deviceID}! Response code: {responseCode}");
                         return;
@@ -263,7 +263,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         /// </summary>
         public static Message CreateHapticRequest(HapticType hapticType, int percentPower)
         {
-            return new Message(DeviceMessageType.VIBRATION_GENERATE, [(byte)hapticType, (byte)percentPower]);
+            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, [(byte)hapticType, (byte)percentPower]);
         }
     }
 }

@@ -14,45 +14,38 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         {
         }
 
-        [SubscribableDetails(isSavedToInternalSettings: false,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.Internal,
-                     uiControl: SubscribableUIControl.NotDefined,
-                     isVisibleOutsideMaster: true)]
+        [SubscribableDetails(allowEdit: false,
+                     type: SubscribableItemType.Internal,
+                     UIType: SubscribableUIControl.NotDefined)]
         public Subscribable<HUB_ConnectorSlotContainer> connectorSlots = new Subscribable<HUB_ConnectorSlotContainer>(new HUB_ConnectorSlotContainer());
-        [SubscribableDetails(isSavedToInternalSettings: false,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.Internal,
-                     uiControl: SubscribableUIControl.NotDefined,
-                     isVisibleOutsideMaster: true)]
+        [SubscribableDetails(allowEdit: false,
+                     type: SubscribableItemType.Internal,
+                     UIType: SubscribableUIControl.NotDefined)]
         public Subscribable<int> numberOfDevicesNotAdded = new Subscribable<int>(0);
 
-        [SubscribableDetails(isSavedToInternalSettings: true,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.RemoteSetting,
-                     uiControl: SubscribableUIControl.Color,
-                     isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: true,
+                     type: SubscribableItemType.RemoteSetting,
+                     UIType: SubscribableUIControl.Color)]
         private Subscribable<string> mainColor = new Subscribable<string>("#960096");
-        [SubscribableDetails(isSavedToInternalSettings: true,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.RemoteSetting,
-                     uiControl: SubscribableUIControl.Color,
-                     isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: true,
+                     type: SubscribableItemType.RemoteSetting,
+                     UIType: SubscribableUIControl.Color)]
         private Subscribable<string> idleColor = new Subscribable<string>("#141414");
-        [SubscribableDetails(isSavedToInternalSettings: true,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.RemoteSetting,
-                     uiControl: SubscribableUIControl.Color,
-                     isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: true,
+                     type: SubscribableItemType.RemoteSetting,
+                     UIType: SubscribableUIControl.Color)]
         private Subscribable<string> identifyColor = new Subscribable<string>("#282828");
-        [SubscribableDetails(isSavedToInternalSettings: true,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.RemoteSetting,
-                     uiControl: SubscribableUIControl.Color,
-                     isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: true,
+                     type: SubscribableItemType.RemoteSetting,
+                     UIType: SubscribableUIControl.Color)]
         private Subscribable<string> activityColor = new Subscribable<string>("#00ff00");
 
-        [SubscribableDetails(isSavedToInternalSettings: true,
-                     subscribableImportanceInSettingsMenu: SubscribableItemType.RemoteSetting,
-                     uiControl: SubscribableUIControl.NotDefined,
-                     isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: true,
+                     type: SubscribableItemType.RemoteSetting,
+                     UIType: SubscribableUIControl.NotDefined)]
         private Subscribable<bool> stealthMode = new Subscribable<bool>(false);
 
-        [DeviceRoleMessageHandler(DeviceMessageType.HubChargingConnectedDevices, null)]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_CHARGING_HUB_CONNECTED_DEVICES, null)]
         public void HandleHUB_Charging_ConnectedDevices(DeviceMessageGroup.Message message)
         {
             // The message is a run of slot records: a status byte, then a full device identifier

@@ -12,13 +12,12 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         {
         }
 
-        [SubscribableDetails(isSavedToInternalSettings: false,
-                             subscribableImportanceInSettingsMenu: SubscribableItemType.Internal,
-                             uiControl: SubscribableUIControl.DeviceID,
-                             isVisibleOutsideMaster: false)]
+        [SubscribableDetails(allowEdit: false,
+                             type: SubscribableItemType.Internal,
+                             UIType: SubscribableUIControl.DeviceID)]
         private Subscribable<uint> SPI2USBBridgeID = new Subscribable<uint>(0);
 
-        [DeviceRoleMessageHandler(DeviceMessageType.HubIdentifier, null, requiredDataLengths = new int[] { 4, 8, 9 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_HI_I_AM_A_USB_HUB, null, requiredDataLengths = new int[] { 4, 8, 9 })]
         public void HandleHUB_HiIAmAUSBHub(DeviceMessageGroup.Message message)
         {
             // The attribute allows 4, 8 or 9 bytes. Only 8 and 9 carry a bus ID after the first

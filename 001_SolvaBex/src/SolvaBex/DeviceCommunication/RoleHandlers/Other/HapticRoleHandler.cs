@@ -1,6 +1,6 @@
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
 
@@ -9,7 +9,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
     /// <summary>
     /// Sends vibration pulses to the device, with strength and duration scaled by HapticSettings.
     /// </summary>
-    [DeviceRole(DeviceHandler.HAPTIC_CONTROLLER)]
+    [DeviceRole(DeviceHandler.Haptic)]
     public class HapticRoleHandler : BASE_DeviceRoleHandler
     {
         /// <summary>
@@ -85,7 +85,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         /// </summary>
         public static Message CreateHapticRequest(HapticType hapticType, int percentPower, UInt16 timeMS)
         {
-            return new Message(DeviceMessageType.VIBRATION_GENERATE, [(byte)hapticType, (byte)(percentPower), (byte)((timeMS >> 0) & 0xFF), (byte)((timeMS >> 8) & 0xFF)]);
+            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, [(byte)hapticType, (byte)(percentPower), (byte)((timeMS >> 0) & 0xFF), (byte)((timeMS >> 8) & 0xFF)]);
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using System.Numerics;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
 {
-    [DeviceRole(DeviceHandler.Input)]
+    [DeviceRole(DeviceHandler.input)]
     public class InputRoleHandler : BASE_DeviceRoleHandler
     {
         public InputRoleHandler(GameEnvironmentDevice parentDevice) : base(parentDevice)
@@ -23,7 +23,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         public Subscribable<Vector2> joystick2 = new Subscribable<Vector2>(new Vector2(0.5f, 0.5f));
         public Subscribable<InputButtonSet> buttons = new Subscribable<InputButtonSet>(new InputButtonSet());
 
-        [DeviceRoleMessageHandler(DeviceMessageType.InputData, null)]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_INPUT_CHANGE, null)]
         public void HandleInputMessage(DeviceMessageGroup.Message message)
         {
             message.ResetReader();

@@ -10,7 +10,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
     /// This role adds no message handlers or settings of its own. It carries only whatever the base
     /// class provides.
     /// </summary>
-    [DeviceRole(DeviceHandler.Trigger)]
+    [DeviceRole(DeviceHandler.trigger)]
     public class TriggerRoleHandler : BASE_DeviceRoleHandler
     {
         public TriggerRoleHandler(GameEnvironmentDevice parentDevice) : base(parentDevice)

@@ -1,6 +1,6 @@
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using static CyviTor.MasterLogger;
@@ -9,13 +9,11 @@ using System.Security.Cryptography;
 using CalnoNor;
 using CalnoNor.DeviceEndpoint;
 using CyviTor;
-using CyviTor.HardwareEndpoints;
 using System.Buffers.Text;
-using CyviTor.GameEnvironment.ClassDefinitions.DeviceBridge;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.RF;
 
-[DeviceRole(DeviceHandler.EDGE_RF)]
+[DeviceRole(DeviceHandler.Edge_RF)]
 public class RF_Edge_RoleHandler : BASE_DeviceRoleHandler
 {
     Subscribable<Edge_RF_TelemetryMiniPacket> rfStats = new Subscribable<Edge_RF_TelemetryMiniPacket>(new Edge_RF_TelemetryMiniPacket());
@@ -25,7 +23,7 @@ public class RF_Edge_RoleHandler : BASE_DeviceRoleHandler
     {
     }
 
-    [DeviceRoleMessageHandler(DeviceMessageType.RX_RF_TELEM, [19])]
+    [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_RX_RF_TELEMETRY, [19])]
     public void HandleRX_RF_Telemetry(DeviceMessageGroup.Message message)
     {
         // Rewinds the reader so parsing always starts at byte 0, even if something read the

@@ -3,10 +3,9 @@ using CyviTor;
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
-using CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
+using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
-using CalnoNor.MessageDefinitions.DeviceMessageGroup;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
 {
-    [DeviceRole(DeviceHandler.RoleID.RF_HOST)]
+    [DeviceRole(DeviceHandler.HUB_RF)]
     public class HUB_RX_RoleHandler : BASE_DeviceRoleHandler
     {
         /// <summary>
@@ -70,7 +69,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
             hubRFSettings.RegisterLocalOnChangeEvent(OnHUBRFSettingsEdited);
         }
 
-        [DeviceRoleMessageHandler(DeviceMessageType.RF_HUB_TELEMETRY_RESPONSE, new int[] { 210, 230 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_HUB_RF_TELEMETRY, new int[] { 210, 230 })]
         public void HandleHUB_RF_Telemetry(DeviceMessageGroup.Message message)
         {
             message.ResetReader();
@@ -191,7 +190,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
             return result;
         }
 
-        [DeviceRoleMessageHandler(DeviceMessageType.RF_HUB_CHANNEL_STATUS_RESPONSE, new int[] { 25 })]
+        [DeviceRoleMessageHandler(DeviceMessageType.DCH_MESSAGE_TYPE_HUB_RF_CHANNEL_STATUS_REPORT, new int[] { 25 })]
         public void HandleHUB_RF_ChannelStatusReport(DeviceMessageGroup.Message message)
         {
             message.ResetReader();
@@ -249,7 +248,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
             int posOut = 1;
             posOut += message.WriteToSpan(body.Slice(posOut), false);
 
-            var bcastMessage = new Message(DeviceMessageType.RF_HUB_TO_ALL_UNPAIRED, body.Slice(0, posOut));
+            var bcastMessage = new Message(DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SEND_BROADCAST_DIRECT_TO_DCH, body.Slice(0, posOut));
             device.SendMessage(bcastMessage);
         }
 
@@ -268,7 +267,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
                     payload[0] = (byte)(subscribable.Value.RFenabled ? 1 : 0);
                     payload[1] = subscribable.Value.channel;
 
-                    var msg = new Message(DeviceMessageType.RF_HUB_SET_CHANNEL, payload);
+                    var msg = new Message(DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_CHANNEL, payload);
                     // Waits for the device's response code, with a 1-second timeout and a count of
                     // 3. A send that does not succeed and a non-OK response code are both logged
                     // as errors.
@@ -302,7 +301,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
                     // Hardware id 11 and above takes an extra protocol byte per slot. That makes 6
                     // bytes per slot, or 60 for 10 slots, instead of 5 bytes and 50.
                     bool rfv2 = device.commonRoleHandler.versionInfo.Value.hardwareId >= 11;
-                    var msg = new Message(DeviceMessageType.RF_HUB_SET_REMOTE_DEVICES, stackalloc byte[((rfv2)?6:5)*10]);
+                    var msg = new Message(DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_DEVICEIDS, stackalloc byte[((rfv2)?6:5)*10]);
                     // Always writes all 10 slots, empty ones included, so the hub receives a
                     // fixed-size table.
                     for (int i = 0; i < 10; i++)
@@ -338,7 +337,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.RF
             {
                 try
                 {
-                    var msg = new Message(DeviceMessageType.RF_HUB_ENERGY_DETECTION_SETTINGS, stackalloc byte[2]);
+                    var msg = new Message(DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_RF_SETTINGS, stackalloc byte[2]);
                     msg.WriteByte((byte)(subscribable.Value.energyDetectionEnabled ? 1 : 0));
                     msg.WriteByte(subscribable.Value.energyDetectionThreshold);
                     var success = device.SendMessageAndAwaitResponse(msg, out DeviceResponseCode responseCode, out var err, out var returnPayload, TimeSpan.FromSeconds(1), 3);

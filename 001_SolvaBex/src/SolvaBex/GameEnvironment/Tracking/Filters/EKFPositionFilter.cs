@@ -3,9 +3,7 @@ using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.GameEnvironment.Tracking.Filters.KalmanGainEstimators;
 using CyviTor;
 using CyviTor.GameEnvironment.DeviceRoles.Tracking;
-using LEO_NET.GameEnvoronment.Forces;
 using CalnoNor;
-using CalnoNor.Math;
 
 namespace SolvaBex.GameEnvironment.Tracking.Filters;
 

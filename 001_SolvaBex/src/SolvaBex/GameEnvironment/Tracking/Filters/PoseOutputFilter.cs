@@ -6,7 +6,7 @@ using CyviTor.GameEnvironment.DeviceRoles.Tracking;
 using CalnoNor.Utilities;
 using CalnoNor;
 using System.Numerics;
-using SolvaBex.GameEnvironment.Helpers.AssignedDevices;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices;
 
 namespace SolvaBex.GameEnvironment.Tracking.Filters
 {

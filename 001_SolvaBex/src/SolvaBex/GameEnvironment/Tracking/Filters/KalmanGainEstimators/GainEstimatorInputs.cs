@@ -1,7 +1,5 @@
-using SolvaBex.DataSubscriptions;
-using SolvaBex.GameEnvironment.Tracking.Filters.ExtendedKalmanFilters;
 using CalnoNor;
-using CalnoNor.FPAdapterDefinitionFile;
+using static CalnoNor.FPAdapterDefinitionFile;
 using System;
 
 namespace SolvaBex.GameEnvironment.Tracking.Filters.KalmanGainEstimators;

@@ -79,7 +79,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters.KalmanGainEstimators
 
             // Non-tracker devices get stronger correction; the base class clamps the result back
             // into range.
-            if (lastInput.deviceType != DeviceType.Tracker)
+            if (lastInput.deviceType != DeviceType.RX)
             {
                 outVelGain = outVelGain * 1.5f;
                 outStateGain = outStateGain * 1.15f;

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using CalnoNor.EndpointNetworking;
+using CalnoNor.EndpointNetworking.Testing;
+using Xunit;
+using static CalnoNor.EndpointNetworking.EndpointConnection;
+
+namespace CalnoNor.Tests
+{
+    public class EndpointNetworkingTests
+    {
+        // Answers requests with the reversed payload and records data and disconnects.
+        class TestServer : BaseEndpointServer
+        {
+            public readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+            public volatile bool disconnected;
+
+            public TestServer(int port) : base(IPAddress.Loopback, port) { }
+
+            public override EndpointConnectionRequestResult HandleRequest(long internalEndpointID, int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
+            {
+                receivedPayload.CopyTo(responsePayload);
+                responsePayload.Slice(0, receivedPayload.Length).Reverse();
+                responsePayloadSize = receivedPayload.Length;
+                return EndpointConnectionRequestResult.OK;
+            }
+
+            public override void InternalMessageHandler(long localEndpointConnectionID, Span<byte> payload) => received.Enqueue(Encoding.UTF8.GetString(payload));
+            public override void OnEndpointClientConnected(long localEndpointConnectionID) { }
+            public override void OnEndpointClientDisconnected(long localEndpointConnectionID, string reason) => disconnected = true;
+            public override void OnServerStatsReady(EndpointServerStats stats) { }
+        }
+
+        static bool WaitFor(Func<bool> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(5))
+                Thread.Sleep(20);
+            return condition();
+        }
+
+        static (TestServer, BasicEndpointClient) StartConnectedPair()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var server = new TestServer(port);
+            server.Start();
+            var client = new BasicEndpointClient();
+            client.Start(IPAddress.Loopback, port);
+            Assert.True(WaitFor(() => client.isConnected && server.GetAllActiveConnectionIDs().Any()));
+            return (server, client);
+        }
+
+        [Fact]
+        public void RequestIsAnsweredByServerHandler()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                Span<byte> response = new byte[64];
+                var result = client.SendRequest(new byte[] { 1, 2, 3 }, ref response, TimeSpan.FromSeconds(2));
+
+                Assert.Equal(EndpointConnectionRequestResult.OK, result);
+                Assert.Equal(new byte[] { 3, 2, 1 }, response.ToArray());
+            }
+            finally { client.Stop(); server.Stop(); }
+        }
+
+        [Fact]
+        public void DataMessageReachesServerHandler()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                client.SendData(Encoding.UTF8.GetBytes("hello"));
+
+                Assert.True(WaitFor(() => server.received.Contains("hello")));
+            }
+            finally { client.Stop(); server.Stop(); }
+        }
+
+        [Fact]
+        public void ClientStopEndsConnectionOnServer()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                client.Stop();
+
+                Assert.True(WaitFor(() => server.disconnected));
+                Assert.Empty(server.GetAllActiveConnectionIDs());
+            }
+            finally { server.Stop(); }
+        }
+    }
+}
