@@ -13,6 +13,8 @@ namespace CyviTor
         public string gameEnvironmentSettingsPath = "gameEnvironmentSettings.json";
         public bool wiresharkAdapterEnabled = false;
         public bool wiresharkAdapterWaitForConnection = false;
+        // where the firmware version data and images are fetched from
+        public string firmwareUpdateServer = "http://publicapi.updates.example:3131";
 
         // also switched at runtime from the console
         public bool disableStatPrinting = false;
@@ -23,8 +25,6 @@ namespace CyviTor
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                // value of a "--name value" option, null when missing
-                string value = i + 1 < args.Length ? args[i + 1] : null;
 
                 switch (arg.ToLowerInvariant())
                 {
@@ -44,43 +44,32 @@ namespace CyviTor
                         disableLoggingPrinting = true;
                         break;
                     case "--uipid":
-                        if (value != null && int.TryParse(value, out int pid))
-                        {
+                        if (int.TryParse(TakeValue(args, ref i), out int pid))
                             uiPID = pid;
-                            i++;
-                        }
-                        else
-                        {
-                            MasterLogger.Warn($"Option {arg} needs an integer value. Ignored", nameof(MasterOptions));
-                        }
                         break;
                     case "--sitedeffilepath":
-                        if (value != null)
-                        {
-                            siteDefFilePath = value;
-                            i++;
-                        }
-                        else
-                        {
-                            MasterLogger.Warn($"Option {arg} needs a path. Ignored", nameof(MasterOptions));
-                        }
+                        siteDefFilePath = TakeValue(args, ref i) ?? siteDefFilePath;
                         break;
                     case "--gameenvironmentsettingspath":
-                        if (value != null)
-                        {
-                            gameEnvironmentSettingsPath = value;
-                            i++;
-                        }
-                        else
-                        {
-                            MasterLogger.Warn($"Option {arg} needs a path. Ignored", nameof(MasterOptions));
-                        }
+                        gameEnvironmentSettingsPath = TakeValue(args, ref i) ?? gameEnvironmentSettingsPath;
+                        break;
+                    case "--firmwareupdateserver":
+                        firmwareUpdateServer = TakeValue(args, ref i) ?? firmwareUpdateServer;
                         break;
                     default:
                         MasterLogger.Warn($"Unknown argument {arg}. Ignored", nameof(MasterOptions));
                         break;
                 }
             }
+        }
+
+        // the value after a "--name value" option; null (with a warning) when it is missing
+        static string TakeValue(string[] args, ref int i)
+        {
+            if (i + 1 < args.Length)
+                return args[++i];
+            MasterLogger.Warn($"Option {args[i]} needs a value. Ignored", nameof(MasterOptions));
+            return null;
         }
 
         public void PrintOptions()
@@ -92,6 +81,7 @@ namespace CyviTor
             MasterLogger.Info($"\tgameEnvironmentSettingsPath: {gameEnvironmentSettingsPath}", nameof(PrintOptions));
             MasterLogger.Info($"\twiresharkAdapterEnabled: {wiresharkAdapterEnabled}", nameof(PrintOptions));
             MasterLogger.Info($"\twiresharkAdapterWaitForConnection: {wiresharkAdapterWaitForConnection}", nameof(PrintOptions));
+            MasterLogger.Info($"\tfirmwareUpdateServer: {firmwareUpdateServer}", nameof(PrintOptions));
             MasterLogger.Info($"\tdisableStatPrinting: {disableStatPrinting}", nameof(PrintOptions));
             MasterLogger.Info($"\tdisableLoggingPrinting: {disableLoggingPrinting}", nameof(PrintOptions));
         }

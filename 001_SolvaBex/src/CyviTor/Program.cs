@@ -171,8 +171,9 @@ public class Program
 
         // osc
         MasterLogger.Info($"Starting OSC handler...");
-        // OSC output is broadcast to the limited broadcast address rather than to a single host.
-        StaticData.oscHandler.Start("255.255.255.255", StaticData.gameEnvironmentHandler.gameEnvironmentSettings.OSCOutputPort);
+        // OSC output is broadcast to the limited broadcast address rather than to a single host,
+        // or kept on this machine when listening only on localhost.
+        StaticData.oscHandler.Start(StaticData.options.ListenOnlyOnLocalhost ? "127.0.0.1" : "255.255.255.255", StaticData.gameEnvironmentHandler.gameEnvironmentSettings.OSCOutputPort);
         StaticData.subscriptionsSinks.Add(StaticData.oscHandler);
         
         // Advertise the server (only after everything is properly initialized)

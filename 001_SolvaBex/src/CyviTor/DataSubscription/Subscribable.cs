@@ -32,6 +32,10 @@ namespace CyviTor.DataSubscription
             Value = value;
         }
 
+        public Subscribable()
+        {
+        }
+
         public SubscriptionInfo GetSubscriptionInfo()
         {
             return EventArg;

@@ -84,7 +84,42 @@ namespace CyviTor.DeviceEndpoint
         public override EndpointConnection.EndpointConnectionRequestResult HandleRequest(long internalID, int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
         {
             responsePayloadSize = 0;
-            return EndpointConnection.EndpointConnectionRequestResult.NOT_FOUND;
+            return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
+        }
+
+        /// <summary>
+        /// Each payload is one message group. RESPONSE messages (with the message that follows when they
+        /// say so) answer our requests, the message of a group that needs a response is a request, and
+        /// all others are plain messages.
+        /// </summary>
+        public override void InternalMessageHandler(long localEndpointConnectionID, Span<byte> payload)
+        {
+            DeviceMessageGroup messageGroup = DeviceMessageGroup.CreateFromExistingPacket(payload);
+            uint deviceID = messageGroup.deviceID;
+
+            // Messages to a device go out through the connection it last sent from
+            deviceIDToLastLocalEndpointID[deviceID] = localEndpointConnectionID;
+
+            var messages = messageGroup.GetMessages();
+            DeviceMessageGroup.Message currentMessage = default;
+            while (messages.GetNext(ref currentMessage))
+            {
+                if (currentMessage.messageType == (byte)DeviceMessageType.RESPONSE)
+                {
+                    DeviceResponseMesage response = DeviceResponseMesage.FromMessage(currentMessage);
+                    DeviceMessageGroup.Message responseMessage = default;
+                    bool containsMessage = response.containsMessage && messages.GetNext(ref responseMessage);
+                    StaticData.gameEnvironmentHandler.HandleDeviceResponse(deviceID, response.responseUID, response.deviceResponseCode, containsMessage, responseMessage);
+                }
+                else if (messageGroup.responseNeeded)
+                {
+                    StaticData.gameEnvironmentHandler.HandleDeviceRequest(deviceID, messageGroup.requestUID, currentMessage);
+                }
+                else
+                {
+                    StaticData.gameEnvironmentHandler.HandleDeviceMessage(deviceID, currentMessage);
+                }
+            }
         }
 
         /// <summary>

@@ -5,14 +5,14 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Concurrent;
 using System.Net.Http;
-using static CalnoNor.FPVersionUpdateInfo;
+using static CalnoNor.DeviceVersionInfo;
 
 namespace SolvaBex.AdminSystem
 {
     public static class FirmwareUpdaterHelper
     {
-        public static string FirmwareUpdateUrl = "http://publicapi.updates.example:3131/getVersionData";
-        public static string FirmwareImageUrl = "http://publicapi.updates.example:3131/getFirmware/";
+        public static string FirmwareUpdateUrl => CyviTor.StaticData.options.firmwareUpdateServer + "/getVersionData";
+        public static string FirmwareImageUrl => CyviTor.StaticData.options.firmwareUpdateServer + "/getFirmware/";
 
         private static object lastCahcedLock = new object();
         public static List<FPVersionUpdateInfo> lastCachedData = null;

@@ -228,7 +228,7 @@ namespace SolvaBex.ExternalIntegrations
             // device list being walked.
             lock (assigned_devices)
             {
-                var allDevices = assigned_devices.GetAssignedDevices();
+                var allDevices = assigned_devices.GetAssignedDevices().ToList();
                 for (int i = 0; i < allDevices.Count; i++)
                 {
                     var deviceID = allDevices[i];
@@ -236,7 +236,7 @@ namespace SolvaBex.ExternalIntegrations
                     if (deviceRole == AssignedDevices.AssignedDeviceRole.Unassigned)
                         continue;
 
-                    bool isKneeTracking = assigned_devices.GetCurrentProfileWorkingMode() == AssignedDevices.TrackingWorkingProfile.FullBody;
+                    bool isKneeTracking = assigned_devices.GetCurrentProfileWorkingMode() == AssignedDevices.AssignedDevicesProfile.EditableSettings.ProfileWorkingMode.DOF6PLUS;
                     // Only left and right leg devices in the FullBody profile need a second, fake
                     // slot; in other modes they are treated like any device.
                     bool isKneeMost = isKneeTracking && (deviceRole == AssignedDevices.AssignedDeviceRole.LeftLeg || deviceRole == AssignedDevices.AssignedDeviceRole.RightLeg);

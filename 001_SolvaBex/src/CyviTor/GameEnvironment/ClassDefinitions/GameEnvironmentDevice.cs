@@ -4,7 +4,7 @@ using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
 using SolvaBex.DeviceCommunication.RoleHandlers.Other;
 using SolvaBex.DeviceCommunication.RoleHandlers.RF;
-using SolvaBex.GameEnvironment.Helpers.AssignedDevices;
+using static SolvaBex.GameEnvironment.Helpers.AssignedDevices;
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using Microsoft.Extensions.ObjectPool;
@@ -80,6 +80,98 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
         private ImmutableList<SubscriptionInfo> settingsCache;
         private ImmutableList<SubscriptionInfo> editableSubscriptionsCache;
         private ImmutableList<SubscriptionInfo> allSubscriptionInfosCache;
+
+        // The handler class of each role, found once by the [DeviceRole] attributes of the BASE_DeviceRoleHandler subclasses
+        private static readonly IReadOnlyDictionary<DeviceHandler, Type> roleHandlerTypes = typeof(BASE_DeviceRoleHandler).Assembly.GetTypes()
+            .Where(p => p.IsSubclassOf(typeof(BASE_DeviceRoleHandler)) && !p.IsAbstract)
+            .SelectMany(p => p.GetCustomAttributes<DeviceRoleAttribute>().Select(a => (a.role, type: p)))
+            .ToDictionary(p => p.role, p => p.type);
+
+        /// <summary>
+        /// Inverse of ToSetupDefDevice. The parent, when there is one, must already be registered in
+        /// the handler, so it can list this device among its children.
+        /// </summary>
+        public GameEnvironmentDevice(GameEnvironmentHandler gameEnvironmentHandler, SetupDefDevice deviceDefinition)
+        {
+            this.deviceID = deviceDefinition.id;
+            this.parentDeviceID = deviceDefinition.parentDeviceID;
+            this.deviceType = deviceDefinition.type;
+            this.name = deviceDefinition.name;
+            this.enabled = deviceDefinition.enabled;
+            this.remoteConnectionNeeded = deviceDefinition.remoteConnectionNeeded;
+            this.OriginalIdentifierString = deviceDefinition.originalIdentifierString;
+
+            foreach (var setting in deviceDefinition.settingsStorage)
+                localDeviceSettingsStorage[setting.Key] = setting.Value;
+            foreach (var setting in deviceDefinition.delayedRemoteSettingStorage)
+                delayedRemoteSettingUpdates[setting.Key] = setting.Value;
+
+            if (parentDeviceID != 0 && gameEnvironmentHandler.TryGetDeviceByID(parentDeviceID, out var parentDevice))
+            {
+                parentDevice.childDevices.Add(this);
+            }
+
+            // Common comes first on every device: Status and the send methods use it unguarded
+            List<DeviceHandler> wantedRoles = [DeviceHandler.Common, .. DeviceTypeInfo.GetDeviceHandlers(deviceType).Where(p => p != DeviceHandler.Common)];
+            List<DeviceHandler> createdRoles = new List<DeviceHandler>(wantedRoles.Count);
+            Dictionary<DeviceHandler, BASE_DeviceRoleHandler> handlers = new Dictionary<DeviceHandler, BASE_DeviceRoleHandler>();
+
+            foreach (DeviceHandler role in wantedRoles)
+            {
+                // A role without a handler class is left out of roles too, so both always list the same roles
+                if (!roleHandlerTypes.TryGetValue(role, out Type handlerType))
+                {
+                    MasterLogger.Warn(deviceID, $"No role handler class for role {role} on device {deviceID} ({deviceType})", ".ctor");
+                    continue;
+                }
+
+                BASE_DeviceRoleHandler roleHandler = (BASE_DeviceRoleHandler)Activator.CreateInstance(handlerType, this);
+                handlers[role] = roleHandler;
+                createdRoles.Add(role);
+
+                // Typed shortcuts are set right away, so handlers created later can already use them
+                switch (roleHandler)
+                {
+                    case CommonRoleHandler common: commonRoleHandler = common; break;
+                    case TrackedDeviceRoleHandler tracking: tracking_RoleHandler = tracking; break;
+                    case BatteryRoleHanlder battery: battery_RoleHandler = battery; break;
+                    case RF_Edge_RoleHandler rfEdge: rf_edge_RoleHandler = rfEdge; break;
+                }
+            }
+
+            roles = createdRoles.ToArray();
+            hanlderByRole = handlers;
+
+            // Collect the message and request handler methods once, keyed by the uint cast of their message type
+            var messageHandlers = new Dictionary<uint, List<(DeviceRoleMessageReceived method, DeviceRoleMessageHandlerAttribute attrib)>>();
+            var requestHandlers = new Dictionary<uint, List<(DeviceRoleRequestReceived method, DeviceRoleRequestHandlerAttribute attrib)>>();
+            foreach (BASE_DeviceRoleHandler roleHandler in handlers.Values)
+            {
+                foreach (MethodInfo method in roleHandler.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    foreach (var attrib in method.GetCustomAttributes<DeviceRoleMessageHandlerAttribute>())
+                    {
+                        if (!messageHandlers.TryGetValue(attrib.messageType, out var list))
+                            messageHandlers[attrib.messageType] = list = new();
+                        list.Add((method.CreateDelegate<DeviceRoleMessageReceived>(roleHandler), attrib));
+                    }
+
+                    foreach (var attrib in method.GetCustomAttributes<DeviceRoleRequestHandlerAttribute>())
+                    {
+                        if (!requestHandlers.TryGetValue(attrib.messageType, out var list))
+                            requestHandlers[attrib.messageType] = list = new();
+                        list.Add((method.CreateDelegate<DeviceRoleRequestReceived>(roleHandler), attrib));
+                    }
+                }
+            }
+            messageHandlerMethodsByMessageType = messageHandlers.ToDictionary(p => p.Key, p => (IReadOnlyList<(DeviceRoleMessageReceived method, DeviceRoleMessageHandlerAttribute attrib)>)p.Value);
+            requestHandlerMethodsByMessageType = requestHandlers.ToDictionary(p => p.Key, p => (IReadOnlyList<(DeviceRoleRequestReceived method, DeviceRoleRequestHandlerAttribute attrib)>)p.Value);
+
+            AddSubscribableFields();
+
+            // Local settings are loaded now; remote ones wait until the device connects
+            QueueUpSettingPreFetchAndDelayedUpdates(localOnly: true);
+        }
 
         private void AddSubscribableFields()
         {
@@ -292,6 +384,20 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
             {
                 return responseUID == this.requestUID;
             }
+
+            /// <summary>
+            /// Read after the event fired. The message is copied out of the pooled buffer, so it stays
+            /// valid after this listener is reused.
+            /// </summary>
+            public DeviceMessageGroup.Message GetResponse(out DeviceResponseCode responseCode, out bool responseDataPresent)
+            {
+                responseCode = this.responseCode;
+                responseDataPresent = this.responseDataPresent;
+                if (!responseDataPresent) return default;
+
+                // The buffer holds [size][type][payload], as written by SetResponse
+                return new DeviceMessageGroup.Message(this.responseData.Span[1], this.responseData.Span.Slice(2, this.responseDataLength - 2).ToArray());
+            }
         }
 
         // Save local device definitions
@@ -338,7 +444,7 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
         {
             get
             {
-                return StaticData.gameEnvironmentHandler?.assignedDevices?.GetDeviceRole(deviceID) ?? SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDeviceRole.None;
+                return StaticData.gameEnvironmentHandler?.assignedDevices?.GetDeviceRole(deviceID) ?? SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDeviceRole.Unassigned;
             }
         }
 
@@ -368,6 +474,123 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
             messageGroup.AddMessage(messageToSend);
 
             SendMessageGroup(messageGroup);
+        }
+
+        /// <summary>
+        /// Sends a request and waits for the device's RESPONSE. The attemptCount sends of one round share
+        /// one request UID, so a device that already answered replays its cached answer instead of running
+        /// the request again; every further round (rounds) uses a new UID. Returns true when an answer
+        /// came in time; the response message is a copy that outlives the call.
+        /// </summary>
+        public bool SendMessageAndAwaitResponse(DeviceMessageGroup.Message message, out DeviceResponseCode responseCode, out bool responseMessagePresent, out DeviceMessageGroup.Message responseMessage, TimeSpan awaitTimeout, int attemptCount = 1, int rounds = 0)
+        {
+            responseCode = DeviceResponseCode.TIMEOUT;
+            responseMessagePresent = false;
+            responseMessage = default;
+
+            Span<byte> groupBuffer = stackalloc byte[255];
+
+            for (int round = 0; round <= rounds; round++)
+            {
+                // Request UIDs are 5 bits on the wire
+                byte requestUID = (byte)(Interlocked.Increment(ref lastRequestUID) & 0b0001_1111);
+
+                var messageGroup = DeviceMessageGroup.CreateFromScratchWithACK(this.deviceID, requestUID, groupBuffer);
+                messageGroup.AddMessage(message);
+
+                DeviceRequestACK_Listener listener = deviceACKListenerPool.Get();
+                listener.SetupNew(requestUID);
+                lock (online_deviceACKListeners)
+                {
+                    online_deviceACKListeners.Add(listener);
+                }
+
+                try
+                {
+                    for (int attempt = 0; attempt < attemptCount; attempt++)
+                    {
+                        SendMessageGroup(messageGroup);
+
+                        if (listener.WaitForResponse(awaitTimeout))
+                        {
+                            responseMessage = listener.GetResponse(out responseCode, out responseMessagePresent);
+                            return true;
+                        }
+                    }
+                }
+                finally
+                {
+                    // Removed under the same lock HandleDeviceResponse uses, so no late answer reaches the pooled listener
+                    lock (online_deviceACKListeners)
+                    {
+                        online_deviceACKListeners.Remove(listener);
+                    }
+                    deviceACKListenerPool.Return(listener);
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Runs the request handler of the message type and answers with a RESPONSE message, followed by
+        /// the handler's response message when it gives one. The answer is kept, so a repeat of the same
+        /// request (same UID and type) within lastRequestResponseMaxValidTicks gets it again without the
+        /// handler running twice.
+        /// </summary>
+        public void HandleDeviceRequest(byte requestUID, DeviceMessageGroup.Message message)
+        {
+            if (!enabled) return;
+
+            lock (lastRequestResponseLockObject)
+            {
+                if (requestUID == lastRequestResponseUID && message.messageType == lastRequestMessageType && DateTime.UtcNow.Ticks - lastRequestResponseTime < lastRequestResponseMaxValidTicks)
+                {
+                    SendMessageGroupRAW(lastRequestResponseData.Slice(0, lastRequestResponseDataLength));
+                    return;
+                }
+
+                DeviceResponseCode responseCode;
+                bool includeResponseMessage = false;
+                DeviceMessageGroup.Message responseMessage = default;
+
+                if (requestHandlerMethodsByMessageType.TryGetValue(message.messageType, out var requestHandlers))
+                {
+                    // A request gets one answer, so only the first handler of the type runs
+                    var requestHandler = requestHandlers[0];
+                    if (requestHandler.attrib.requiredDataLength != -1 && requestHandler.attrib.requiredDataLength != message.messageSize)
+                    {
+                        MasterLogger.Error($"Wrong request size ({message.messageSize}) for request type {message.messageType} in device {deviceID}", nameof(HandleDeviceRequest));
+                        responseCode = DeviceResponseCode.ERROR;
+                    }
+                    else
+                    {
+                        responseCode = requestHandler.method.Invoke(message, out includeResponseMessage, ref responseMessage);
+                    }
+                }
+                else
+                {
+                    MasterLogger.Error($"No handler for request type {message.messageType} ({(DeviceMessageType)message.messageType}) on device {deviceID}", nameof(HandleDeviceRequest));
+                    responseCode = DeviceResponseCode.NOT_FOUND;
+                }
+
+                Span<byte> responseHeader = stackalloc byte[1];
+                new DeviceResponseMesage(requestUID, includeResponseMessage, responseCode).WriteToSpan(responseHeader);
+
+                var responseGroup = DeviceMessageGroup.CreateFromScratch(this.deviceID, stackalloc byte[255]);
+                responseGroup.AddMessage(new DeviceMessageGroup.Message(DeviceMessageType.RESPONSE, responseHeader));
+                if (includeResponseMessage)
+                    responseGroup.AddMessage(responseMessage);
+
+                Span<byte> responseBytes = responseGroup.AsSpan();
+                responseBytes.CopyTo(lastRequestResponseData.Span);
+                lastRequestResponseDataLength = responseBytes.Length;
+                lastRequestResponseUID = requestUID;
+                lastRequestMessageType = message.messageType;
+                lastRequestResponseTime = DateTime.UtcNow.Ticks;
+
+                SendMessageGroupRAW(lastRequestResponseData.Slice(0, lastRequestResponseDataLength));
+            }
         }
 
         public void HandleDeviceResponse(byte responseUID, DeviceResponseCode deviceResponseCode, bool containsResposeMessage, DeviceMessageGroup.Message responseMessage)
@@ -570,7 +793,7 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
             this.tracking_RoleHandler.GyroCalibration.SubmitChanges(finalCalibData.newGyroCalibration);
             this.tracking_RoleHandler.ClearDynamicCalibration();
 
-            if (this.deviceType == DeviceType.Receiver || this.deviceType == DeviceType.ReceiverMobile)
+            if (this.deviceType == DeviceType.RX || this.deviceType == DeviceType.RXDepth)
             {
                 if (this.hanlderByRole.GetValueOrDefault(CalnoNor.DeviceHandler.MagneticReceiver) is MagneticReceiverRoleHandler magReceiverHandler)
                 {
@@ -580,9 +803,9 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
                     StaticData.gameEnvironmentHandler.deviceSettingsHandler.SetSubscriptionValueAndSaveSettingFromJSON<RXPhaseCalibration>(magReceiverHandler.RXphaseCalibration, JsonConvert.SerializeObject(finalCalibData.newRXHWPhaseCalibration));
                 }
             }
-            else if (this.deviceType == DeviceType.Emitter)
+            else if (this.deviceType == DeviceType.TX)
             {
-                if (this.hanlderByRole.GetValueOrDefault(CalnoNor.DeviceHandler.MagneticEmmiter) is EmmiterRoleHandler magEmiterHandler)
+                if (this.hanlderByRole.GetValueOrDefault(CalnoNor.DeviceHandler.Emitter) is EmmiterRoleHandler magEmiterHandler)
                 {
                     StaticData.gameEnvironmentHandler.deviceSettingsHandler.SetSubscriptionValueAndSaveSettingFromJSON<TXMagneticCalibrationData>(magEmiterHandler.TXmagCalibration, JsonConvert.SerializeObject(finalCalibData.newTXCalibration));
                     StaticData.gameEnvironmentHandler.deviceSettingsHandler.SetSubscriptionValueAndSaveSettingFromJSON<TXPhaseCalibration>(magEmiterHandler.TXphaseCalibration, JsonConvert.SerializeObject(finalCalibData.newTXHWPhaseCalibration));

@@ -10,7 +10,6 @@ using CyviTor.GameEnvironment.DeviceRoles.Tracking;
 using CalnoNor;
 using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
 using static CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup;
-using static CalnoNor.ExtensionMethods;
 using Quaternion = System.Numerics.Quaternion;
 
 
@@ -58,7 +57,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
 
         byte previousUpdateCounter = 0;
         ushort previousIMUTimestamp = 0;
-        DualTimestamp previousTimestamp = null;
+        DualTimestamp previousTimestamp = default;
         uint localIMUPacketCounter = 0;
         Quaternion previousDelta_q = Quaternion.Identity;
         Quaternion previousReferenceOrientation = Quaternion.Identity;
@@ -148,17 +147,17 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
 
             // Packets with invalid deltas are dropped before any previous-packet state changes, so
             // the next good packet is compared with the last good one.
-            if (IsNaN(deltaQ) || IsInfinity(deltaQ) || deltaQ.Length() > 1.1f)
+            if (deltaQ.IsNaN() || deltaQ.IsInfinity() || deltaQ.Length() > 1.1f)
             {
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.InvalidIMUDeltaQ);
                 return;
             }
-            if (IsNaN(dV) || IsInfinity(dV) || dV.Length() > 250)
+            if (dV.IsNaN() || dV.IsInfinity() || dV.Length() > 250)
             {
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.InvalidIMUDeltaV);
                 return;
             }
-            if (IsNaN(dS) || IsInfinity(dS) || dS.Length() > 2.5f)
+            if (dS.IsNaN() || dS.IsInfinity() || dS.Length() > 2.5f)
             {
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.InvalidIMUDeltaS);
                 return;
@@ -369,7 +368,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
             localIMUPacketCounter++;
 
             // Something went really wrong, kill everything
-            if(IsNaN(pose.Value.position) || IsInfinity(pose.Value.position) || IsAbsoluteLargerThan(pose.Value.position, 1e6f) || IsAbsoluteLargerThan(pose.Value.velocity, 1e6f))
+            if(pose.Value.position.IsNaN() || pose.Value.position.IsInfinity() || pose.Value.position.IsAbsoluteLargerThan(1e6f) || pose.Value.velocity.IsAbsoluteLargerThan(1e6f))
             {
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.InvalidPosePosition);
                 if (lastNonNANPose == null)

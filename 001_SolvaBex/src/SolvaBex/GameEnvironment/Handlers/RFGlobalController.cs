@@ -595,11 +595,11 @@ namespace SolvaBex.GameEnvironment.Handlers
             {
                 try
                 {
-                    CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message;
+                    CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message = default;
 
                     Span<byte> resultSpan;
 
-                    CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message.TryParseFromSpan(bufferArray.AsSpan(0, totalSize), out resultSpan, out message);
+                    CyviTor.DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message.TryParseFromSpan(bufferArray.AsSpan(0, totalSize), out resultSpan, ref message);
 
                     foreach (var hub in allHUBDevices)
                     {

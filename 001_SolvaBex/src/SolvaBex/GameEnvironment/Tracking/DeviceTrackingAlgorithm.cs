@@ -761,7 +761,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 						// Sign-flip check runs only within 0.25 s of the last accepted fields. It
 						// rotates those fields by the rotation change since then and compares
 						// columns.
-						if (DualTimestamp.TryGetDeviceTimeComparisonSafe(lastValidReferencePositionFieldsTimestamp, timestampToUseForHMDEstimation, ref timespanBetweenLastFieldAndRX) && timespanBetweenLastFieldAndRX.TotalSeconds < 0.25) {
+						if (DualTimestamp.TryGetDeviceTimeComparisonSafe(lastValidReferencePositionFieldsTimestamp, timestampToUseForHMDEstimation, out timespanBetweenLastFieldAndRX) && timespanBetweenLastFieldAndRX.TotalSeconds < 0.25) {
 							var previousLastValidReferencePositionFieldsRotation = rotationKalman.GetRotationOutput(timestampToUseForHMDEstimation);
 							
 							var quatDifference = Quaternion.Inverse(lastValidReferencePositionFieldsRotation) * previousLastValidReferencePositionFieldsRotation;
@@ -884,7 +884,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 								// The opposite range seems to be better matching... 
 
 								TimeSpan hemiChangeDiff = default;
-								if (DualTimestamp.TryGetDeviceTimeComparisonSafe(lastReferencePositionTimestamp, timestampToUseForHMDEstimation, ref hemiChangeDiff) && hemiChangeDiff.TotalSeconds < 0.5 && (distanceToOk / hemiChangeDiff.TotalSeconds) > 1.0f) {
+								if (DualTimestamp.TryGetDeviceTimeComparisonSafe(lastReferencePositionTimestamp, timestampToUseForHMDEstimation, out hemiChangeDiff) && hemiChangeDiff.TotalSeconds < 0.5 && (distanceToOk / hemiChangeDiff.TotalSeconds) > 1.0f) {
 									MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.HemisphereChangeRejected);
 									var old = poseRAWFilter;
 									poseRAWFilter = poseOpositeRangeFilter;
@@ -1050,7 +1050,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 							// Quick unban only if the new fix is within 0.5 m of the last unbanned
 							// position, is a small fraction of the range, and the last unbanned
 							// reference is under 6 s old.
-							if (deltaLen < 0.5f && deltaLen / poseRAWFilter.position.Length() < instantUnbanAfterSignalRecoveredMaxDistanceMeters && DualTimestamp.TryGetDeviceTimeComparisonSafe(lastReferencePositionTimestampWhereUnbanned, timestampToUseForHMDEstimation, ref deltaTFromLastPose) && deltaTFromLastPose < instantUnbanAfterSignalRecoveredMaxTime) {
+							if (deltaLen < 0.5f && deltaLen / poseRAWFilter.position.Length() < instantUnbanAfterSignalRecoveredMaxDistanceMeters && DualTimestamp.TryGetDeviceTimeComparisonSafe(lastReferencePositionTimestampWhereUnbanned, timestampToUseForHMDEstimation, out deltaTFromLastPose) && deltaTFromLastPose < instantUnbanAfterSignalRecoveredMaxTime) {
 								MasterLogger.Info(this, "Unbanning magnetic tracking on device: " + magTrackingRX.device.Name + " because of close position to last unbanned position");
 								// Under 5 s without references, the hemisphere state from before
 								// the ban is kept; past that it has to be confirmed again.
@@ -1960,7 +1960,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			Vector3 tangent = default;
 			Vector3 bitangent = default;
-			BRAREVELMath.CreateOrthogonalFrameFromSingleAxisVector(calibSample.gravityInLegFrame, ref tangent, ref bitangent);
+			BRAREVELMath.CreateOrthogonalFrameFromSingleAxisVector(calibSample.gravityInLegFrame, out tangent, out bitangent);
 
 			alglib.mindfoptimize(state, (double[] coeffs, double[] funcResult, object obj) => {
 				// THIS yaw is actually on the X axis...

@@ -101,6 +101,15 @@ namespace CyviTor.DeviceEndpoint.MessageDefinitions
         DCH_MESSAGE_TYPE_MAGNETIC_PERIODIC_STATS,
     }
 
+    /// <summary>
+    /// Kinds of DCH_MESSAGE_TYPE_TEST_1 messages. The value is also the payload length the
+    /// handler requires: the simple echo test carries one 4-byte counter.
+    /// </summary>
+    public enum TestingRequestTypes
+    {
+        REQ_SIMPLE_ECHO_TEST = 4,
+    }
+
     // Remember to update copy in Service!
     public enum MagneticSystemRequestType : byte
     {

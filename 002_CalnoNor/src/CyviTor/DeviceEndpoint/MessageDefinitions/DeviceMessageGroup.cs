@@ -69,7 +69,7 @@ public ref struct DeviceMessageGroup {
             this.messageSize = (byte)data.Length;
         }
 
-        public Message(DeviceMessageType messageType, Span<byte> data) : this((byte)messageType, data) { }
+        public Message(DeviceMessageType messageType, Span<byte> data = default) : this((byte)messageType, data) { }
 
         /// <summary>
         /// Writes [size][type][payload] and returns 2 + size. Throws if the buffer is short.
@@ -240,6 +240,35 @@ public ref struct DeviceMessageGroup {
             retVal.Y = ReadFloat();
             retVal.Z = ReadFloat();
             return retVal;
+        }
+
+        /// <summary>
+        /// Reads a "smallest three" quaternion of ceil((2 + 3 * bits) / 8) bytes, a little-endian
+        /// bit stream: a 2-bit index of the largest component, then the other three in X, Y, Z, W
+        /// order as signed bits-wide values scaled to +-1/sqrt(2). The largest component is
+        /// rebuilt as positive (the sender negates the quaternion to make it so). bits up to 20.
+        /// </summary>
+        public Quaternion ReadCompressedQuaternion(int bits) {
+            int byteCount = (2 + 3 * bits + 7) / 8;
+            ulong packed = 0;
+            for (int i = 0; i < byteCount; i++) {
+                packed |= (ulong)ReadByte() << (8 * i);
+            }
+            int largestIndex = (int)(packed & 3);
+            packed >>= 2;
+            float scale = 1f / MathF.Sqrt(2) / ((1 << (bits - 1)) - 1);
+            Span<float> components = stackalloc float[4];
+            float sumOfSquares = 0;
+            for (int i = 0; i < 4; i++) {
+                if (i == largestIndex) continue;
+                // Shifting the field to the top and back sign-extends it.
+                long value = (long)(packed << (64 - bits)) >> (64 - bits);
+                packed >>= bits;
+                components[i] = value * scale;
+                sumOfSquares += components[i] * components[i];
+            }
+            components[largestIndex] = MathF.Sqrt(1 - sumOfSquares);
+            return new Quaternion(components[0], components[1], components[2], components[3]);
         }
     }
 

@@ -183,7 +183,7 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
     public void HandleMagneticSync(DeviceEndpoint.MessageDefinitions.DeviceMessageGroup.Message message)
     {
         ushort syncVal = message.ReadUInt16();
-        StaticData.gameEnvironmentHandler.deviceTimingSynchronizer.AddTXSync(device.deviceID, new GameEnvironment.DeviceRoles.Tracking.DualTimestamp(syncVal));
+        StaticData.gameEnvironmentHandler.deviceTimingSynchronizer.AddTXSync(device.deviceID, new CyviTor.GameEnvironment.DeviceRoles.Tracking.DualTimestamp(syncVal));
     }
 
     [DeviceRoleMessageHandler(DeviceEndpoint.MessageDefinitions.DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_CURRENT_FEEDBACK)]

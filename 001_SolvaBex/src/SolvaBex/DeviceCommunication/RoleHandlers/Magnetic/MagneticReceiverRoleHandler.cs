@@ -361,7 +361,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             // When several emitters qualify, only the first in the list is paired with this
             // reading.
-            StaticData.gameEnvironmentHandler.trackingCoordinator!.HandleMagneticData(magneticOutput.Value, (EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Emitter]!, this);
+            StaticData.gameEnvironmentHandler.trackingCoordinator!.HandleMagneticData(magneticOutput, (EmmiterRoleHandler)txDevices.First().hanlderByRole[DeviceHandler.Emitter]!, this);
 
             // Row i of the matrix holds fields 3i..3i+2, and the fourth row and column are
             // identity padding so a Matrix4x4 can carry the 3x3 block.

@@ -263,7 +263,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         /// </summary>
         public static Message CreateHapticRequest(HapticType hapticType, int percentPower)
         {
-            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, [(byte)hapticType, (byte)percentPower]);
+            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, new byte[] { (byte)hapticType, (byte)percentPower });
         }
     }
 }

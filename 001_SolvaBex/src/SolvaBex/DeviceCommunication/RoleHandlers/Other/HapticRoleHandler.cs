@@ -85,7 +85,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
         /// </summary>
         public static Message CreateHapticRequest(HapticType hapticType, int percentPower, UInt16 timeMS)
         {
-            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, [(byte)hapticType, (byte)(percentPower), (byte)((timeMS >> 0) & 0xFF), (byte)((timeMS >> 8) & 0xFF)]);
+            return new Message(DeviceMessageType.DCH_MESSAGE_TYPE_VIBRATE, new byte[] { (byte)hapticType, (byte)(percentPower), (byte)((timeMS >> 0) & 0xFF), (byte)((timeMS >> 8) & 0xFF) });
         }
 
         /// <summary>

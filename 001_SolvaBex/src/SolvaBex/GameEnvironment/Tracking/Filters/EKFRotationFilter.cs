@@ -159,7 +159,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
             {
                 Vector3 axis = default;
                 float angle = default;
-                BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                BRAREVELMath.AxisAngle(stateBuffer[0].dq, out axis, out angle);
                 float totalAngle = angle * ((float)travelTime.TotalSeconds / (float)stateBuffer[0].dt.TotalSeconds);
             
                 Quaternion targetDelta = Quaternion.CreateFromAxisAngle(axis, totalAngle);
@@ -227,7 +227,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
             {
                 Vector3 axis = default;
                 float angle = default;
-                BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                BRAREVELMath.AxisAngle(stateBuffer[0].dq, out axis, out angle);
                 float totalAngle = angle * (futureTimeTravelCurrentlyDoneInSeconds / (float)stateBuffer[0].dt.TotalSeconds);
             
                 Quaternion targetDelta = Quaternion.CreateFromAxisAngle(axis, totalAngle);
@@ -471,7 +471,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
                     
                     Vector3 axis = default;
                     float angle = default;
-                    BRAREVELMath.AxisAngle(stateBuffer[0].dq, ref axis, ref angle);
+                    BRAREVELMath.AxisAngle(stateBuffer[0].dq, out axis, out angle);
                     float totalAngle = angle * (float)(timeFromState.TotalSeconds / stateBuffer[0].dt.TotalSeconds);
                     
                     madwickRotation = stateBuffer.Front().madwickRotation * Quaternion.CreateFromAxisAngle(axis, totalAngle);
