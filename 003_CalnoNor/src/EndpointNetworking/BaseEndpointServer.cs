@@ -398,6 +398,7 @@ namespace CalnoNor.EndpointNetworking
         {
             this.endpointServer = endpointServer;
             this.internalID = internalID;
+            StartReceiving();
         }
 
         public override void PacketReceptionFinished(EndpointConnectionMessageType currentMessageType, Span<byte> payload)

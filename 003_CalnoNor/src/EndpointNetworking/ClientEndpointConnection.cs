@@ -12,6 +12,7 @@ namespace CalnoNor.EndpointNetworking
         public ClientEndpointConnection(TcpClient tcpClient, BaseEndpointClient endpointClient, int maxEndpointPayloadSize) : base(tcpClient, maxEndpointPayloadSize)
         {
             this.endpointClient = endpointClient;
+            StartReceiving();
         }
 
         public override void PacketReceptionFinished(EndpointConnectionMessageType currentMessageType, Span<byte> payload)

@@ -124,11 +124,16 @@ namespace CalnoNor.EndpointNetworking
             // Sets the process-wide thread pool minimum again for every connection.
             ThreadPool.SetMinThreads(100, 100);
 
-            //start the thread to receive data here
             this.workingThread = new Thread(this.Worker);
             this.workingThread.IsBackground = true;
-            // The receive thread starts here, before the overloaded constructor sets the payload
-            // limit, so it may use the default size.
+        }
+
+        /// <summary>
+        /// Starts the receive thread; the subclass calls it at the end of its constructor, so that
+        /// packets are handled only once the connection is fully set up.
+        /// </summary>
+        protected void StartReceiving()
+        {
             this.workingThread.Start();
         }
         public EndpointConnection(TcpClient tcpClient, int maxPayloadSize) : this(tcpClient)

@@ -152,7 +152,7 @@ namespace SolvaBex.OpenVR
 
         /// <summary>
         /// Called on every assignment change, the first time from the GameEnvironmentHandler
-        /// constructor, before Start and before StaticData.gameEnvironmentHandler is set.
+        /// constructor, before Start, when no driver can be connected yet.
         /// </summary>
         public void AssignedDevicesChanged()
         {

@@ -283,6 +283,11 @@ namespace SolvaBex.GameEnvironment.Helpers
         /** Only update on adapter change */
         public static void UpdateSteamVRModelsIfNeccessary()
         {
+            // There are no model folders to update until the driver is installed; the home state
+            // prompts for its install meanwhile.
+            if (!StaticData.localOpenVRDriverHandler.isSteamVRDriverInstalled)
+                return;
+
             string controllerLeftPath = Path.Combine(
                 OpenVRHandler.GetInstallDirectoryForOurDriver(),
                 "resources", "models", "controller_left");
