@@ -7,18 +7,26 @@ using System.Text;
 using SolvaBex.DeviceCommunication;
 using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.DeviceCommunication.RoleHandlers.Other;
+using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
+using SolvaBex.AdminSystem;
+using SolvaBex.GameEnvironment.Handlers;
 using SolvaBex.GameEnvironment;
 using SolvaBex.GameEnvironment.Helpers;
 using SolvaBex.GameEnvironment.Tracking;
 using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
 using CyviTor;
 using CyviTor.DataSubscription;
+using CyviTor.DeviceEndpoint.MessageDefinitions;
+using CyviTor.GameEnvironment.DeviceRoles.Tracking;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using CalnoNor;
 using CalnoNor.EndpointNetworking;
 using CalnoNor.MasterAdminClient;
+using static CalnoNor.MasterAdminClient.SharedAdminClasses;
+using CalnoNor.DeviceEndpoint;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 
 namespace CyviTor.AdminSystem
 {
@@ -684,6 +692,564 @@ namespace CyviTor.AdminSystem
             {
                 arrayPool.Return(rentedArray);
             }
+        }
+
+        /// <summary>
+        /// Admin requests as AdminEndpointClient writes them: [int32 AdminEndpointRequestType]
+        /// then the fields, all in machine byte order. Requests that address one device carry its
+        /// ID as a uint32 right after the type. A device or role handler that is not there gives
+        /// Not_OK; an exception becomes HandlerExpection in the endpoint connection.
+        /// </summary>
+        public override EndpointConnection.EndpointConnectionRequestResult HandleRequest(long connectionID, int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
+        {
+            responsePayloadSize = 0;
+            var requestType = (AdminEndpointRequestType)BitConverter.ToInt32(receivedPayload);
+            uint deviceID = receivedPayload.Length >= 8 ? BitConverter.ToUInt32(receivedPayload.Slice(4)) : 0;
+
+            switch (requestType)
+            {
+                case AdminEndpointRequestType.SendDeviceRequest:
+                    {
+                        // [u32 deviceID][i32 timeoutMS][message] -> [u8 AdminEndpointDeviceRequestResponseCode]
+                        // and, when that is DeviceResponseOK, [u8 DeviceResponseCode][u8 hasMessage][message]
+                        var message = default(DeviceMessageGroup.Message);
+                        if (!DeviceMessageGroup.Message.TryParseFromSpan(receivedPayload.Slice(12), out _, ref message))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        var adminCode = SendDeviceRequestAndAwaitResponse(deviceID, message, out var deviceResponseCode, out bool responseMessagePresent, out var responseMessage, BitConverter.ToInt32(receivedPayload.Slice(8)));
+                        responsePayload[0] = (byte)adminCode;
+                        responsePayloadSize = 1;
+                        if (adminCode == AdminEndpointDeviceRequestResponseCode.DeviceResponseOK)
+                        {
+                            responsePayload[1] = (byte)deviceResponseCode;
+                            responsePayload[2] = (byte)(responseMessagePresent ? 1 : 0);
+                            responsePayloadSize = 3 + (responseMessagePresent ? responseMessage.WriteToSpan(responsePayload.Slice(3)) : 0);
+                        }
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.ListDevices:
+                    {
+                        // [bool onlyConnected] -> JSON List<AdminDeviceInfo>
+                        bool onlyConnected = receivedPayload[4] != 0;
+                        var deviceInfos = StaticData.gameEnvironmentHandler.GetAllDevices().Where(p => !onlyConnected || p.Status == GameEnvironmentDevice.DeviceStatus.Connected).Select(ToAdminDeviceInfo).ToList();
+                        SerializeNoGarbage(deviceInfos, responsePayload, out responsePayloadSize, responsePayload.Length);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.GetDeviceInfo:
+                    {
+                        // [u32 deviceID] -> JSON AdminDeviceInfo
+                        if (!StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var device))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        SerializeNoGarbage(ToAdminDeviceInfo(device), responsePayload, out responsePayloadSize, responsePayload.Length);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.DorteMexUIRequest:
+                    {
+                        // [i32 resourceLen][resource UTF-8][query JSON UTF-8, rest of the payload] -> JSON
+                        int resourceLength = BitConverter.ToInt32(receivedPayload.Slice(4));
+                        return HandleUIRequest(Encoding.UTF8.GetString(receivedPayload.Slice(8, resourceLength)), Encoding.UTF8.GetString(receivedPayload.Slice(8 + resourceLength)), responsePayload, out responsePayloadSize);
+                    }
+
+                case AdminEndpointRequestType.EnableRAWIMUTrackingData:
+                    {
+                        // [u32 deviceID][u8 enabled (0/1)] -> empty
+                        var trackingHandler = GetRoleHandler<TrackedDeviceRoleHandler>(deviceID, DeviceHandler.TrackedDevice);
+                        if (trackingHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        trackingHandler.rawTrackingDataEnabled.Value = receivedPayload[8] != 0;
+                        trackingHandler.rawTrackingDataEnabled.SubmitChanges();
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.StartMagneticPrecalibration:
+                case AdminEndpointRequestType.StartLEOPhaseCalibrationRX:
+                case AdminEndpointRequestType.StartLEOPhaseCalibrationTX:
+                    {
+                        // [u32 deviceID] (the receiver) -> the device's response message [len][type][data];
+                        // Not_OK when the device does not answer OK with a message
+                        var magneticHandler = GetRoleHandler<MagneticReceiverRoleHandler>(deviceID, DeviceHandler.MagneticReceiver);
+                        var magneticRequestType = requestType == AdminEndpointRequestType.StartMagneticPrecalibration ? MagneticReceiverRoleHandler.MagneticSystemRequestType.MAGNETIC_MESSAGE_TYPE_START_PRECAL_CALIBRATION :
+                                                  requestType == AdminEndpointRequestType.StartLEOPhaseCalibrationRX ? MagneticReceiverRoleHandler.MagneticSystemRequestType.MAGNETIC_MESSAGE_TYPE_START_LEOPHASE_RX_CALIBRATION :
+                                                  MagneticReceiverRoleHandler.MagneticSystemRequestType.MAGNETIC_MESSAGE_TYPE_START_LEOPHASE_TX_CALIBRATION;
+                        if (magneticHandler == null || !magneticHandler.SendMagneticSystemRequest(magneticRequestType, Span<byte>.Empty, out var magneticResponse))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        responsePayloadSize = magneticResponse.WriteToSpan(responsePayload);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.ResetDeviceCalibrationLocalStatus:
+                    {
+                        // [u32 deviceID] -> empty; clears the receiver's calibration-finished flags
+                        var magneticHandler = GetRoleHandler<MagneticReceiverRoleHandler>(deviceID, DeviceHandler.MagneticReceiver);
+                        if (magneticHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        magneticHandler.localCalibrationStatus.Value = new();
+                        magneticHandler.localCalibrationStatus.SubmitChanges();
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.SetEditableSettingValue:
+                    {
+                        // [u32 deviceID][i32 nameLen][i32 valueLen][name UTF-8][value JSON UTF-8] -> empty
+                        // (the client gives no response buffer, so nothing may be written)
+                        int nameLength = BitConverter.ToInt32(receivedPayload.Slice(8));
+                        int valueLength = BitConverter.ToInt32(receivedPayload.Slice(12));
+                        if (!TryGetEditableSetting(deviceID, Encoding.UTF8.GetString(receivedPayload.Slice(16, nameLength)), out var setting))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        StaticData.gameEnvironmentHandler.deviceSettingsHandler.SetSubscriptionValueAndSaveSettingFromJSON(setting, Encoding.UTF8.GetString(receivedPayload.Slice(16 + nameLength, valueLength)));
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.GetEditableSettingValue:
+                    {
+                        // [u32 deviceID][i32 nameLen][name UTF-8] -> value JSON
+                        int nameLength = BitConverter.ToInt32(receivedPayload.Slice(8));
+                        if (!TryGetEditableSetting(deviceID, Encoding.UTF8.GetString(receivedPayload.Slice(12, nameLength)), out var setting))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        responsePayloadSize = Encoding.UTF8.GetBytes(StaticData.gameEnvironmentHandler.deviceSettingsHandler.GetSubscriptionValueAsJSON(setting), responsePayload);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.SetDeviceFeetTrackingPoseDelta:
+                    {
+                        // [u32 deviceID][f32 x][f32 y][f32 z][f32 w] -> empty
+                        var depthCameraHandler = GetRoleHandler<DepthCameraRoleHandler>(deviceID, DeviceHandler.DepthCamera);
+                        if (depthCameraHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        depthCameraHandler.HandleFeetTrackingQuaternionDeltaInput(new System.Numerics.Quaternion(BitConverter.ToSingle(receivedPayload.Slice(8)), BitConverter.ToSingle(receivedPayload.Slice(12)), BitConverter.ToSingle(receivedPayload.Slice(16)), BitConverter.ToSingle(receivedPayload.Slice(20))), DualTimestamp.Now());
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.ClearDynamicCalibration:
+                    {
+                        // [u32 deviceID] -> empty
+                        var trackingHandler = GetRoleHandler<TrackedDeviceRoleHandler>(deviceID, DeviceHandler.TrackedDevice);
+                        if (trackingHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        trackingHandler.ClearDynamicCalibration();
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.GetMasterGameEnvironmentSettings:
+                    // (nothing) -> settings JSON
+                    SerializeNoGarbage(StaticData.gameEnvironmentHandler.gameEnvironmentSettings, responsePayload, out responsePayloadSize, responsePayload.Length);
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+
+                case AdminEndpointRequestType.SetMasterGameEnvironmentSettings:
+                    {
+                        // [settings JSON UTF-8, rest of the payload; fields left out keep their value] -> empty
+                        var settings = StaticData.gameEnvironmentHandler.gameEnvironmentSettings;
+                        JsonConvert.PopulateObject(Encoding.UTF8.GetString(receivedPayload.Slice(4)), settings);
+                        settings.Save();
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.ResetMasterGameEnvironmentSettings:
+                    // (nothing) -> empty; the defaults are saved to the settings file
+                    StaticData.gameEnvironmentHandler.gameEnvironmentSettings = StaticData.gameEnvironmentHandler.gameEnvironmentSettings.DefaultSettings();
+                    StaticData.gameEnvironmentHandler.gameEnvironmentSettings.Save();
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+
+                case AdminEndpointRequestType.SendBroadcastMessageOnHUBs:
+                    {
+                        // [message] -> empty
+                        var message = default(DeviceMessageGroup.Message);
+                        if (!DeviceMessageGroup.Message.TryParseFromSpan(receivedPayload.Slice(4), out _, ref message))
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        StaticData.RFGlobalController.BroadcastMessageToHubs(message);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.MakeOnDeviceSettingsBackup:
+                    // [u32 deviceID] -> empty
+                    return StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var backupDevice) && backupDevice.commonRoleHandler.CreateSettingsBackup() ?
+                        EndpointConnection.EndpointConnectionRequestResult.OK : EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+
+                case AdminEndpointRequestType.GetHMDPosition:
+                    // [i64 client unix time ms, unused] -> Pose JSON, or Not_OK when no HMD pose is up to date
+                    if (!(StaticData.localOpenVRDriverHandler?.isPoseUpToDate ?? false))
+                    {
+                        WriteErrorToPayload("HMD pose is not up to date", responsePayload, out responsePayloadSize);
+                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                    }
+                    SerializeNoGarbage(StaticData.localOpenVRDriverHandler.GetLastHMDPose(), responsePayload, out responsePayloadSize, responsePayload.Length);
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+
+                case AdminEndpointRequestType.RequestMagneticNoFieldReadout:
+                    {
+                        // [u32 deviceID] -> empty
+                        var magneticHandler = GetRoleHandler<MagneticReceiverRoleHandler>(deviceID, DeviceHandler.MagneticReceiver);
+                        if (magneticHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        magneticHandler.takeNoPowerReading.SubmitChanges();
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                case AdminEndpointRequestType.PreventAutomaticDeviceSettingChangesThisSession:
+                    // (nothing) -> empty
+                    StaticData.gameEnvironmentHandler.trackingCoordinator.PreventAutomaticDeviceSettingChangesThisSession();
+                    return EndpointConnection.EndpointConnectionRequestResult.OK;
+
+                case AdminEndpointRequestType.SendCustomHapticCommand:
+                    {
+                        // [u32 deviceID][f32 intensity 0..1][u16 timeMS] -> empty
+                        var hapticHandler = GetRoleHandler<HapticRoleHandler>(deviceID, DeviceHandler.Haptic);
+                        if (hapticHandler == null)
+                        {
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+                        }
+                        hapticHandler.SendCustomPulse(BitConverter.ToSingle(receivedPayload.Slice(8)), BitConverter.ToUInt16(receivedPayload.Slice(12)));
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    }
+
+                default:
+                    return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
+            }
+        }
+
+        public AdminEndpointDeviceRequestResponseCode SendRemoteDeviceRequest(uint deviceID, DeviceMessageGroup.Message message, out DeviceResponseCode deviceResponseCode, out DeviceMessageGroup.Message responseMessage, int requestTimeoutMS = 1000)
+        {
+            var adminCode = SendDeviceRequestAndAwaitResponse(deviceID, message, out deviceResponseCode, out bool responseMessagePresent, out responseMessage, requestTimeoutMS);
+            if (!responseMessagePresent)
+            {
+                responseMessage = default;
+            }
+            return adminCode;
+        }
+
+        /// <summary>
+        /// A disabled device counts as not connected, because it neither sends nor takes answers.
+        /// </summary>
+        private static AdminEndpointDeviceRequestResponseCode SendDeviceRequestAndAwaitResponse(uint deviceID, DeviceMessageGroup.Message message, out DeviceResponseCode deviceResponseCode, out bool responseMessagePresent, out DeviceMessageGroup.Message responseMessage, int requestTimeoutMS)
+        {
+            deviceResponseCode = DeviceResponseCode.ERROR;
+            responseMessagePresent = false;
+            responseMessage = default;
+
+            if (!StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var device))
+            {
+                return AdminEndpointDeviceRequestResponseCode.DeviceNotFound;
+            }
+            if (!device.Enabled || !device.commonRoleHandler.IsAlive())
+            {
+                return AdminEndpointDeviceRequestResponseCode.DeviceNotConnected;
+            }
+            if (!device.SendMessageAndAwaitResponse(message, out deviceResponseCode, out responseMessagePresent, out responseMessage, TimeSpan.FromMilliseconds(requestTimeoutMS)))
+            {
+                return AdminEndpointDeviceRequestResponseCode.DeviceResponseTimeout;
+            }
+            return AdminEndpointDeviceRequestResponseCode.DeviceResponseOK;
+        }
+
+        /// <summary>
+        /// Null when the device is unknown or has no handler of that type for the role.
+        /// </summary>
+        private static T GetRoleHandler<T>(uint deviceID, DeviceHandler role) where T : BASE_DeviceRoleHandler
+        {
+            return StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var device) ? device.hanlderByRole.GetValueOrDefault(role) as T : null;
+        }
+
+        /// <summary>
+        /// Editable subscriptions first, then stored settings: the calibration values the admin
+        /// client uploads are remote settings that the UI may not edit.
+        /// </summary>
+        private static bool TryGetEditableSetting(uint deviceID, string settingName, out SubscriptionInfo setting)
+        {
+            setting = null;
+            return StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var device) &&
+                (device.TryGetEditableCachedSubscriptionByName(settingName, out setting) || device.TryGetSettingsCachedSubscriptionByName(settingName, out setting));
+        }
+
+        /// <summary>
+        /// Ping and capabilities are private to the common handler and read from its cached
+        /// subscriptions; a device without a parent is "local".
+        /// </summary>
+        private static AdminDeviceInfo ToAdminDeviceInfo(GameEnvironmentDevice device)
+        {
+            return new AdminDeviceInfo
+            {
+                enabled = device.Enabled,
+                name = device.Name,
+                DeviceID = device.deviceID,
+                ParentObjName = device.parentDeviceID != 0 && StaticData.gameEnvironmentHandler.TryGetDeviceByID(device.parentDeviceID, out var parent) ? parent.Name : "local",
+                type = device.deviceType,
+                roles = device.roles,
+                alive = device.commonRoleHandler.IsAlive(),
+                lastPing = device.TryGetAllCachedSubscriptionByName("lastPing", out var ping) ? (ushort)ping.underlyingObject.GetValue() : 0,
+                Capabilities = device.TryGetAllCachedSubscriptionByName("capabilities", out var capabilities) ? capabilities.underlyingObject.GetValue() as DeviceCapabilities : null,
+                VersionInfo = device.commonRoleHandler.versionInfo.Value
+            };
+        }
+
+        /// <summary>
+        /// DorteMexUIRequest: one resource group per server piece ("group/action"), a JSON query
+        /// in and JSON out. Actions without a result answer true. Errors go back as Not_OK with
+        /// the error text, an unknown resource as NotHandled.
+        /// </summary>
+        private EndpointConnection.EndpointConnectionRequestResult HandleUIRequest(string resource, string query, Span<byte> responsePayload, out int responsePayloadSize)
+        {
+            try
+            {
+                if (resource.StartsWith("devCommands/"))
+                {
+                    return DevCommand.Handle(resource, query, responsePayload, out responsePayloadSize);
+                }
+
+                var queryObj = string.IsNullOrWhiteSpace(query) ? new JObject() : JObject.Parse(query);
+                var path = resource.Split('/');
+                string action = path.Length > 1 ? path[1] : null;
+                object reply;
+                switch (path[0])
+                {
+                    case "homeState":
+                        // The cached home state is updated in place, so one request at a time.
+                        lock (lastHomeState)
+                        {
+                            SerializeNoGarbage(GetHomeState(), responsePayload, out responsePayloadSize, responsePayload.Length);
+                        }
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    case "deviceViewerState":
+                        SendDeviceViewerState((uint)queryObj["deviceID"], responsePayload, out responsePayloadSize);
+                        return EndpointConnection.EndpointConnectionRequestResult.OK;
+                    case "firmwareUpdater":
+                        reply = HandleFirmwareUpdaterUIRequest(action, queryObj);
+                        break;
+                    case "devices":
+                        reply = HandleDevicesUIRequest(action, queryObj);
+                        break;
+                    case "profiles":
+                        reply = HandleProfilesUIRequest(action, queryObj, query);
+                        break;
+                    case "dof6Plus":
+                        reply = path.Length == 3 ? HandleDof6PlusUIRequest(path[1], path[2]) : null;
+                        break;
+                    case "adapters":
+                        reply = new { hmdAdapters = AdaptersHandler.GetHMDAdaptersDataReducedInfoUIOnly(), controllerAdapters = AdaptersHandler.GetControllerAdaptersDataReducedInfoUIOnly() };
+                        break;
+                    case "vrchat":
+                        reply = action == "fixSettings" ? FixVRChatSettings() : null;
+                        break;
+                    case "remoteLogging":
+                        reply = action == "keepEnabled" ? HandleRemoteLoggingUIRequest(queryObj) : null;
+                        break;
+                    default:
+                        reply = null;
+                        break;
+                }
+
+                if (reply == null)
+                {
+                    WriteErrorToPayload("Unknown resource: " + resource, responsePayload, out responsePayloadSize);
+                    return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
+                }
+                SerializeNoGarbage(reply, responsePayload, out responsePayloadSize, responsePayload.Length);
+                return EndpointConnection.EndpointConnectionRequestResult.OK;
+            }
+            catch (Exception ex)
+            {
+                MasterLogger.Error($"UI request {resource} failed: {ex.Message}", nameof(HandleUIRequest));
+                WriteErrorToPayload(ex.Message, responsePayload, out responsePayloadSize);
+                return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
+            }
+        }
+
+        // firmwareUpdater/state -> FirmwareUpdaterState; startUpdate, resetError: {"deviceID":N}
+        private static object HandleFirmwareUpdaterUIRequest(string action, JObject queryObj)
+        {
+            switch (action)
+            {
+                case "state":
+                    return FirmwareUpdaterHelper.GetState();
+                case "startUpdate":
+                    FirmwareUpdaterHelper.StartUpdateForDevice((uint)queryObj["deviceID"]);
+                    return true;
+                case "resetError":
+                    FirmwareUpdaterHelper.ResetErrorForDevice((uint)queryObj["deviceID"]);
+                    return true;
+                default:
+                    return null;
+            }
+        }
+
+        // devices/add {"identifier":"..."}; rename {"deviceID":N,"name":"x"}; remove {"deviceID":N};
+        // setEnabled {"deviceID":N,"enabled":bool}
+        private object HandleDevicesUIRequest(string action, JObject queryObj)
+        {
+            var gameEnvironmentHandler = StaticData.gameEnvironmentHandler;
+            switch (action)
+            {
+                case "add":
+                    gameEnvironmentHandler.AddNewDeviceByIdentifier(DeviceIdentifier.Parse((string)queryObj["identifier"]));
+                    return true;
+                case "rename":
+                    gameEnvironmentHandler.ChangeDeviceName((uint)queryObj["deviceID"], (string)queryObj["name"]);
+                    // The cached viewer state still holds the subscriptions under the old name.
+                    DeviceJustGotRemoved((uint)queryObj["deviceID"]);
+                    return true;
+                case "remove":
+                    gameEnvironmentHandler.RemoveDevice((uint)queryObj["deviceID"]);
+                    return true;
+                case "setEnabled":
+                    gameEnvironmentHandler.SetDeviceEnabledStatus((uint)queryObj["deviceID"], (bool)queryObj["enabled"]);
+                    return true;
+                default:
+                    return null;
+            }
+        }
+
+        // profiles/assign {"deviceID":N,"role":"LeftFoot"}; unassign {"deviceID":N};
+        // setProfile, deleteProfile {"name":"x"}; getEditableSettings -> EditableSettings;
+        // setEditableSettings: the query is the EditableSettings JSON itself
+        private static object HandleProfilesUIRequest(string action, JObject queryObj, string query)
+        {
+            var assignedDevices = StaticData.gameEnvironmentHandler.assignedDevices;
+            switch (action)
+            {
+                case "assign":
+                    assignedDevices.AssignDevice((uint)queryObj["deviceID"], queryObj["role"].ToObject<AssignedDevices.AssignedDeviceRole>());
+                    return true;
+                case "unassign":
+                    assignedDevices.UnassignDevice((uint)queryObj["deviceID"]);
+                    return true;
+                case "setProfile":
+                    assignedDevices.SetProfile((string)queryObj["name"]);
+                    return true;
+                case "deleteProfile":
+                    assignedDevices.DeleteProfile((string)queryObj["name"]);
+                    return true;
+                case "getEditableSettings":
+                    return assignedDevices.GetActiveProfileEditableSettings();
+                case "setEditableSettings":
+                    assignedDevices.SetActiveProfileEditableSettings(query);
+                    return true;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// dof6Plus/left|right/state|start|stop|commit. The calibration runs on the foot tracker,
+        /// the knee tracker only has to be connected. state -> Dof6PlusUICalibrationState; stop
+        /// solves in the background (CalculatingSolution, then SolutionAvailable); commit saves a
+        /// solution that is available.
+        /// </summary>
+        private static object HandleDof6PlusUIRequest(string leg, string action)
+        {
+            bool devicesReady = TryGet6DofPlusDevices(leg, out var legDevice, out var footDevice) &&
+                legDevice.Status == GameEnvironmentDevice.DeviceStatus.Connected && footDevice.Status == GameEnvironmentDevice.DeviceStatus.Connected &&
+                footDevice.tracking_RoleHandler != null;
+            var trackingSystem = devicesReady ? footDevice.tracking_RoleHandler.trackingSystem : null;
+
+            if (action == "state")
+            {
+                return new Dof6PlusUICalibrationState
+                {
+                    devicesNotReady = !devicesReady,
+                    state = trackingSystem?.Get6DofPlusCalibrationState() ?? Dof6PlusCalibrationState.None,
+                    finalErrorMM = trackingSystem?.GetLast6DofPlusCalibrationMMError() ?? 0,
+                    samplesCollected = trackingSystem?.Get6DOFPlusCalibrationSampleCount() ?? 0
+                };
+            }
+            if (action != "start" && action != "stop" && action != "commit")
+            {
+                return null;
+            }
+            if (!devicesReady)
+            {
+                throw new Exception($"6DoF+ devices for the {leg} leg are not assigned or not connected");
+            }
+
+            switch (action)
+            {
+                case "start":
+                    trackingSystem.Dof6PlusUseCurrentSampleAsReference();
+                    trackingSystem.Start6DOFPlusCalibration(false);
+                    trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.CollectingSamples);
+                    break;
+                case "stop":
+                    trackingSystem.Stop6DOFPlusCalibration();
+                    if (trackingSystem.Get6DOFPlusCalibrationSampleCount() == 0)
+                    {
+                        trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.None);
+                        throw new Exception("No 6DoF+ calibration samples were collected");
+                    }
+                    trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.CalculatingSolution);
+                    Task.Run(() =>
+                    {
+                        try
+                        {
+                            trackingSystem.StopAndProcess6DOFPlusCalibration(false);
+                            trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.SolutionAvailable);
+                        }
+                        catch (Exception ex)
+                        {
+                            MasterLogger.Error($"6DoF+ calibration for the {leg} leg failed: {ex.Message}", nameof(HandleDof6PlusUIRequest));
+                            trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.None);
+                        }
+                    });
+                    break;
+                case "commit":
+                    if (trackingSystem.Get6DofPlusCalibrationState() != Dof6PlusCalibrationState.SolutionAvailable)
+                    {
+                        throw new Exception("No 6DoF+ calibration solution to commit");
+                    }
+                    trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
+                    trackingSystem.Set6DofPlusCalibrationState(Dof6PlusCalibrationState.None);
+                    break;
+            }
+            return true;
+        }
+
+        // vrchat/fixSettings -> true
+        private static object FixVRChatSettings()
+        {
+            StaticData.vrChatIntegration.ChangeSettingsToDesiredValues();
+            return true;
+        }
+
+        /// <summary>
+        /// remoteLogging/keepEnabled {"deviceID":N,"enabled":true,"minLogLevel":"Info","durationMS":N}
+        /// keeps the device logging for that long and answers the lines gathered since the last
+        /// call (at most 100); "enabled":false stops it and answers true.
+        /// </summary>
+        private static object HandleRemoteLoggingUIRequest(JObject queryObj)
+        {
+            uint deviceID = (uint)queryObj["deviceID"];
+            if (!(bool)queryObj["enabled"])
+            {
+                StaticData.remoteLogging.StopDeviceLogging(deviceID);
+                return true;
+            }
+
+            var minLogLevel = queryObj["minLogLevel"].ToObject<RemoteLogging.LogLine.LogLevel>();
+            StaticData.remoteLogging.KeepDeviceLoggingEnabled(deviceID, minLogLevel, TimeSpan.FromMilliseconds((double)queryObj["durationMS"]));
+            // The lines are pooled, so they are copied to JSON before the lease goes back.
+            using var logs = StaticData.remoteLogging.GetLogsForDevice_LEASE(deviceID, minLogLevel, 100);
+            return JArray.FromObject(logs.logs);
         }
 
     }
