@@ -33,6 +33,12 @@ public class BatteryRoleHanlder : BASE_DeviceRoleHandler
         battery.Value.isCharging = (battery_flags & 1) > 0;
         battery.Value.isVinPresent = (battery_flags & 2) > 0;
         battery.Value.isChargeComplete = (battery_flags & 4) > 0;
+        // A 2-byte message carries only the percentage and the flags.
+        if (message.messageData.Length == 2)
+        {
+            battery.SubmitChanges();
+            return;
+        }
         // One voltage step is 20 mV, so a raw 185 reads as 3.70 V.
         battery.Value.voltage = (float)Math.Round((message.ReadByte() * 0.020f), 2);
         // Six-byte messages carry current and temperature packed into 24 bits; the other accepted

@@ -114,7 +114,7 @@ public class CommonRoleHandler : BASE_DeviceRoleHandler
             // one ping's time to arrive before a session is forced.
             if (receivedPingsSinceLastDisconnect == 1)
             {
-                MasterLogger.Info("Device " + deviceID + " did not provide lifetime info, triggering new session manually");
+                MasterLogger.Info("Device " + device.deviceID + " did not provide lifetime info, triggering new session manually");
                 device.DoNewSessionDetectedInitialWork(false);
             }
         }
