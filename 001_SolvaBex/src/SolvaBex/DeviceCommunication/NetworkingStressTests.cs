@@ -45,7 +45,7 @@ namespace SolvaBex.DeviceCommunication
             {
                 isRunning = true;
                 // The file is overwritten on every run, so it only holds the latest run.
-                logFileWriter = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "NetworkStressTestLog.txt"));
+                logFileWriter = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.Create), "NetworkStressTestLog.txt"));
                 // The writer flushes after every line, so the file keeps everything logged before
                 // a crash or hang.
                 Action<string> logWriter = (message) =>

@@ -214,6 +214,10 @@ namespace CalnoNor.MasterAdminClient
                             Console.WriteLine("Unzipped firmware from .zip file");
                         }
                     }
+                    else
+                    {
+                        throw new Exception("No .bin or .raw file found in the zip archive.");
+                    }
                 }
             }
             else
