@@ -96,7 +96,7 @@ namespace CyviTor.DataSubscription.Sinks
                     if(subscriptionSubscriberConnectionIDs.TryGetValue(subscriptionPathToRemove, out var value))
                     {
                         // This succeeds even if this connection was never subscribed. Only a path
-                        // that has never been added to the outer map gives REMOTE_ERROR.
+                        // that has never been added to the outer map gives Not_OK.
                         value.Remove(localEndpointConnectionID, out _);
                         responsePayloadSize = 0;
                         return EndpointConnection.EndpointConnectionRequestResult.OK;
@@ -124,7 +124,7 @@ namespace CyviTor.DataSubscription.Sinks
                         {
                             // Each tag is followed by "\n", so tags "a" and "b" give "a\nb\n" with
                             // a trailing newline. With no tags at all, the reply is an empty
-                            // payload with SUCCESS.
+                            // payload with OK.
                             Encoding.UTF8.GetBytes(val.Key.AsSpan(), writer);
                             Encoding.UTF8.GetBytes("\n".AsSpan(), writer);
                         }
@@ -134,8 +134,8 @@ namespace CyviTor.DataSubscription.Sinks
                     return EndpointConnection.EndpointConnectionRequestResult.OK;
                 case SubscriptionMessageType.ListSubscriptionsWithTag:
                     string tag = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);
-                    // An unknown tag is an error. A known tag with no subscriptions gives an empty
-                    // SUCCESS payload.
+                    // An unknown tag is an error. A known tag with no subscriptions gives an empty OK
+                    // payload.
                     if (!StaticData.subscriptionHandler.subscriptionsByTag.ContainsKey(tag))
                     {
                         responsePayloadSize = 0;
@@ -158,13 +158,10 @@ namespace CyviTor.DataSubscription.Sinks
                         return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
                     var curSendingWriter2 = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096);
-                    foreach (var val in StaticData.subscriptionHandler.subscriptionsByTag)
+                    foreach (var val2 in (StaticData.subscriptionHandler.subscriptionsByTag[tag2]))
                     {
-                        foreach (var val2 in (StaticData.subscriptionHandler.subscriptionsByTag[tag2]))
-                        {
-                            Encoding.UTF8.GetBytes(val2.Key.AsSpan(), curSendingWriter2);
-                            Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter2);
-                        }
+                        Encoding.UTF8.GetBytes(val2.Key.AsSpan(), curSendingWriter2);
+                        Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter2);
                     }
                     if (!TryCopyResponse(curSendingWriter2.WrittenSpan, responsePayload, out responsePayloadSize))
                         return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
@@ -177,7 +174,7 @@ namespace CyviTor.DataSubscription.Sinks
                         if(underlyingObject != null)
                         {
                             var currentValue = underlyingObject.GetValue();
-                            // A null current value is reported as REMOTE_ERROR, not as an empty
+                            // A null current value is reported as Not_OK, not as an empty
                             // payload.
                             if (currentValue != null)
                             {
@@ -209,8 +206,8 @@ namespace CyviTor.DataSubscription.Sinks
                         return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
             }
-            // Any request type byte not handled above ends up here and is answered as UNAUTHORIZED
-            // rather than REMOTE_ERROR.
+            // Any request type byte not handled above ends up here and is answered as NotHandled
+            // rather than Not_OK.
             responsePayloadSize = 0;
             return EndpointConnection.EndpointConnectionRequestResult.NotHandled;
         }
