@@ -299,11 +299,12 @@ namespace CalnoNor.MasterAdminClient
 
         public T GetEditableSettingValue<T>(uint deviceID, string settingName)
         {
-            var requestBuffer = new Span<byte>(new byte[12 + settingName.Length]);
+            var settingNameBytes = System.Text.Encoding.UTF8.GetBytes(settingName);
+            var requestBuffer = new Span<byte>(new byte[12 + settingNameBytes.Length]);
             BitConverter.TryWriteBytes(requestBuffer, (int)AdminEndpointRequestType.GetEditableSettingValue);
             BitConverter.TryWriteBytes(requestBuffer.Slice(4), deviceID);
-            BitConverter.TryWriteBytes(requestBuffer.Slice(8), (int)settingName.Length);
-            System.Text.Encoding.UTF8.GetBytes(settingName).CopyTo(requestBuffer.Slice(12));
+            BitConverter.TryWriteBytes(requestBuffer.Slice(8), (int)settingNameBytes.Length);
+            settingNameBytes.CopyTo(requestBuffer.Slice(12));
 
             var responseBuffer = new Span<byte>(new byte[2048]);
             var requestResult = SendRequest(requestBuffer, ref responseBuffer, TimeSpan.FromMilliseconds(500));
