@@ -83,6 +83,7 @@ namespace CyviTor.Tests
     public class TestDevice : BaseEndpointClient
     {
         public readonly ManualResetEventSlim connected = new ManualResetEventSlim();
+        public readonly System.Collections.Concurrent.BlockingCollection<byte[]> received = new();
 
         public void Send(DeviceMessageGroup.Message message)
         {
@@ -91,9 +92,23 @@ namespace CyviTor.Tests
             SendData(group.AsSpan());
         }
 
+        /// <summary>The next group received whose first message is of the given type, or null.</summary>
+        public byte[] Receive(DeviceMessageType type, int timeoutMS = 2000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMS);
+            while (received.TryTake(out var group, Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                if (group[7] == (byte)type)
+                    return group;
+            }
+            return null;
+        }
+
         public override void InternalMessageHandler(Span<byte> payload)
         {
             var group = DeviceMessageGroup.CreateFromExistingPacket(payload);
+            if (!group.responseNeeded)
+                received.Add(payload.ToArray());
             var messages = group.GetMessages();
             DeviceMessageGroup.Message request = default;
             if (!group.responseNeeded || !messages.GetNext(ref request) || request.messageType == (byte)DeviceMessageType.DCH_MESSAGE_TYPE_IDENTIFY)
