@@ -16,6 +16,8 @@ namespace VRChatOSCLib
     public class VRChatOSC
     {
         private UdpClient sender;
+        // not a connected socket: a closed port on the other side does not make later sends throw
+        private IPEndPoint target;
         private Socket listener;
 
         public event EventHandler<VRCMessage> OnMessage;
@@ -24,7 +26,7 @@ namespace VRChatOSCLib
         {
             sender?.Dispose();
             sender = new UdpClient(address.AddressFamily);
-            sender.Connect(address, port);
+            target = new IPEndPoint(address, port);
         }
 
         /// <summary>
@@ -69,7 +71,7 @@ namespace VRChatOSCLib
             AddString(packet, address);
             AddString(packet, typeTags.ToString());
             packet.AddRange(argumentData);
-            sender.Send(packet.ToArray());
+            sender.Send(packet.ToArray(), target);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -42,7 +43,9 @@ namespace SolvaBex.ExternalIntegrations
         private Vector3 lastHMDPosition = Vector3.Zero;
         private Quaternion lastHMDRotation = Quaternion.Identity;
 
-        private int oscUDPListeningPort = -1;
+        // Local UDP port on which each client's messages are received; 0 lets every listener take a
+        // free port.
+        private int oscUDPListeningPort = 0;
         private int oscTCPListeningPort = -1;
 
         private ConcurrentDictionary<int, VRChatOSC> connectedVRChatInstances = new ConcurrentDictionary<int, VRChatOSC>();
@@ -65,8 +68,6 @@ namespace SolvaBex.ExternalIntegrations
                     // The instance is added before Listen and OnMessage, so a throw in Listen
                     // still leaves it in the dictionary and in every later send.
                     connectedVRChatInstances.TryAdd(profile.port, connectedVrcOsc);
-                    // Every client listens on the same oscUDPListeningPort, which stays -1 unless
-                    // set elsewhere.
                     connectedVrcOsc.Listen(oscUDPListeningPort, 4096);
                     connectedVrcOsc.OnMessage += OnVRChatOSCMessageReceived;
                 }
@@ -80,8 +81,17 @@ namespace SolvaBex.ExternalIntegrations
             }
         }
 
+        /// <summary>
+        /// Poses go to the given output target and to the VRChat clients found through OSCQuery, each
+        /// at the address and port it announces (SendVector3ToOSC).
+        /// </summary>
         public void Start(string ipAddress, int port)
         {
+            vrcOsc.Connect(IPAddress.Parse(ipAddress), port);
+            connectedVRChatInstances.TryAdd(port, vrcOsc);
+            oscQueryService = new VRC.OSCQuery.OSCQueryService();
+            oscQueryService.OnOscServiceAdded += OnOscServiceAdded;
+            new Thread(() => FindAndConnectToVRChatInstancesWorker()) { IsBackground = true, Name = "OSCQuery discovery" }.Start();
         }
 
         public bool CaresAboutSubscription(SubscriptionInfo subscriptionInfo)
@@ -107,6 +117,14 @@ namespace SolvaBex.ExternalIntegrations
             int connectedInstances = connectedVRChatInstances.Count;
             if (connectedInstances == 0)
                 return;
+
+            if (subscriptionInfo.underlyingObject.GetValue() is not TrackingOutput trackingOutput ||
+                !GetAssignedTrackerIndex(subscriptionInfo.deviceID, false, out string index))
+                return;
+            ConvertTrackingOutputToUnityCoords(trackingOutput, out Vector3 position, out Vector3 euler);
+            SendVector3ToOSC($"/tracking/trackers/{index}/position", position);
+            // VRChat takes the rotation as Euler angles in degrees.
+            SendVector3ToOSC($"/tracking/trackers/{index}/rotation", euler * BRAREVELMath.RAD_TO_DEG);
         }
 
         private void OnOscServiceAdded(VRC.OSCQuery.OSCQueryServiceProfile service)
@@ -188,6 +206,7 @@ namespace SolvaBex.ExternalIntegrations
         /// </summary>
         public void OnAssignedDevicesChanged()
         {
+            headDeviceUsed = StaticData.gameEnvironmentHandler.assignedDevices.TryGetSingleDeviceFromRole(AssignedDevices.AssignedDeviceRole.Head, out headDeviceID);
             for (int i = 0; i < trackerOutputSlots.Length; i++)
             {
                 trackerOutputSlots[i].usedThisTime = false;
@@ -321,7 +340,8 @@ namespace SolvaBex.ExternalIntegrations
             {
                 if (trackerOutputSlots[i].assigned && trackerOutputSlots[i].deviceID == deviceID && trackerOutputSlots[i].isFakeAdditionalTracker == isFakeTrackerFeet)
                 {
-                    indexString = i.ToString();
+                    // VRChat numbers its OSC trackers 1 to 8.
+                    indexString = (i + 1).ToString();
                     return true;
                 }
             }

@@ -192,6 +192,9 @@ namespace SolvaBex.GameEnvironment.Helpers
                 {
                     case AssignedDevices.AssignedDeviceRole.Head:
                         neededAdapterID = StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileHMDAdapterID();
+                        // "auto" is the adapter matching the headset name the SteamVR driver reported.
+                        if (neededAdapterID == AUTO_ADAPTER_GUID && !TryLookupAdapterIDFromName(StaticData.localOpenVRDriverHandler?.hmdName, out neededAdapterID))
+                            neededAdapterID = NONE_ADAPTER_GUID;
                         break;
                     case AssignedDevices.AssignedDeviceRole.LeftController:
                         neededAdapterID = StaticData.gameEnvironmentHandler.assignedDevices.GetCurrentProfileLeftControllerAdapterID();

@@ -1,0 +1,137 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Numerics;
+using System.Runtime.InteropServices;
+using CalnoNor;
+using CalnoNor.EndpointNetworking;
+using CyviTor.DataSubscription;
+using CyviTor.GameEnvironment;
+using CyviTor.GameEnvironment.ClassDefinitions;
+using SolvaBex.ExternalIntegrations;
+using SolvaBex.OpenVR;
+using Xunit;
+using static CalnoNor.EndpointNetworking.EndpointConnection;
+
+namespace CyviTor.Tests
+{
+    public class OpenVRAndOscTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("cyvitor-openvr-osc").FullName;
+        private readonly TrackingOutput trackerPose = new TrackingOutput(new Pose(new Vector3(1, 2, 3), Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.5f)), new Vector3(4, 5, 6), new Vector3(7, 8, 9), 1234);
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // A master as Program builds it, from a setup definition with one RX tracker (7) on the waist.
+        private GameEnvironmentDevice StartMaster(int openVRPort)
+        {
+            StaticData.options = new MasterOptions(new string[0]);
+            StaticData.subscriptionHandler = new SubscriptionHandler();
+            StaticData.subscriptionsSinks.Clear();
+            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, openVRPort);
+            StaticData.oscHandler = new OSCHandler();
+            string setup = Path.Combine(folder, "setupDefinition.json");
+            File.WriteAllText(setup, """{"devices":[{"name":"tracker","type":1,"id":7}],"profiles":[{"waist":7,"editableSettings":{"name":"Default"}}],"currentProfileName":"Default"}""");
+            new GameEnvironmentHandler(setup, Path.Combine(folder, "gameEnvironmentSettings.json"));
+            Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(7, out GameEnvironmentDevice tracker));
+            return tracker;
+        }
+
+        // The driver's side: answers GetHMDPose with 13 floats and keeps every Data message.
+        private class Driver : BaseEndpointClient
+        {
+            public readonly float[] hmdPose = { 0.1f, 1.6f, 0.2f, 0, 0.6f, 0, 0.8f, 0, 0, 0, 0, 0, 0 };
+            public readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
+            public override void InternalMessageHandler(Span<byte> payload) => received.Add(payload.ToArray());
+            public override void OnConnected() { }
+            public override void OnDisconnected(string reason) { }
+            public override void OnConnectionError() { }
+            public override EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
+            {
+                responsePayloadSize = 0;
+                if (receivedPayload[0] != 0) // GetHMDPose
+                    return EndpointConnectionRequestResult.NotHandled;
+                MemoryMarshal.AsBytes(hmdPose.AsSpan()).CopyTo(responsePayload);
+                responsePayloadSize = hmdPose.Length * 4;
+                return EndpointConnectionRequestResult.OK;
+            }
+        }
+
+        [Fact]
+        public void TrackerPosesReachTheDriverAndItsHMDPoseIsKept()
+        {
+            int port = FreePort();
+            var tracker = StartMaster(port);
+            var openVR = StaticData.localOpenVRDriverHandler;
+            openVR.Start();
+            StaticData.subscriptionsSinks.Add(openVR);
+            var driver = new Driver();
+            try
+            {
+                driver.Start(IPAddress.Loopback, port);
+                Assert.True(SpinWait.SpinUntil(() => openVR.isPoseUpToDate, 3000));
+                Assert.Equal(new Vector3(0.1f, 1.6f, 0.2f), openVR.GetLastHMDPose().position);
+                Assert.Equal(new Quaternion(0, 0.6f, 0, 0.8f), openVR.GetLastHMDPose().rotation);
+
+                tracker.tracking_RoleHandler.poseWithAdapterOffset.SubmitChanges(trackerPose);
+                byte[] message;
+                do
+                    Assert.True(driver.received.TryTake(out message, 2000));
+                while (message[0] != 3); // SetDevicePose, after SetAssignedDevices
+                Assert.Equal(7u, BitConverter.ToUInt32(message, 1));
+                Assert.Equal([1, 2, 3, trackerPose.rotation.X, trackerPose.rotation.Y, trackerPose.rotation.Z, trackerPose.rotation.W, 4, 5, 6, 7, 8, 9], MemoryMarshal.Cast<byte, float>(message.AsSpan(6)).ToArray());
+            }
+            finally
+            {
+                driver.Stop();
+                openVR.Stop();
+                StaticData.subscriptionsSinks.Clear();
+            }
+        }
+
+        [Fact]
+        public void PoseVsHMDGoesToADiscoveredVRChatOnTheTrackerSlotUnlessOscOutputIsOff()
+        {
+            var tracker = StartMaster(FreePort());
+            using var vrchat = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            vrchat.Client.ReceiveTimeout = 500;
+            using var announcement = VRC.OSCQuery.OSCQueryService.Announce("VRChat-Client-Test" + Environment.ProcessId, ((IPEndPoint)vrchat.Client.LocalEndPoint).Port);
+            StaticData.oscHandler.Start("127.0.0.1", 9000);
+            StaticData.subscriptionsSinks.Add(StaticData.oscHandler);
+            try
+            {
+                // Discovery runs at once and then every 3 s; submit until the first message arrives.
+                IPEndPoint from = null;
+                byte[] packet = null;
+                for (int i = 0; i < 10 && packet == null; i++)
+                {
+                    tracker.tracking_RoleHandler.poseVsHMD.SubmitChanges(trackerPose);
+                    try { packet = vrchat.Receive(ref from); } catch (SocketException) { }
+                }
+                Assert.StartsWith("/tracking/trackers/1/position\0", System.Text.Encoding.ASCII.GetString(packet));
+                while (vrchat.Available > 0)
+                    vrchat.Receive(ref from);
+
+                StaticData.gameEnvironmentHandler.gameEnvironmentSettings.enableOSCOutput = false;
+                tracker.tracking_RoleHandler.poseVsHMD.SubmitChanges(trackerPose);
+                Assert.Throws<SocketException>(() => vrchat.Receive(ref from));
+            }
+            finally
+            {
+                StaticData.subscriptionsSinks.Clear();
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}
