@@ -61,9 +61,8 @@ namespace CyviTor.DeviceCommunication
                             catch (Exception e)
                             {
                                 MasterLogger.Error($"Error creating USBWorker for device {devicePath}: {e.Message}. Device will be banned for 60 seconds", "USBLookupThreadWorker");
-                                // The block lasts one second even though the log message says 60;
-                                // the path is tried again once the entry expires.
-                                deviceIDBlockedFromUSingUntil[devicePath] = DateTime.Now.AddSeconds(1);
+                                // The path is tried again once the entry expires.
+                                deviceIDBlockedFromUSingUntil[devicePath] = DateTime.Now.AddSeconds(60);
                             }
                         }
                     }
@@ -388,7 +387,8 @@ namespace CyviTor.DeviceCommunication
                     }
                     finally
                     {
-                        running = false;
+                        // Clears running and unregisters the channel from the endpoint server.
+                        base.Dispose();
                         device = null;
                     }
                 }

@@ -39,6 +39,7 @@ namespace CyviTor.DeviceEndpoint
             // caller.
             if (deviceIDToLastLocalEndpointID.TryGetValue(deviceID, out var endpointID))
             {
+                StaticData.wiresharkAdapter?.WritePacket(messageData);
                 if(fakeCommunicationChannels.TryGetValue(endpointID, out var fakeCommunicationChannel))
                 {
                     fakeCommunicationChannel.SendMessage(messageData);
@@ -94,6 +95,7 @@ namespace CyviTor.DeviceEndpoint
         /// </summary>
         public override void InternalMessageHandler(long localEndpointConnectionID, Span<byte> payload)
         {
+            StaticData.wiresharkAdapter?.WritePacket(payload);
             DeviceMessageGroup messageGroup = DeviceMessageGroup.CreateFromExistingPacket(payload);
             uint deviceID = messageGroup.deviceID;
 
@@ -163,8 +165,7 @@ namespace CyviTor.DeviceEndpoint
             }
 
             /// <summary>
-            /// Only the first call while running releases the ID. If running was already cleared by
-            /// a device close, the channel stays registered and its ID stays reserved.
+            /// Only the first call while running unregisters the channel and releases the ID.
             /// </summary>
             virtual public void Dispose()
             {

@@ -14,7 +14,8 @@ namespace SolvaBex.DeviceCommunication
     /// </summary>
     public class WiresharkAdapter
     {
-        SemaphoreSlim connectionSemaphore = new SemaphoreSlim(1, 1);
+        // Released once per connect, so it has no maximum count.
+        SemaphoreSlim connectionSemaphore = new SemaphoreSlim(0);
 
         /// <summary>
         /// Pack = 1 keeps the pcap global header at exactly 24 bytes with no padding.
@@ -140,9 +141,13 @@ namespace SolvaBex.DeviceCommunication
         {
             try
             {
-                if (isOpen)
+                // Received and sent groups come from several threads; a record is written whole.
+                lock (this)
                 {
-                    SendToWireshark(packetData);
+                    if (isOpen)
+                    {
+                        SendToWireshark(packetData);
+                    }
                 }
             }
             catch (Exception ex) { MasterLogger.Error($"Error writing packet: {ex}", "WiresharkAdapter"); client.Close(); }
