@@ -107,15 +107,16 @@ namespace CyviTor.Tests
             StaticData.subscriptionsSinks.Add(StaticData.oscHandler);
             try
             {
-                // Discovery runs at once and then every 3 s; submit until the first message arrives.
+                // Discovery runs at once and then every 3 s; submit until a position message arrives
+                // (discovery may land between a position and its rotation).
                 IPEndPoint from = null;
-                byte[] packet = null;
-                for (int i = 0; i < 10 && packet == null; i++)
+                string message = "";
+                for (int i = 0; i < 10 && !message.StartsWith("/tracking/trackers/1/position\0"); i++)
                 {
                     tracker.tracking_RoleHandler.poseVsHMD.SubmitChanges(trackerPose);
-                    try { packet = vrchat.Receive(ref from); } catch (SocketException) { }
+                    try { message = System.Text.Encoding.ASCII.GetString(vrchat.Receive(ref from)); } catch (SocketException) { }
                 }
-                Assert.StartsWith("/tracking/trackers/1/position\0", System.Text.Encoding.ASCII.GetString(packet));
+                Assert.StartsWith("/tracking/trackers/1/position\0", message);
                 while (vrchat.Available > 0)
                     vrchat.Receive(ref from);
 

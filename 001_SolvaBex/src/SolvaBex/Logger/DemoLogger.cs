@@ -75,14 +75,13 @@ namespace SolvaBex.Logger
 
         void SendAllActiveWarningsAsStarted()
         {
-            foreach (CyviTor.GameEnvironment.ClassDefinitions.GameEnvironmentDevice device in StaticData.gameEnvironmentHandler.GetAllDevices())
+            // Each warning whose burst is still going is written once, under its own device.
+            foreach (var deviceWarning in lastRepeatableWarningByFinishTime)
             {
-                foreach (var deviceWarning in lastRepeatableWarningByFinishTime)
+                foreach (var typeWarning in deviceWarning.Value)
                 {
-                    foreach (var typeWarning in deviceWarning.Value)
-                    {
-                        WarningStarted(device.deviceID, typeWarning.Key);
-                    }
+                    if (typeWarning.Value.inBurst)
+                        WarningStarted(deviceWarning.Key, typeWarning.Key);
                 }
             }
         }

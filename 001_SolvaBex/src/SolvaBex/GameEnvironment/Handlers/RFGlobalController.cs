@@ -345,7 +345,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                         // channels.
                         if (channelsUsed[channelSelected])
                         {
-                            channelSelected++;
+                            channelSelected = (byte)((channelSelected + 1) % CHANNEL_COUNT_MAX);
                             while (channelsUsed[channelSelected] || IsChannelForAdvertising(channelSelected))
                             {
                                 channelSelected++;
@@ -357,7 +357,7 @@ namespace SolvaBex.GameEnvironment.Handlers
                                 // manual channel, RF is turned off for this hub this cycle.
                                 if (channelSelected == RFChannelSettings.Value.manualChannel)
                                 {
-                                    channelSelected = (byte)(RFChannelSettings.Value.manualChannel + 1);
+                                    channelSelected = (byte)((RFChannelSettings.Value.manualChannel + 1) % CHANNEL_COUNT_MAX);
                                     while (channelsUsed[channelSelected] || IsChannelForbidden(channelSelected, hubHandler.RFChannelSettings.Value.allowJapanOnlyChannels))
                                     {
                                         channelSelected++;
@@ -578,7 +578,9 @@ namespace SolvaBex.GameEnvironment.Handlers
             // at the send makes IDs repeat every 256 messages.
             int nextRandomUID = Interlocked.Increment(ref lastHUBBroadcastMessageID);
 
-            var allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesByType(DeviceType.HUB).Where((p) => p.Status == GameEnvironmentDevice.DeviceStatus.Connected).ToList();
+            // Hubs are found by role, as in RecalculateAllHUBStuff, so every device type with the hub RF
+            // role is reached.
+            var allHUBDevices = StaticData.gameEnvironmentHandler.GetDevicesWithFilter((p) => p.roles.Contains(DeviceHandler.HUB_RF) && p.Status == GameEnvironmentDevice.DeviceStatus.Connected).ToList();
 
             // Throws before renting a buffer, so nothing needs returning on this path.
             if (allHUBDevices.Count == 0)
