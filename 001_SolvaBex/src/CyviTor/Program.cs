@@ -241,6 +241,8 @@ public class Program
                         // The prefix test means "6dof+call" and "6dof+calld" both land here. A
                         // trailing "d" sets the flag passed to both start and stop. The right-side
                         // prefix "6dof+calr" never matches this branch.
+                        // The current sample is the right-angle reference the quick re-centering uses.
+                        leftFootDevice.tracking_RoleHandler.trackingSystem.Dof6PlusUseCurrentSampleAsReference();
                         leftFootDevice.tracking_RoleHandler.trackingSystem.Start6DOFPlusCalibration(input.ToLower().EndsWith("d"));
                         MasterLogger.Info("6DoF+ calibration started for Left Leg and Left Foot devices. Press enter to stop it");
                         // This blocks the command loop until Enter is pressed, so no other command
@@ -250,8 +252,18 @@ public class Program
                         // Processing runs in the background, so the console is usable again right
                         // away. The completion message is logged only when that task finishes.
                         _ = Task.Run(() => {
-                            leftFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                            MasterLogger.Info("6DoF+ calibration completed for Left Leg and Left Foot devices.");
+                            try
+                            {
+                                leftFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
+                                // The fit is saved to the foot's results file and applied, unless no samples were there to fit.
+                                if (leftFootDevice.tracking_RoleHandler.trackingSystem.Get6DOFPlusCalibrationSampleCount() > 0)
+                                    leftFootDevice.tracking_RoleHandler.trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
+                                MasterLogger.Info("6DoF+ calibration completed for Left Leg and Left Foot devices.");
+                            }
+                            catch (Exception ex)
+                            {
+                                MasterLogger.Error($"6DoF+ calibration for Left Leg and Left Foot devices failed: {ex.Message}");
+                            }
                         });
                     }
                     else
@@ -266,13 +278,23 @@ public class Program
                        StaticData.gameEnvironmentHandler.assignedDevices.TryGetSingleDeviceFromRole(AssignedDevices.AssignedDeviceRole.RightFoot, out deviceID) &&
                        StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var rightFootDevice))
                     {
+                        rightFootDevice.tracking_RoleHandler.trackingSystem.Dof6PlusUseCurrentSampleAsReference();
                         rightFootDevice.tracking_RoleHandler.trackingSystem.Start6DOFPlusCalibration(input.ToLower().EndsWith("d"));
                         MasterLogger.Info("6DoF+ calibration started for Right Leg and Right Foot devices. Press enter to stop it");
                         Console.ReadLine();
                         MasterLogger.Info("Stopping 6DoF+ calibration...");
                         _ = Task.Run(() => {
-                            rightFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                            MasterLogger.Info("6DoF+ calibration completed for Right Leg and Right Foot devices.");
+                            try
+                            {
+                                rightFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
+                                if (rightFootDevice.tracking_RoleHandler.trackingSystem.Get6DOFPlusCalibrationSampleCount() > 0)
+                                    rightFootDevice.tracking_RoleHandler.trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
+                                MasterLogger.Info("6DoF+ calibration completed for Right Leg and Right Foot devices.");
+                            }
+                            catch (Exception ex)
+                            {
+                                MasterLogger.Error($"6DoF+ calibration for Right Leg and Right Foot devices failed: {ex.Message}");
+                            }
                         });
                     }
                     else

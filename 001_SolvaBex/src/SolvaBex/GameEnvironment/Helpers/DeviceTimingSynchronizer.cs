@@ -384,6 +384,14 @@ namespace SolvaBex.GameEnvironment.Helpers
 
         public bool TryConvertLocalTimestampToAnotherDeviceWithDeviceTypes(uint sourceDeviceID, DualTimestamp sourceTimestamp, DeviceType sourceDeviceType, uint destinationDeviceID, ref DualTimestamp destinationTimestamp, DeviceType destinationDeviceType)
         {
+            // A device's own time needs no conversion, and a depth receiver is a receiver.
+            if (sourceDeviceID == destinationDeviceID)
+            {
+                destinationTimestamp = sourceTimestamp;
+                return true;
+            }
+            sourceDeviceType = sourceDeviceType == DeviceType.RXDepth ? DeviceType.RX : sourceDeviceType;
+            destinationDeviceType = destinationDeviceType == DeviceType.RXDepth ? DeviceType.RX : destinationDeviceType;
 
             if (sourceDeviceType == DeviceType.RX && destinationDeviceType == DeviceType.RX)
             { //RXRX

@@ -376,9 +376,8 @@ namespace SolvaBex.GameEnvironment.Tracking {
 		void TryProcessDelayedMagneticUpdates() {
 			using (StaticData.gameEnvironmentHandler.trackingCoordinator.GetTrackingRecenteringPreventionLock()) {
 				lock (this) {
-					// Walks the buffer from the back (oldest entry) so PopBack always removes the
-					// entry just handled; index i stays valid because only the last element is
-					// removed.
+					// Walks the buffer from the back (oldest entry); an entry that stays queued ends
+					// the pass, so PopBack always removes the entry just handled.
 					for (int i = delayedMagneticDataBuffer.Count() - 1; i >= 0; i--) {
 						var delayedData = delayedMagneticDataBuffer[i];
 						var results = HandleMagneticData_INTERNAL(delayedData.magneticData, delayedData.emmiterRoleHandler, delayedData.receiverRoleHandler, delayedData.newJumpCount);
@@ -392,6 +391,11 @@ namespace SolvaBex.GameEnvironment.Tracking {
 							if (delayedData.failedAttempts > 5) {
 								MasterLogger.Warn(this, "Failed to process delayed magnetic update");
 								delayedMagneticDataBuffer.PopBack();
+							}
+							else {
+								// The entry is a copy, so the count is stored back.
+								delayedMagneticDataBuffer[i] = delayedData;
+								break;
 							}
 						}
 						else {
@@ -627,14 +631,16 @@ namespace SolvaBex.GameEnvironment.Tracking {
 		/// order and IMU progress decide when it is applied.
 		/// </summary>
 		public void HandleMagneticData(MagneticTracking_MagneticData magneticTrackingUpdateData, EmmiterRoleHandler emmiterRoleHandler, MagneticReceiverRoleHandler receiverRoleHandler, int newJumpCount) {
-			
-			delayedMagneticDataBuffer.PushFront(new MagneticTrackingDelayedUpdateData() {
-				magneticData = magneticTrackingUpdateData,
-				emmiterRoleHandler = emmiterRoleHandler,
-				receiverRoleHandler = receiverRoleHandler,
-				newJumpCount = newJumpCount,
-				failedAttempts = 0
-			});
+			// Under the instance lock, as the IMU thread walks this buffer under it
+			lock (this) {
+				delayedMagneticDataBuffer.PushFront(new MagneticTrackingDelayedUpdateData() {
+					magneticData = magneticTrackingUpdateData,
+					emmiterRoleHandler = emmiterRoleHandler,
+					receiverRoleHandler = receiverRoleHandler,
+					newJumpCount = newJumpCount,
+					failedAttempts = 0
+				});
+			}
 
 			TryProcessDelayedMagneticUpdates();	
 		}
@@ -1436,8 +1442,8 @@ namespace SolvaBex.GameEnvironment.Tracking {
 				if (settings.fixPositionAtOrigin || settings.isExternallyDriven || StaticData.gameEnvironmentHandler.assignedDevices.GetDeviceRole(device.deviceID) == AssignedDeviceRole.TrackingOrigin) {
 					return false;
 				}
-				// Before startupBannedUntil (remaining time still positive) the device is not
-				// banned; after that it is banned unless one of the exemptions above holds.
+				// Once startupBannedUntil has passed the device is not banned; before it, it is
+				// banned unless it is a 6DOF+ foot.
 				if (DualTimestamp.SystemFromToNow(startupBannedUntil) > TimeSpan.Zero) {
 					return false;
 				}
@@ -1853,7 +1859,7 @@ namespace SolvaBex.GameEnvironment.Tracking {
 			dof6PlusCurrentInProgressCalibration.saveData.legToJoint = new Vector3((float)res[0], (float)res[1], (float)res[2]);
 			dof6PlusCurrentInProgressCalibration.saveData.jointToFeet = new Vector3((float)res[3], (float)res[4], (float)res[5]);
 			dof6PlusCurrentInProgressCalibration.saveData.rightAngleSample = dof6PlusCurrent90DegSampleToUseInThisCalibration;
-			calibrationDataRuntime.RecalculateRuntimeData(Quaternion.Identity, Quaternion.Identity);
+			dof6PlusCurrentInProgressCalibration.RecalculateRuntimeData(Quaternion.Identity, Quaternion.Identity);
 		}
 
 		public void CommitAndSaveCurrent6DOFPlusCalibration() {

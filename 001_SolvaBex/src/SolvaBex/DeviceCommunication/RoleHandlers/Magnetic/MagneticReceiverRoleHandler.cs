@@ -332,10 +332,11 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Magnetic
 
             MagneticTracking_MagneticData? magneticOutput = null;
             // An interfered reading is still published to the raw field and debug subscribers
-            // above, but it never reaches tracking or calibration.
+            // above, but it never reaches tracking or calibration. Tracking may queue the reading,
+            // so it gets its own copy of the fields, which the next reading overwrites.
             if (noRXInterference)
             {
-                magneticOutput = new MagneticTracking_MagneticData(magneticFields.Value!, clipping, HWinterferenceLikely, samplingTimestamp, debugDetails);
+                magneticOutput = new MagneticTracking_MagneticData(magneticFields.Value!.ToArray(), clipping, HWinterferenceLikely, samplingTimestamp, debugDetails);
             }
             else
             {

@@ -1,0 +1,235 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Numerics;
+using CalnoNor;
+using CyviTor.DataSubscription;
+using CyviTor.DeviceEndpoint;
+using CyviTor.DeviceEndpoint.MessageDefinitions;
+using CyviTor.GameEnvironment;
+using CyviTor.GameEnvironment.ClassDefinitions;
+using Newtonsoft.Json;
+using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
+using SolvaBex.ExternalIntegrations;
+using SolvaBex.GameEnvironment.Tracking;
+using SolvaBex.OpenVR;
+using Xunit;
+using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
+
+namespace CyviTor.Tests
+{
+    public class TrackingTests : IDisposable
+    {
+        private const uint TX = 0x7A000201, RX = 0x7A000202;
+        private readonly string folder = Directory.CreateTempSubdirectory("cyvitor-tracking").FullName;
+        private readonly Pose txToRX = new Pose(new Vector3(0.3f, -0.4f, 0.5f), Quaternion.Normalize(Quaternion.CreateFromYawPitchRoll(0.4f, -0.3f, 0.2f)));
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // A master as Program builds it, from a setup definition with an emitter (TX) on the head and
+        // a receiver (RX) in the given role, with a device link on the device endpoint server.
+        private DeviceLink StartMaster(string rxRole, string workingMode, out GameEnvironmentDevice tx, out GameEnvironmentDevice rx)
+        {
+            StaticData.options = new MasterOptions(new string[0]);
+            StaticData.subscriptionHandler = new SubscriptionHandler();
+            StaticData.subscriptionsSinks.Clear();
+            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, FreePort());
+            StaticData.oscHandler = new OSCHandler();
+            StaticData.deviceEndpointServer = new DeviceEndpointServer(IPAddress.Loopback, FreePort());
+            string setup = Path.Combine(folder, "setupDefinition.json");
+            File.WriteAllText(setup, $$$"""{"devices":[{"name":"emitter","type":"TX","id":{{{TX}}}},{"name":"tracker","type":"RX","id":{{{RX}}}}],"profiles":[{"head":{{{TX}}},"{{{rxRole}}}":{{{RX}}},"editableSettings":{"name":"Default","trackingMode":"{{{workingMode}}}","powerMode":"Saving"}}],"currentProfileName":"Default"}""");
+            new GameEnvironmentHandler(setup, Path.Combine(folder, "gameEnvironmentSettings.json"));
+            Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(TX, out tx) & StaticData.gameEnvironmentHandler.TryGetDeviceByID(RX, out rx));
+            return StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<DeviceLink>(null);
+        }
+
+        // The devices' side of a connection: sends message groups into the master's device router and
+        // keeps the types of the messages the master sends back.
+        private class DeviceLink : DeviceEndpointServer.BaseFakeDeviceCommunicationChannel
+        {
+            public readonly ConcurrentQueue<DeviceMessageType> sent = new ConcurrentQueue<DeviceMessageType>();
+            public override void InitializeInternal(object arg) { }
+            public override void SendMessage(Span<byte> messageData)
+            {
+                var messages = DeviceMessageGroup.CreateFromExistingPacket(messageData).GetMessages();
+                DeviceMessageGroup.Message message = default;
+                while (messages.GetNext(ref message))
+                    sent.Enqueue((DeviceMessageType)message.messageType);
+            }
+            public void Send(uint deviceID, DeviceMessageType type, byte[] payload)
+            {
+                var group = DeviceMessageGroup.CreateFromScratch(deviceID, new byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE]);
+                group.AddMessage(new DeviceMessageGroup.Message(type, payload));
+                OnDataReceived(group.AsSpan());
+            }
+        }
+
+        // "Smallest three" with 18-bit components: 2-bit index of the largest, then the others,
+        // little-endian, as Message.ReadCompressedQuaternion(18) reads them.
+        private static byte[] Compress(Quaternion q)
+        {
+            float[] c = { q.X, q.Y, q.Z, q.W };
+            int largest = Enumerable.Range(0, 4).MaxBy(i => MathF.Abs(c[i]));
+            ulong packed = (ulong)largest;
+            int shift = 2;
+            foreach (int i in Enumerable.Range(0, 4).Where(i => i != largest))
+            {
+                packed |= ((ulong)(long)MathF.Round(MathF.Sign(c[largest]) * c[i] * MathF.Sqrt(2) * ((1 << 17) - 1)) & 0x3FFFF) << shift;
+                shift += 18;
+            }
+            return BitConverter.GetBytes(packed)[..7];
+        }
+
+        // IMU_UPDATE: flags, compressed delta and reference rotations, dV, dS, counter, timestamp (64 us units).
+        private static byte[] IMUUpdate(Quaternion deltaQ, Quaternion reference, Vector3 dV, byte counter, ushort timestamp) =>
+            [0, .. Compress(deltaQ), .. Compress(reference), .. BitConverter.GetBytes(dV.X), .. BitConverter.GetBytes(dV.Y), .. BitConverter.GetBytes(dV.Z), .. new byte[12], counter, .. BitConverter.GetBytes(timestamp)];
+
+        [Fact]
+        public void Magnetic1979FindsThePoseTheForwardModelGivesAndTheOtherHemisphere()
+        {
+            Vector3 currents = new Vector3(1, 1.1f, 0.9f);
+            float[] fields = MagneticMisc.MagneticTransferFunctionIdeal(txToRX, currents, 0, new TXMagneticCalibrationData(), new RXMagneticCalibrationData(), out _, out _).Select(f => (float)f).ToArray();
+
+            // Seeded as the tracking algorithm does, with the IMU's guess: near the pose, or near its mirror
+            foreach (var (seed, mirrored) in new[] { (new Pose(txToRX.position * 0.8f, Quaternion.Identity), false), (new Pose(-txToRX.position * 0.8f, Quaternion.Identity), true) })
+            {
+                var solver = new Magnetic1979();
+                solver.SetPose(seed);
+                Assert.Contains(Enumerable.Range(0, MAX_MAGNETIC_ITERATIONS), _ => solver.MagneticFieldsReceived(currents, fields, 0));
+                Pose solved = solver.GetPose();
+                // the other hemisphere is the negated position with the same rotation
+                Assert.True(Vector3.Distance(mirrored ? -solved.position : solved.position, txToRX.position) < 1e-3f, solved.ToString());
+                Assert.True(Math.Abs(Quaternion.Dot(solved.rotation, txToRX.rotation)) > 0.99999f, solved.ToString());
+                Assert.True(solver.GetMetalErrorScore() < 1e-3f);
+            }
+        }
+
+        [Fact]
+        public void AnIMUUpdateDecodesToTheEncodedRotations()
+        {
+            var link = StartMaster("chest", "DOF6", out _, out var rx);
+            Quaternion deltaQ = Quaternion.Normalize(new Quaternion(0.1f, -0.2f, 0.3f, -0.9f)), reference = Quaternion.Normalize(new Quaternion(-0.6f, 0.5f, 0.1f, 0.3f));
+            link.Send(RX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(Quaternion.Identity, Quaternion.Identity, Vector3.Zero, 0, 1000));
+            link.Send(RX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(deltaQ, reference, new Vector3(0.01f, -0.02f, 0.03f), 1, 1160));
+
+            var received = rx.tracking_RoleHandler.receivedIMUData.Value;
+            // a quaternion and its negation are one rotation
+            Assert.True(Math.Abs(Quaternion.Dot(received.deltaQ, deltaQ)) > 0.99999f, received.deltaQ.ToString());
+            Assert.True(Math.Abs(Quaternion.Dot(received.referenceOrientation, reference)) > 0.99999f, received.referenceOrientation.ToString());
+            Assert.Equal(new Vector3(0.01f, -0.02f, 0.03f), received.dV);
+        }
+
+        // A subscription sink that keeps the receiver's last published pose
+        private class PoseSink : ISubscriptionSink
+        {
+            public volatile TrackingOutput pose;
+            public bool CaresAboutSubscription(SubscriptionInfo info) => info.deviceID == RX && info.subscriptionName == "pose";
+            public void OnSubscriptionChange(string subscriptionName, uint deviceID, ReadOnlySpan<byte> writtenSpan) { }
+            public void OnSubscriptionChangeRAW(SubscriptionInfo info) => pose = (TrackingOutput)info.underlyingObject.GetValue();
+        }
+
+        [Fact]
+        public void IMUAndMagneticDataThroughTheRoleHandlersBecomeTheReceiversPoseAtTheSinks()
+        {
+            var link = StartMaster("chest", "DOF6", out var tx, out var rx);
+            var sink = new PoseSink();
+            StaticData.subscriptionsSinks.Add(sink);
+            // Alive (PING), a session (lifetime info) and ready; the emitter's session start turns its periodic emission on
+            foreach (var device in new[] { tx, rx })
+            {
+                link.Send(device.deviceID, DeviceMessageType.PING, new byte[7]);
+                link.Send(device.deviceID, DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, new byte[8]);
+                device.DoDeviceNowReadyWork();
+            }
+            Assert.True(SpinWait.SpinUntil(() => link.sent.Contains(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_STARTSTOP_PERIODIC), 2000));
+            link.Send(TX, DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_CURRENT_FEEDBACK, [0, 0x80, 0, 0x80, 0, 0x80]);
+            Vector3 currents = ((EmmiterRoleHandler)tx.hanlderByRole[DeviceHandler.Emitter]).currentFeedback.Value.averageCurrents;
+            byte[] fields = MagneticMisc.MagneticTransferFunctionIdeal(txToRX, currents, 0, new TXMagneticCalibrationData(), new RXMagneticCalibrationData(), out _, out _).SelectMany(f => BitConverter.GetBytes((float)f / 1000)).ToArray();
+            // Static data cannot tell the two hemispheres apart: the pose or its mirror
+            bool Tracked(TrackingOutput pose) => pose != null && Math.Min(Vector3.Distance(pose.position, txToRX.position), Vector3.Distance(-pose.position, txToRX.position)) < 0.02f && Math.Abs(Quaternion.Dot(pose.rotation, txToRX.rotation)) > 0.999f;
+
+            // Both devices send IMU updates every 10 ms (device clocks in 64 us units, the emitter's
+            // 1000 ahead) and pings every second; the receiver gets the 25 Hz pulses, and about once a
+            // second two 60 ms gaps, with the emitter's sync for the pulse between them, let the
+            // timing synchronizer pair the two clocks.
+            var clock = Stopwatch.StartNew();
+            double nextPulse = 0, nextPing = 1000;
+            for (int pulse = 0; clock.ElapsedMilliseconds < 8000 && !Tracked(sink.pose);)
+            {
+                double now = clock.Elapsed.TotalMilliseconds;
+                ushort rxTime = (ushort)(now * 1000 / 64);
+                link.Send(TX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(Quaternion.Identity, Quaternion.Identity, Vector3.Zero, (byte)(now / 10), (ushort)(rxTime + 1000)));
+                link.Send(RX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(Quaternion.Identity, txToRX.rotation, Vector3.Zero, (byte)(now / 10), rxTime));
+                if (now >= nextPulse)
+                {
+                    ushort pulseTime = (ushort)(nextPulse * 1000 / 64);
+                    link.Send(RX, DeviceMessageType.MAGNETIC_SYSTEM_DATA, [0, .. BitConverter.GetBytes(pulseTime), .. BitConverter.GetBytes(pulseTime), .. fields]);
+                    if (pulse % 25 == 1)
+                        link.Send(TX, DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_SYNC, BitConverter.GetBytes((ushort)(pulseTime + 1000)));
+                    nextPulse += pulse++ % 25 < 2 ? 60 : 40;
+                }
+                if (now >= nextPing)
+                {
+                    link.Send(TX, DeviceMessageType.PING, new byte[7]);
+                    link.Send(RX, DeviceMessageType.PING, new byte[7]);
+                    nextPing += 1000;
+                }
+                while (clock.Elapsed.TotalMilliseconds < ((int)(now / 10) + 1) * 10)
+                    Thread.Sleep(1);
+            }
+            Assert.True(Tracked(sink.pose), $"{sink.pose?.position} {sink.pose?.rotation} after {clock.ElapsedMilliseconds} ms");
+            Assert.Same(rx.tracking_RoleHandler.pose.Value, sink.pose);
+        }
+
+        [Fact]
+        public void The6DoFPlusFitFindsKnownOffsetsInSavedSamplesAndWritesTheFootsResultsFile()
+        {
+            StartMaster("leftFoot", "DOF6PLUS", out _, out var foot);
+            var trackingSystem = foot.tracking_RoleHandler.trackingSystem;
+            // foot = leg + legToJoint + rotation * jointToFoot, 20 s at 50 Hz
+            Vector3 legToJoint = new Vector3(0.05f, -0.35f, 0.02f), jointToFoot = new Vector3(0.02f, -0.08f, 0.12f);
+            var random = new Random(5);
+            DateTime start = DateTime.Now;
+            var samples = Enumerable.Range(0, 1000).Select(i =>
+            {
+                Quaternion rotation = Quaternion.CreateFromYawPitchRoll(random.NextSingle() * 2 - 1, random.NextSingle() * 2 - 1, random.NextSingle() * 2 - 1);
+                return new Dof6PlusCalibrationSample { timestamp = start.AddMilliseconds(20 * i), Leg2Foot = new Pose(legToJoint + Vector3.Transform(jointToFoot, rotation), rotation), madwickDelta = rotation };
+            }).ToList();
+
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                // As the console's 6DoF+CalLd: the saved samples, Enter, the fit, the results file
+                File.WriteAllText("Dof6CalibrationSamples.json", JsonConvert.SerializeObject(samples));
+                trackingSystem.Start6DOFPlusCalibration(true);
+                trackingSystem.StopAndProcess6DOFPlusCalibration(true);
+                trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
+
+                var saved = JsonConvert.DeserializeObject<Dof6PlusCalibrationDataRuntime.Dof6PlusSaveData>(File.ReadAllText("6DOFPlusCalibrationResultsLeft.json"));
+                Assert.True(Vector3.Distance(saved.legToJoint, legToJoint) < 0.002f && Vector3.Distance(saved.jointToFeet, jointToFoot) < 0.002f, $"{saved.legToJoint} {saved.jointToFeet}");
+                Assert.True(trackingSystem.GetLast6DofPlusCalibrationMMError() < 1);
+                Assert.True(trackingSystem.Dof6PlusHasValidCalibrationLoaded());
+                Assert.Equal(saved.jointToFeet, trackingSystem.calibrationDataRuntime.jointToTracker.position);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
+        }
+
+        public void Dispose()
+        {
+            StaticData.subscriptionsSinks.Clear();
+            Directory.Delete(folder, true);
+        }
+    }
+}
