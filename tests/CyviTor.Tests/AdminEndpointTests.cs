@@ -35,19 +35,10 @@ namespace CyviTor.Tests
 
         public AdminEndpointFixture()
         {
-            File.WriteAllText(Path.Combine(folder, "setupDefinition.json"),
-                $"{{\"devices\":[{{\"name\":\"Tracker\",\"type\":\"TX\",\"id\":{DeviceID}}}],\"profiles\":[],\"currentProfileName\":\"Default\"}}");
-            StaticData.options = new MasterOptions(["--siteDefFilePath", Path.Combine(folder, "setupDefinition.json"), "--gameEnvironmentSettingsPath", Path.Combine(folder, "gameEnvironmentSettings.json")]);
-            StaticData.subscriptionHandler = new SubscriptionHandler();
-            StaticData.demoLogger = new DemoLogger();
-            StaticData.vrChatIntegration = new VRChatIntegration();
-            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, FreePort());
-            StaticData.oscHandler = new OSCHandler();
-            int devicePort = FreePort(), adminPort = FreePort();
-            deviceServer = StaticData.deviceEndpointServer = new DeviceEndpointServer(IPAddress.Loopback, devicePort);
-            adminServer = StaticData.adminServer = new AdminEndpointServer(IPAddress.Loopback, adminPort);
-            StaticData.RFGlobalController = new RFGlobalController();
-            StaticData.gameEnvironmentHandler = new GameEnvironmentHandler(StaticData.options.siteDefFilePath, StaticData.options.gameEnvironmentSettingsPath);
+            int devicePort = TestMaster.FreePort(), adminPort = TestMaster.FreePort();
+            TestMaster.Create(folder, $"{{\"devices\":[{{\"name\":\"Tracker\",\"type\":\"TX\",\"id\":{DeviceID}}}],\"profiles\":[],\"currentProfileName\":\"Default\"}}", devicePort, adminPort);
+            deviceServer = StaticData.deviceEndpointServer;
+            adminServer = StaticData.adminServer;
             deviceServer.Start();
             adminServer.Start();
 
@@ -55,15 +46,6 @@ namespace CyviTor.Tests
             admin.Start(IPAddress.Loopback, adminPort);
             Assert.True(device.connected.Wait(2000));
             admin.WaitForConnection(TimeSpan.FromSeconds(2));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

@@ -20,26 +20,10 @@ namespace CyviTor.Tests
         private readonly string folder = Directory.CreateTempSubdirectory("cyvitor-openvr-osc").FullName;
         private readonly TrackingOutput trackerPose = new TrackingOutput(new Pose(new Vector3(1, 2, 3), Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.5f)), new Vector3(4, 5, 6), new Vector3(7, 8, 9), 1234);
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // A master as Program builds it, from a setup definition with one RX tracker (7) on the waist.
         private GameEnvironmentDevice StartMaster(int openVRPort)
         {
-            StaticData.options = new MasterOptions(new string[0]);
-            StaticData.subscriptionHandler = new SubscriptionHandler();
-            StaticData.subscriptionsSinks.Clear();
-            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, openVRPort);
-            StaticData.oscHandler = new OSCHandler();
-            string setup = Path.Combine(folder, "setupDefinition.json");
-            File.WriteAllText(setup, """{"devices":[{"name":"tracker","type":1,"id":7}],"profiles":[{"waist":7,"editableSettings":{"name":"Default"}}],"currentProfileName":"Default"}""");
-            new GameEnvironmentHandler(setup, Path.Combine(folder, "gameEnvironmentSettings.json"));
+            TestMaster.Create(folder, """{"devices":[{"name":"tracker","type":1,"id":7}],"profiles":[{"waist":7,"editableSettings":{"name":"Default"}}],"currentProfileName":"Default"}""", openVRPort: openVRPort);
             Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(7, out GameEnvironmentDevice tracker));
             return tracker;
         }
@@ -67,7 +51,7 @@ namespace CyviTor.Tests
         [Fact]
         public void TrackerPosesReachTheDriverAndItsHMDPoseIsKept()
         {
-            int port = FreePort();
+            int port = TestMaster.FreePort();
             var tracker = StartMaster(port);
             var openVR = StaticData.localOpenVRDriverHandler;
             openVR.Start();
@@ -99,7 +83,7 @@ namespace CyviTor.Tests
         [Fact]
         public void PoseVsHMDGoesToADiscoveredVRChatOnTheTrackerSlotUnlessOscOutputIsOff()
         {
-            var tracker = StartMaster(FreePort());
+            var tracker = StartMaster(TestMaster.FreePort());
             using var vrchat = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             vrchat.Client.ReceiveTimeout = 500;
             using var announcement = VRC.OSCQuery.OSCQueryService.Announce("VRChat-Client-Test" + Environment.ProcessId, ((IPEndPoint)vrchat.Client.LocalEndPoint).Port);

@@ -23,21 +23,6 @@ namespace CyviTor.Tests
 {
     public class RfAndDemoTests
     {
-        // The parts of the master that the game environment, the RF planner and the demo logger reach
-        static void StartEnvironment(string folder, List<SetupDefDevice> devices)
-        {
-            StaticData.options = new MasterOptions([]);
-            StaticData.subscriptionHandler = new SubscriptionHandler();
-            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, 0);
-            StaticData.oscHandler = new OSCHandler();
-            StaticData.vrChatIntegration = new VRChatIntegration();
-            StaticData.adminServer = new AdminEndpointServer(IPAddress.Loopback, 0);
-            StaticData.RFGlobalController = new RFGlobalController();
-            string setupPath = Path.Combine(folder, "setupDefinition.json");
-            File.WriteAllText(setupPath, JsonConvert.SerializeObject(new SetupDefinition { devices = devices }));
-            new GameEnvironmentHandler(setupPath, Path.Combine(folder, "gameEnvironmentSettings.json"));
-        }
-
         // Hub stand-in on the device endpoint: keeps the last payload of each message type per device and answers requests with RESPONSE OK
         class HubStandIn : BaseEndpointClient
         {
@@ -84,13 +69,8 @@ namespace CyviTor.Tests
             List<SetupDefDevice> devices = hubIDs.Select(id => new SetupDefDevice { id = id, name = "hub" + id, type = DeviceType.HUB }).ToList();
             for (uint id = 201; id <= 205; id++)
                 devices.Add(new SetupDefDevice { id = id, name = "tracker" + id, type = DeviceType.Basic, remoteConnectionNeeded = true });
-            StartEnvironment(folder, devices);
-
-            var freePort = new TcpListener(IPAddress.Loopback, 0);
-            freePort.Start();
-            int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
-            freePort.Stop();
-            StaticData.deviceEndpointServer = new DeviceEndpointServer(IPAddress.Loopback, port);
+            int port = TestMaster.FreePort();
+            TestMaster.Create(folder, JsonConvert.SerializeObject(new SetupDefinition { devices = devices }), port);
             StaticData.deviceEndpointServer.Start();
             var hubs = new HubStandIn();
             try
@@ -137,8 +117,7 @@ namespace CyviTor.Tests
         public void DemoRecordingHoldsTheRecordsWrittenDuringIt()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            StartEnvironment(folder, []);
-            StaticData.demoLogger = new DemoLogger();
+            TestMaster.Create(folder, JsonConvert.SerializeObject(new SetupDefinition { devices = [] }));
             string oldDirectory = Environment.CurrentDirectory;
             // demo.dat is written to the working folder
             Environment.CurrentDirectory = folder;

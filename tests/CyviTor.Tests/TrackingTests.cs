@@ -25,28 +25,11 @@ namespace CyviTor.Tests
         private readonly string folder = Directory.CreateTempSubdirectory("cyvitor-tracking").FullName;
         private readonly Pose txToRX = new Pose(new Vector3(0.3f, -0.4f, 0.5f), Quaternion.Normalize(Quaternion.CreateFromYawPitchRoll(0.4f, -0.3f, 0.2f)));
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // A master as Program builds it, from a setup definition with an emitter (TX) on the head and
         // a receiver (RX) in the given role, with a device link on the device endpoint server.
         private DeviceLink StartMaster(string rxRole, string workingMode, out GameEnvironmentDevice tx, out GameEnvironmentDevice rx)
         {
-            StaticData.options = new MasterOptions(new string[0]);
-            StaticData.subscriptionHandler = new SubscriptionHandler();
-            StaticData.subscriptionsSinks.Clear();
-            StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, FreePort());
-            StaticData.oscHandler = new OSCHandler();
-            StaticData.deviceEndpointServer = new DeviceEndpointServer(IPAddress.Loopback, FreePort());
-            string setup = Path.Combine(folder, "setupDefinition.json");
-            File.WriteAllText(setup, $$$"""{"devices":[{"name":"emitter","type":"TX","id":{{{TX}}}},{"name":"tracker","type":"RX","id":{{{RX}}}}],"profiles":[{"head":{{{TX}}},"{{{rxRole}}}":{{{RX}}},"editableSettings":{"name":"Default","trackingMode":"{{{workingMode}}}","powerMode":"Saving"}}],"currentProfileName":"Default"}""");
-            new GameEnvironmentHandler(setup, Path.Combine(folder, "gameEnvironmentSettings.json"));
+            TestMaster.Create(folder, $$$"""{"devices":[{"name":"emitter","type":"TX","id":{{{TX}}}},{"name":"tracker","type":"RX","id":{{{RX}}}}],"profiles":[{"head":{{{TX}}},"{{{rxRole}}}":{{{RX}}},"editableSettings":{"name":"Default","trackingMode":"{{{workingMode}}}","powerMode":"Saving"}}],"currentProfileName":"Default"}""");
             Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(TX, out tx) & StaticData.gameEnvironmentHandler.TryGetDeviceByID(RX, out rx));
             return StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<DeviceLink>(null);
         }

@@ -15,15 +15,6 @@ namespace CyviTor.Tests
 {
     public class UsbAndWiresharkTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static byte[] Group(uint deviceID, DeviceMessageType type, byte[] payload)
         {
             Span<byte> buffer = stackalloc byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE];
@@ -64,14 +55,7 @@ namespace CyviTor.Tests
             dongle.Start();
             try
             {
-                StaticData.options = new MasterOptions(["--ListenOnlyOnLocalhost"]);
-                // The handlers the game environment reaches, created as Program.cs does (not started)
-                StaticData.subscriptionHandler = new SubscriptionHandler();
-                StaticData.localOpenVRDriverHandler = new OpenVRHandler(IPAddress.Loopback, FreePort());
-                StaticData.oscHandler = new OSCHandler();
-                StaticData.RFGlobalController = new RFGlobalController();
-                StaticData.deviceEndpointServer = new DeviceEndpointServer(IPAddress.Loopback, FreePort());
-                new GameEnvironmentHandler(Path.Combine(dir, "sitedef.json"), Path.Combine(dir, "settings.json"));
+                TestMaster.Create(dir, """{"devices":[],"profiles":[],"currentProfileName":"Default"}""");
                 Environment.SetEnvironmentVariable("CYVITOR_USB_LOOPBACK_PORT", ((IPEndPoint)dongle.LocalEndpoint).Port.ToString());
                 new LocalUSBConnmunicationService().Initialize();
 
@@ -99,7 +83,7 @@ namespace CyviTor.Tests
         public void WiresharkClientGetsPcapHeaderAndOneRecordPerPacket()
         {
             StaticData.options = new MasterOptions(["--ListenOnlyOnLocalhost"]);
-            int port = FreePort();
+            int port = TestMaster.FreePort();
             var adapter = new WiresharkAdapter();
             adapter.Initialize(port);
             using var client = new TcpClient();
