@@ -933,12 +933,7 @@ namespace CyviTor.AdminSystem
 
         public AdminEndpointDeviceRequestResponseCode SendRemoteDeviceRequest(uint deviceID, DeviceMessageGroup.Message message, out DeviceResponseCode deviceResponseCode, out DeviceMessageGroup.Message responseMessage, int requestTimeoutMS = 1000)
         {
-            var adminCode = SendDeviceRequestAndAwaitResponse(deviceID, message, out deviceResponseCode, out bool responseMessagePresent, out responseMessage, requestTimeoutMS);
-            if (!responseMessagePresent)
-            {
-                responseMessage = default;
-            }
-            return adminCode;
+            return SendDeviceRequestAndAwaitResponse(deviceID, message, out deviceResponseCode, out _, out responseMessage, requestTimeoutMS);
         }
 
         /// <summary>
