@@ -113,7 +113,15 @@ namespace CyviTor.Tests
         }
     }
 
-    public class AdminEndpointTests : IClassFixture<AdminEndpointFixture>
+    /// <summary>
+    /// One master for the admin and device endpoint tests: a master's settings threads outlive it and
+    /// would send its requests to a later master's device of the same ID.
+    /// </summary>
+    [CollectionDefinition(nameof(AdminEndpointFixture))]
+    public class AdminEndpointCollection : ICollectionFixture<AdminEndpointFixture> { }
+
+    [Collection(nameof(AdminEndpointFixture))]
+    public class AdminEndpointTests
     {
         private const uint DeviceID = AdminEndpointFixture.DeviceID;
         private readonly AdminEndpointFixture fixture;

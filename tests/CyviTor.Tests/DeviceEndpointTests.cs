@@ -7,7 +7,8 @@ namespace CyviTor.Tests
     /// Device groups through DeviceEndpointServer and GameEnvironmentHandler, with the device of the
     /// admin fixture on its loopback connection.
     /// </summary>
-    public class DeviceEndpointTests : IClassFixture<AdminEndpointFixture>
+    [Collection(nameof(AdminEndpointFixture))]
+    public class DeviceEndpointTests
     {
         private const uint DeviceID = AdminEndpointFixture.DeviceID;
         private readonly TestDevice device;
