@@ -30,8 +30,8 @@ namespace VRChatOSCLib
         }
 
         /// <summary>
-        /// One OSC message: padded address, padded type tag string, big-endian arguments. Arguments may be
-        /// float, int, bool (T/F, no data), string, or a Vector3 sent as three floats.
+        /// One OSC message: padded address, padded type tag string, big-endian arguments. The master sends
+        /// Vector3 arguments only, each as three floats.
         /// </summary>
         public void SendTo(string address, params object[] args)
         {
@@ -39,32 +39,12 @@ namespace VRChatOSCLib
             List<byte> argumentData = new List<byte>();
             foreach (object arg in args)
             {
-                switch (arg)
-                {
-                    case float f:
-                        typeTags.Append('f');
-                        AddFloat(argumentData, f);
-                        break;
-                    case int i:
-                        typeTags.Append('i');
-                        AddInt(argumentData, i);
-                        break;
-                    case bool b:
-                        typeTags.Append(b ? 'T' : 'F');
-                        break;
-                    case string s:
-                        typeTags.Append('s');
-                        AddString(argumentData, s);
-                        break;
-                    case Vector3 v:
-                        typeTags.Append("fff");
-                        AddFloat(argumentData, v.X);
-                        AddFloat(argumentData, v.Y);
-                        AddFloat(argumentData, v.Z);
-                        break;
-                    default:
-                        throw new ArgumentException($"OSC argument of type {arg?.GetType().Name ?? "null"} is not supported");
-                }
+                if (arg is not Vector3 v)
+                    throw new ArgumentException($"OSC argument of type {arg?.GetType().Name ?? "null"} is not supported");
+                typeTags.Append("fff");
+                AddFloat(argumentData, v.X);
+                AddFloat(argumentData, v.Y);
+                AddFloat(argumentData, v.Z);
             }
 
             List<byte> packet = new List<byte>();
@@ -106,16 +86,11 @@ namespace VRChatOSCLib
                 data.Add(0);
         }
 
-        private static void AddInt(List<byte> data, int value)
-        {
-            Span<byte> bytes = stackalloc byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(bytes, value);
-            data.AddRange(bytes);
-        }
-
         private static void AddFloat(List<byte> data, float value)
         {
-            AddInt(data, BitConverter.SingleToInt32Bits(value));
+            Span<byte> bytes = stackalloc byte[4];
+            BinaryPrimitives.WriteSingleBigEndian(bytes, value);
+            data.AddRange(bytes);
         }
     }
 }

@@ -56,28 +56,13 @@ namespace VRChatStandIn
             string address = ReadString(packet, ref at);
             string tags = at < packet.Length ? ReadString(packet, ref at) : ",";
             StringBuilder text = new StringBuilder(address);
+            // The master sends float arguments only.
             foreach (char tag in tags.Skip(1))
             {
-                switch (tag)
-                {
-                    case 'f':
-                        text.Append(' ').Append(BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(at))).ToString("0.###"));
-                        at += 4;
-                        break;
-                    case 'i':
-                        text.Append(' ').Append(BinaryPrimitives.ReadInt32BigEndian(packet.AsSpan(at)));
-                        at += 4;
-                        break;
-                    case 's':
-                        text.Append(" \"").Append(ReadString(packet, ref at)).Append('"');
-                        break;
-                    case 'T':
-                    case 'F':
-                        text.Append(' ').Append(tag == 'T');
-                        break;
-                    default:
-                        return text.Append($" (argument type '{tag}' not decoded)").ToString();
-                }
+                if (tag != 'f')
+                    return text.Append($" (argument type '{tag}' not decoded)").ToString();
+                text.Append(' ').Append(BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(at)).ToString("0.###"));
+                at += 4;
             }
             return text.ToString();
         }
