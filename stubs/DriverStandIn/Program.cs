@@ -3,13 +3,11 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using CalnoNor.EndpointNetworking;
+using SolvaBex.OpenVR;
 using static CalnoNor.EndpointNetworking.EndpointConnection;
 
 namespace DriverStandIn
 {
-    // The master's OpenVRMessageType, numbered 0 to 7 in this order (README, "OpenVR driver endpoint").
-    internal enum MessageType : byte { GetHMDPose, GetHMDName, SetAssignedDevices, SetDevicePose, GetDebugTrackerPose, SetDeviceBattery, MainButtonPressed, DoHapticPulse }
-
     internal static class Program
     {
         // The master's AssignedDeviceRole names, in their byte order.
@@ -61,7 +59,7 @@ namespace DriverStandIn
                             break;
                         case "haptic":
                             byte[] request = new byte[1 + 4 + 4 + 2];
-                            request[0] = (byte)MessageType.DoHapticPulse;
+                            request[0] = (byte)OpenVRMessageType.DoHapticPulse;
                             BitConverter.TryWriteBytes(request.AsSpan(1), uint.Parse(parts[1]));
                             BitConverter.TryWriteBytes(request.AsSpan(5), float.Parse(parts[2]));
                             BitConverter.TryWriteBytes(request.AsSpan(9), ushort.Parse(parts[3]));
@@ -90,25 +88,25 @@ namespace DriverStandIn
         private static void Print(Span<byte> payload)
         {
             Span<byte> data = payload.Slice(1);
-            switch ((MessageType)payload[0])
+            switch ((OpenVRMessageType)payload[0])
             {
-                case MessageType.SetAssignedDevices:
+                case OpenVRMessageType.SetAssignedDevices:
                     StringBuilder devices = new StringBuilder();
                     for (int at = 0; at + 6 <= data.Length; at += 6)
-                        devices.Append($" {BitConverter.ToUInt32(data.Slice(at))}={(data[at + 4] < roles.Length ? roles[data[at + 4]] : data[at + 4])}{(data[at + 5] == 1 ? "+feet" : "")}");
+                        devices.Append($" {BitConverter.ToUInt32(data.Slice(at))}={(data[at + 4] < roles.Length ? roles[data[at + 4]] : data[at + 4])}{(data[at + 5] == (byte)OpenVRAdditionalTracker.FeetTracker ? "+feet" : "")}");
                     Console.WriteLine("<- SetAssignedDevices" + devices);
                     break;
-                case MessageType.SetDevicePose:
-                    Console.WriteLine($"<- SetDevicePose {BitConverter.ToUInt32(data)}{(data[4] == 1 ? " feet" : "")} pos {Floats(data.Slice(5), 3)} rot {Floats(data.Slice(17), 4)} vel {Floats(data.Slice(33), 3)} angvel {Floats(data.Slice(45), 3)}");
+                case OpenVRMessageType.SetDevicePose:
+                    Console.WriteLine($"<- SetDevicePose {BitConverter.ToUInt32(data)}{(data[4] == (byte)OpenVRAdditionalTracker.FeetTracker ? " feet" : "")} pos {Floats(data.Slice(5), 3)} rot {Floats(data.Slice(17), 4)} vel {Floats(data.Slice(33), 3)} angvel {Floats(data.Slice(45), 3)}");
                     break;
-                case MessageType.SetDeviceBattery:
+                case OpenVRMessageType.SetDeviceBattery:
                     Console.WriteLine($"<- SetDeviceBattery {BitConverter.ToUInt32(data)} {BitConverter.ToInt32(data.Slice(4))}% charging {data[8]} vin {data[9]} complete {data[10]} V/A/degC {Floats(data.Slice(11), 3)}");
                     break;
-                case MessageType.MainButtonPressed:
+                case OpenVRMessageType.MainButtonPressed:
                     Console.WriteLine($"<- MainButtonPressed {BitConverter.ToUInt32(data)}");
                     break;
                 default:
-                    Console.WriteLine($"<- {(MessageType)payload[0]} ({payload.Length} bytes)");
+                    Console.WriteLine($"<- {(OpenVRMessageType)payload[0]} ({payload.Length} bytes)");
                     break;
             }
         }
@@ -131,15 +129,15 @@ namespace DriverStandIn
                 responsePayloadSize = 0;
                 if (receivedPayload.Length < 1)
                     return EndpointConnectionRequestResult.NotHandled;
-                switch ((MessageType)receivedPayload[0])
+                switch ((OpenVRMessageType)receivedPayload[0])
                 {
-                    case MessageType.GetHMDPose:
+                    case OpenVRMessageType.GetHMDPose:
                         if (hmdPose is not float[] pose)
                             return EndpointConnectionRequestResult.Not_OK;
                         MemoryMarshal.AsBytes(pose.AsSpan()).CopyTo(responsePayload);
                         responsePayloadSize = pose.Length * 4;
                         return EndpointConnectionRequestResult.OK;
-                    case MessageType.GetHMDName:
+                    case OpenVRMessageType.GetHMDName:
                         Console.WriteLine("-> GetHMDName: " + (hmdName ?? "(none typed)"));
                         if (hmdName == null)
                             return EndpointConnectionRequestResult.Not_OK;
