@@ -16,6 +16,7 @@ using CyviTor.DataSubscription.Sinks;
 using CyviTor.DeviceCommunication;
 using CyviTor.DeviceEndpoint;
 using CyviTor.GameEnvironment;
+using CyviTor.GameEnvironment.ClassDefinitions;
 using CyviTor.MasterAdvertiser;
 
 namespace CyviTor;
@@ -241,30 +242,7 @@ public class Program
                         // The prefix test means "6dof+call" and "6dof+calld" both land here. A
                         // trailing "d" sets the flag passed to both start and stop. The right-side
                         // prefix "6dof+calr" never matches this branch.
-                        // The current sample is the right-angle reference the quick re-centering uses.
-                        leftFootDevice.tracking_RoleHandler.trackingSystem.Dof6PlusUseCurrentSampleAsReference();
-                        leftFootDevice.tracking_RoleHandler.trackingSystem.Start6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                        MasterLogger.Info("6DoF+ calibration started for Left Leg and Left Foot devices. Press enter to stop it");
-                        // This blocks the command loop until Enter is pressed, so no other command
-                        // can run while data is being collected.
-                        Console.ReadLine();
-                        MasterLogger.Info("Stopping 6DoF+ calibration...");
-                        // Processing runs in the background, so the console is usable again right
-                        // away. The completion message is logged only when that task finishes.
-                        _ = Task.Run(() => {
-                            try
-                            {
-                                leftFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                                // The fit is saved to the foot's results file and applied, unless no samples were there to fit.
-                                if (leftFootDevice.tracking_RoleHandler.trackingSystem.Get6DOFPlusCalibrationSampleCount() > 0)
-                                    leftFootDevice.tracking_RoleHandler.trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
-                                MasterLogger.Info("6DoF+ calibration completed for Left Leg and Left Foot devices.");
-                            }
-                            catch (Exception ex)
-                            {
-                                MasterLogger.Error($"6DoF+ calibration for Left Leg and Left Foot devices failed: {ex.Message}");
-                            }
-                        });
+                        Run6DOFPlusCalibrationFromConsole(leftFootDevice, "Left Leg and Left Foot", input.ToLower().EndsWith("d"));
                     }
                     else
                     {
@@ -278,24 +256,7 @@ public class Program
                        StaticData.gameEnvironmentHandler.assignedDevices.TryGetSingleDeviceFromRole(AssignedDevices.AssignedDeviceRole.RightFoot, out deviceID) &&
                        StaticData.gameEnvironmentHandler.TryGetDeviceByID(deviceID, out var rightFootDevice))
                     {
-                        rightFootDevice.tracking_RoleHandler.trackingSystem.Dof6PlusUseCurrentSampleAsReference();
-                        rightFootDevice.tracking_RoleHandler.trackingSystem.Start6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                        MasterLogger.Info("6DoF+ calibration started for Right Leg and Right Foot devices. Press enter to stop it");
-                        Console.ReadLine();
-                        MasterLogger.Info("Stopping 6DoF+ calibration...");
-                        _ = Task.Run(() => {
-                            try
-                            {
-                                rightFootDevice.tracking_RoleHandler.trackingSystem.StopAndProcess6DOFPlusCalibration(input.ToLower().EndsWith("d"));
-                                if (rightFootDevice.tracking_RoleHandler.trackingSystem.Get6DOFPlusCalibrationSampleCount() > 0)
-                                    rightFootDevice.tracking_RoleHandler.trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
-                                MasterLogger.Info("6DoF+ calibration completed for Right Leg and Right Foot devices.");
-                            }
-                            catch (Exception ex)
-                            {
-                                MasterLogger.Error($"6DoF+ calibration for Right Leg and Right Foot devices failed: {ex.Message}");
-                            }
-                        });
+                        Run6DOFPlusCalibrationFromConsole(rightFootDevice, "Right Leg and Right Foot", input.ToLower().EndsWith("d"));
                     }
                     else
                     {
@@ -436,6 +397,40 @@ public class Program
                 MasterLogger.Info($"Error: {err.Message}");
             }
         }
+    }
+
+    /// <summary>
+    /// The 6DoF+ console commands: samples are collected on the foot tracker until Enter is pressed, then
+    /// the fit is calculated, saved and applied. dFlag is the command's trailing "d", passed to both start
+    /// and stop.
+    /// </summary>
+    static void Run6DOFPlusCalibrationFromConsole(GameEnvironmentDevice footDevice, string devicesName, bool dFlag)
+    {
+        var trackingSystem = footDevice.tracking_RoleHandler.trackingSystem;
+        // The current sample is the right-angle reference the quick re-centering uses.
+        trackingSystem.Dof6PlusUseCurrentSampleAsReference();
+        trackingSystem.Start6DOFPlusCalibration(dFlag);
+        MasterLogger.Info($"6DoF+ calibration started for {devicesName} devices. Press enter to stop it");
+        // This blocks the command loop until Enter is pressed, so no other command
+        // can run while data is being collected.
+        Console.ReadLine();
+        MasterLogger.Info("Stopping 6DoF+ calibration...");
+        // Processing runs in the background, so the console is usable again right
+        // away. The completion message is logged only when that task finishes.
+        _ = Task.Run(() => {
+            try
+            {
+                trackingSystem.StopAndProcess6DOFPlusCalibration(dFlag);
+                // The fit is saved to the foot's results file and applied, unless no samples were there to fit.
+                if (trackingSystem.Get6DOFPlusCalibrationSampleCount() > 0)
+                    trackingSystem.CommitAndSaveCurrent6DOFPlusCalibration();
+                MasterLogger.Info($"6DoF+ calibration completed for {devicesName} devices.");
+            }
+            catch (Exception ex)
+            {
+                MasterLogger.Error($"6DoF+ calibration for {devicesName} devices failed: {ex.Message}");
+            }
+        });
     }
 
     /// <summary>
