@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -37,14 +36,6 @@ namespace CalnoNor.Tests
             public override void OnServerStatsReady(EndpointServerStats stats) { }
         }
 
-        static bool WaitFor(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(5))
-                Thread.Sleep(20);
-            return condition();
-        }
-
         static (TestServer, BasicEndpointClient) StartConnectedPair()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -56,7 +47,7 @@ namespace CalnoNor.Tests
             server.Start();
             var client = new BasicEndpointClient();
             client.Start(IPAddress.Loopback, port);
-            Assert.True(WaitFor(() => client.isConnected && server.GetAllActiveConnectionIDs().Any()));
+            Assert.True(SpinWait.SpinUntil(() => client.isConnected && server.GetAllActiveConnectionIDs().Any(), 5000));
             return (server, client);
         }
 
@@ -83,7 +74,7 @@ namespace CalnoNor.Tests
             {
                 client.SendData(Encoding.UTF8.GetBytes("hello"));
 
-                Assert.True(WaitFor(() => server.received.Contains("hello")));
+                Assert.True(SpinWait.SpinUntil(() => server.received.Contains("hello"), 5000));
             }
             finally { client.Stop(); server.Stop(); }
         }
@@ -96,7 +87,7 @@ namespace CalnoNor.Tests
             {
                 client.Stop();
 
-                Assert.True(WaitFor(() => server.disconnected));
+                Assert.True(SpinWait.SpinUntil(() => server.disconnected, 5000));
                 Assert.Empty(server.GetAllActiveConnectionIDs());
             }
             finally { server.Stop(); }

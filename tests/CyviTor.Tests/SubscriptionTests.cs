@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using CalnoNor;
 using CalnoNor.SubscriptionClient;
 using CyviTor.DataSubscription;
@@ -22,10 +21,7 @@ namespace CyviTor.Tests
             StaticData.subscriptionHandler.AddSubscribableObject(new SubscriptionInfo("dev/battery", ["dev", "battery", "7"], battery, DeviceHandler.Common, 7, new SubscribableDetailsAttribute()));
             StaticData.subscriptionHandler.AddSubscribableObject(new SubscriptionInfo("dev/pose", ["dev", "pose", "7"], new Subscribable<float[]>([1, 2, 3]), DeviceHandler.Common, 7, new SubscribableDetailsAttribute()));
 
-            var freePort = new TcpListener(IPAddress.Loopback, 0);
-            freePort.Start();
-            int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
-            freePort.Stop();
+            int port = TestMaster.FreePort();
 
             var server = new SubscriptionServer(IPAddress.Loopback, port);
             server.Start();
