@@ -59,5 +59,21 @@ namespace CyviTor.Tests
             // the device repeats the request: the master sends the same answer again
             Assert.Equal(first, SendRequest(7, 2));
         }
+
+        [Fact]
+        public void AWaitingRequestKeepsItsUIDWhileLaterRequestsGetTheirOwnAnswers()
+        {
+            StaticData.gameEnvironmentHandler.TryGetDeviceByID(DeviceID, out var tracker);
+            // the device leaves IDENTIFY unanswered
+            var waiting = Task.Run(() => tracker.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_IDENTIFY), out _, out _, out _, TimeSpan.FromSeconds(3)));
+            Thread.Sleep(200);
+
+            for (int i = 0; i < 32; i++)
+            {
+                Assert.True(tracker.SendMessageAndAwaitResponse(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_TEST_1, BitConverter.GetBytes(i)), out _, out _, out var answer, TimeSpan.FromSeconds(1)), $"request {i}");
+                Assert.Equal(BitConverter.GetBytes(i), answer.messageData.ToArray());
+            }
+            Assert.False(waiting.Result);
+        }
     }
 }

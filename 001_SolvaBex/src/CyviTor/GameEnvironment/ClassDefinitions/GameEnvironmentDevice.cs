@@ -492,18 +492,23 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
 
             for (int round = 0; round <= rounds; round++)
             {
-                // Request UIDs are 5 bits on the wire
-                byte requestUID = (byte)(Interlocked.Increment(ref lastRequestUID) & 0b0001_1111);
+                byte requestUID;
+                DeviceRequestACK_Listener listener = deviceACKListenerPool.Get();
+                lock (online_deviceACKListeners)
+                {
+                    // Request UIDs are 5 bits on the wire. A UID that a waiting request holds is skipped,
+                    // and while all 32 are held the request waits for one to be freed.
+                    do
+                    {
+                        while (online_deviceACKListeners.Count >= 32) Monitor.Wait(online_deviceACKListeners);
+                        requestUID = (byte)(++lastRequestUID & 0b0001_1111);
+                    } while (online_deviceACKListeners.Exists(p => p.MatchesRequest(requestUID)));
+                    listener.SetupNew(requestUID);
+                    online_deviceACKListeners.Add(listener);
+                }
 
                 var messageGroup = DeviceMessageGroup.CreateFromScratchWithACK(this.deviceID, requestUID, groupBuffer);
                 messageGroup.AddMessage(message);
-
-                DeviceRequestACK_Listener listener = deviceACKListenerPool.Get();
-                listener.SetupNew(requestUID);
-                lock (online_deviceACKListeners)
-                {
-                    online_deviceACKListeners.Add(listener);
-                }
 
                 try
                 {
@@ -524,6 +529,7 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
                     lock (online_deviceACKListeners)
                     {
                         online_deviceACKListeners.Remove(listener);
+                        Monitor.PulseAll(online_deviceACKListeners);
                     }
                     deviceACKListenerPool.Return(listener);
                 }
