@@ -1,4 +1,4 @@
-// Stand-in for the device hardware (trackers, hubs, emitters, dongles), which is not here: it talks to the master as a device does, over the device endpoint (TCP) or as a USB dongle (--usb-dongle, via the LibUsbDotNet loopback), sends the message groups typed on stdin, prints every group the master sends and answers its requests with RESPONSE OK.
+// Stand-in for the device hardware (trackers, hubs, emitters, dongles), which is not here: it talks to the master as a device does, over the device endpoint (TCP) or as a USB dongle (--usb-dongle, via the LibUsbDotNet loopback), sends the message groups typed on stdin, prints every group the master sends and answers its requests with RESPONSE OK (the networking stress test's requests with their computed answers).
 using System.Net;
 using System.Net.Sockets;
 using CalnoNor.EndpointNetworking;
@@ -78,18 +78,74 @@ namespace DeviceStandIn
             Console.WriteLine($"<- dev {group.deviceID}" + (group.responseNeeded ? $" needs response uid {group.requestUID}" : ""));
             var messages = group.GetMessages();
             DeviceMessageGroup.Message message = default;
+            byte[] stressTestRequest = null;
             while (messages.GetNext(ref message))
             {
                 Console.WriteLine($"   {(DeviceMessageType)message.messageType} ({message.messageSize}): {BitConverter.ToString(message.messageData.ToArray()).Replace('-', ' ')}");
+                if (message.messageType == (byte)DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST)
+                    stressTestRequest = message.messageData.ToArray();
             }
 
             if (group.responseNeeded)
             {
-                // DeviceResponseMesage byte: bits 0-4 the request UID, bit 5 containsMessage (0), bits 6-7 the code.
-                byte response = (byte)((group.requestUID & 0b0001_1111) | ((int)DeviceResponseCode.OK << 6));
-                send(BuildGroup(group.deviceID, false, 0, DeviceMessageType.RESPONSE, [response]));
+                byte[] answer = stressTestRequest == null ? null : AnswerStressTest(group.deviceID, stressTestRequest);
+                // DeviceResponseMesage byte: bits 0-4 the request UID, bit 5 containsMessage, bits 6-7 the code.
+                byte response = (byte)((group.requestUID & 0b0001_1111) | (answer != null ? 0b0010_0000 : 0) | ((int)DeviceResponseCode.OK << 6));
+                Span<byte> buffer = stackalloc byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE];
+                DeviceMessageGroup responseGroup = DeviceMessageGroup.CreateFromScratch(group.deviceID, buffer);
+                responseGroup.AddMessage(new DeviceMessageGroup.Message(DeviceMessageType.RESPONSE, new byte[] { response }));
+                if (answer != null)
+                    responseGroup.AddMessage(new DeviceMessageGroup.Message(DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST, answer));
+                send(responseGroup.AsSpan().ToArray());
                 Console.WriteLine($"-> RESPONSE OK uid {group.requestUID}");
             }
+        }
+
+        /// <summary>
+        /// A device's side of the master's networking stress test (NetworkingStressTests). ECHO [0][length][echo type][data]
+        /// is answered with [0][length][echo type] and the echoed data, their ushort sum (length 2) or the bytes 0, 1, 2, …;
+        /// MESSAGE_SPAM_START [1][size][u32 interval µs][u32 duration µs][u32 burst count][u32 start delay µs] starts sending
+        /// [2][u32 uid][u8 size][u16 sum of the data + uid][size data bytes] and has no answer message.
+        /// </summary>
+        private static byte[] AnswerStressTest(uint deviceID, byte[] request)
+        {
+            if (request[0] == 1)
+            {
+                StartMessageSpam(deviceID, request[1], BitConverter.ToUInt32(request, 2), BitConverter.ToUInt32(request, 6), BitConverter.ToUInt32(request, 10), BitConverter.ToUInt32(request, 14));
+                return null;
+            }
+
+            byte length = request[1], echoType = request[2];
+            byte[] data = echoType switch
+            {
+                0 => request[3..(3 + length)],
+                1 => BitConverter.GetBytes((ushort)request.Skip(3).Take(length).Sum(b => b)),
+                _ => Enumerable.Range(0, length).Select(i => (byte)i).ToArray(),
+            };
+            return [0, (byte)data.Length, echoType, .. data];
+        }
+
+        private static void StartMessageSpam(uint deviceID, byte size, uint intervalMicroseconds, uint durationMicroseconds, uint burstCount, uint startDelayMicroseconds)
+        {
+            new Thread(() =>
+            {
+                Thread.Sleep(TimeSpan.FromMicroseconds(startDelayMicroseconds));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                uint uid = 0;
+                // Bursts are due every interval from the start, so a late burst does not delay the next ones.
+                for (long due = 0; due < durationMicroseconds; due += intervalMicroseconds)
+                {
+                    TimeSpan wait = TimeSpan.FromMicroseconds(due) - clock.Elapsed;
+                    if (wait > TimeSpan.Zero)
+                        Thread.Sleep(wait);
+                    for (int i = 0; i < burstCount; i++, uid++)
+                    {
+                        byte[] data = Enumerable.Range(0, size).Select(b => (byte)(b + uid)).ToArray();
+                        ushort checksum = (ushort)(data.Sum(b => b) + (uid & 0xffff));
+                        send(BuildGroup(deviceID, false, 0, DeviceMessageType.DCH_MESSAGE_TYPE_STRESSTEST_REQUEST, [2, .. BitConverter.GetBytes(uid), size, .. BitConverter.GetBytes(checksum), .. data]));
+                    }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         // As the master's LocalUSBConnmunicationService: 16-bit wrapping sum of the length, every byte and 0xB831.

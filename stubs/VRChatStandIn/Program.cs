@@ -27,6 +27,7 @@ namespace VRChatStandIn
             IDisposable announcement = VRC.OSCQuery.OSCQueryService.Announce(name, port);
             // The announcement is a file: withdraw it on Ctrl+C, SIGTERM or normal exit.
             AppDomain.CurrentDomain.ProcessExit += (_, _) => announcement.Dispose();
+            using var sigterm = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => announcement.Dispose());
             Console.CancelKeyPress += (_, e) =>
             {
                 announcement.Dispose();
