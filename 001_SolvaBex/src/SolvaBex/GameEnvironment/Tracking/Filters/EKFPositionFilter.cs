@@ -89,6 +89,7 @@ public class EKFPositionFilter<T> where T : KalmanGainEstimatorBase
     public FrictionRelaxer frictionRelaxer;
 
     Vector3 frictionAveragerMeasurement = new(0f);
+    Vector3 frictionAveragerRewound = new(0f);
     public T gainEstimator;
 
     public EKFPositionFilter(Vector3 initialValue, FrictionRelaxer _frictionRelaxer, TrackingAlgorithmSettings settings, T _gainEstimator, uint _loggingDeviceID)
@@ -176,11 +177,13 @@ public class EKFPositionFilter<T> where T : KalmanGainEstimatorBase
         float newTimeSeconds = -(float)state.dt.TotalSeconds * amountToTravelPerOne;
 
         // frictionAveragerMeasurement is rewound by the same motion so it refers to the same
-        // instant as Xpos. Its own velocity copy is thrown away afterwards. UndoTimeTravel only
-        // replays Xpos and Xvel, so this averager stays at the rewound time.
+        // instant as Xpos. Its own velocity copy is thrown away afterwards. The distance it was
+        // rewound is kept, so UndoTimeTravel moves it forward by exactly that distance.
         var frictionVel = Xvel;
+        var frictionAveragerBeforeStep = frictionAveragerMeasurement;
         DoKinematicsStep(ref Xpos, ref Xvel, state, accelAtIntegrationStart, newTimeSeconds);
         DoKinematicsStep(ref frictionAveragerMeasurement, ref frictionVel, state, accelAtIntegrationStart, newTimeSeconds);
+        frictionAveragerRewound += frictionAveragerMeasurement - frictionAveragerBeforeStep;
 
         CurrentStateTimestamp = state.timestamp;
     }
@@ -396,7 +399,7 @@ public class EKFPositionFilter<T> where T : KalmanGainEstimatorBase
 
             // While interpolation is banned the output jumps straight to the corrected position.
             // Otherwise the jump Xpos - xOld is stored so GetPositionOutput can ease it in.
-            if (DualTimestamp.SystemFromTo(interpolationBannedUntil, CurrentStateTimestamp).TotalSeconds > 0)
+            if (DualTimestamp.SystemFromTo(interpolationBannedUntil, CurrentStateTimestamp).TotalSeconds < 0)
             {
                 deltaXPosInLastMagneticCorrection = Vector3.Zero;
             }
@@ -1022,6 +1025,8 @@ public class EKFPositionFilter<T> where T : KalmanGainEstimatorBase
             return;
         }
 
+        frictionAveragerMeasurement -= frictionAveragerRewound;
+        frictionAveragerRewound = Vector3.Zero;
         while (positionKalmanTimeTravelStatesTravelled.Count() > 0)
         {
             var stateToReverse = positionKalmanTimeTravelStatesTravelled[0];//this one was travelled last, so goes first
@@ -1057,7 +1062,8 @@ public class EKFPositionFilter<T> where T : KalmanGainEstimatorBase
 
                     if (afterInterpolationBan.TotalSeconds >= 0)//interpolation is allowed
                     {
-                        TimeSpan timeSincePreviousMagnetic = DualTimestamp.DeviceFromTo(previousMagneticTimestamp, CurrentStateTimestamp) + prediction_TimeSpan;
+                        // CurrentStateTimestamp already includes the prediction.
+                        TimeSpan timeSincePreviousMagnetic = DualTimestamp.DeviceFromTo(previousMagneticTimestamp, CurrentStateTimestamp);
                         float castedTimeSincePreviousMagnetic = (float)Math.Clamp(timeSincePreviousMagnetic.TotalSeconds, 0, trackingAlgorithmSettings.outputCorrectionInterpolationTime.TotalSeconds);
                         deltaPosToCorrectPositionInterpolation = deltaXPosInLastMagneticCorrection * (float)(((trackingAlgorithmSettings.outputCorrectionInterpolationTime.TotalSeconds - castedTimeSincePreviousMagnetic) / (float)trackingAlgorithmSettings.outputCorrectionInterpolationTime.TotalSeconds));
                     }

@@ -379,9 +379,9 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
                     
                     if (applyCorrectionInterpolation && DualTimestamp.IsDeviceTimeComparisonSafe(previousMagneticTimestamp, CurrentStateTimestamp))
                     {
-                        // Includes the prediction, so a look-ahead output also sees the fade as
-                        // further along.
-                        TimeSpan timeFromLastCorrection = DualTimestamp.DeviceFromTo(previousMagneticTimestamp, CurrentStateTimestamp) + prediction_TimeSpan;
+                        // CurrentStateTimestamp already includes the prediction, so a look-ahead
+                        // output also sees the fade as further along.
+                        TimeSpan timeFromLastCorrection = DualTimestamp.DeviceFromTo(previousMagneticTimestamp, CurrentStateTimestamp);
                         
                         float timeFromLastCorrectionClampedLeft = (float)Math.Clamp(timeFromLastCorrection.TotalSeconds, 0, trackingAlgorithmSettings.outputCorrectionInterpolationTime.TotalSeconds);
                         // Fade weight = (T - elapsed)/T. It is 1 right after a correction, so the
@@ -432,24 +432,22 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
         {
             madwickRotation = Quaternion.Identity;
 
-            // With no samples yet, a manual reference set less than 500 ms earlier is used
-            // instead.
-            if (stateBuffer.Count() == 0)
-            {
-                //We never had a state before, return immidiently
-                TimeSpan timeFromLastManualReferenceRotation = DualTimestamp.SystemFromTo(lastManualReferenceRotationTimestamp, prediction_DualTimeStamp);
-                if (timeFromLastManualReferenceRotation.TotalMilliseconds < 500)
-                {
-                    madwickRotation = lastManualReferenceRotation;
-                    return true;
-                }
-                return false;
-            }
-            
-            
-            // The empty check above runs before this lock is taken.
             lock (this)
             {
+                // With no samples yet, a manual reference set less than 500 ms earlier is used
+                // instead.
+                if (stateBuffer.Count() == 0)
+                {
+                    //We never had a state before, return immidiently
+                    TimeSpan timeFromLastManualReferenceRotation = DualTimestamp.SystemFromTo(lastManualReferenceRotationTimestamp, prediction_DualTimeStamp);
+                    if (timeFromLastManualReferenceRotation.TotalMilliseconds < 500)
+                    {
+                        madwickRotation = lastManualReferenceRotation;
+                        return true;
+                    }
+                    return false;
+                }
+
                 if (!DualTimestamp.IsDeviceTimeComparisonSafe(CurrentStateTimestamp, prediction_DualTimeStamp) || !DualTimestamp.IsDeviceTimeComparisonSafe(stateBuffer.Back().timestamp, prediction_DualTimeStamp))
                 {
                     //We are not comparable, so the timestamp is too far away from our states
@@ -556,13 +554,15 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters {
         private DualTimestamp lastManualReferenceRotationTimestamp = new DualTimestamp(0);
         private Quaternion lastManualReferenceRotation = Quaternion.Identity;
         /// <summary>
-        /// Feeds only the empty-buffer path of TryGetMadwickEstimationAtTimestamp. This method does
-        /// not take the lock.
+        /// Feeds only the empty-buffer path of TryGetMadwickEstimationAtTimestamp.
         /// </summary>
         public void SetReferenceRotationManually(Quaternion rotation)
         {
-            lastManualReferenceRotation = rotation;
-            lastManualReferenceRotationTimestamp = DualTimestamp.Now();
+            lock (this)
+            {
+                lastManualReferenceRotation = rotation;
+                lastManualReferenceRotationTimestamp = DualTimestamp.Now();
+            }
         }
     }
 }

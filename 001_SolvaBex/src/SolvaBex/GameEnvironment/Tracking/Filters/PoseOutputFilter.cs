@@ -283,7 +283,7 @@ namespace SolvaBex.GameEnvironment.Tracking.Filters
 
         void ApplyAntiFeetClipping(Pose workingPose, ref Vector3 currentVelocity)
         {
-            float correctedFloorHeight = floorHeight + StaticData.gameEnvironmentHandler.gameEnvironmentSettings.floorGuardOffsetMM;
+            float correctedFloorHeight = floorHeight + StaticData.gameEnvironmentHandler.gameEnvironmentSettings.floorGuardOffsetMM / 1000f;
 
             if (workingPose.position.Y < correctedFloorHeight)
             {
