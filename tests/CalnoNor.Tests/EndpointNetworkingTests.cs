@@ -19,8 +19,9 @@ namespace CalnoNor.Tests
         {
             public readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
             public volatile bool disconnected;
+            public readonly int port;
 
-            public TestServer(int port) : base(IPAddress.Loopback, port) { }
+            public TestServer(int port) : base(IPAddress.Loopback, port) { this.port = port; }
 
             public override EndpointConnectionRequestResult HandleRequest(long internalEndpointID, int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
             {
@@ -91,6 +92,68 @@ namespace CalnoNor.Tests
                 Assert.Empty(server.GetAllActiveConnectionIDs());
             }
             finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void ServerCloseEndsConnectionOnClient()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                server.CloseConnection(server.GetAllActiveConnectionIDs().Single(), "Test close");
+
+                Assert.True(SpinWait.SpinUntil(() => !client.isConnected, 2000));
+            }
+            finally { client.Stop(); server.Stop(); }
+        }
+
+        [Fact]
+        public void EmptyDataFrameIsDeliveredWithoutMoreBytes()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                using var peer = new TcpClient();
+                peer.Connect(IPAddress.Loopback, server.port);
+                byte[] frame = new byte[16];
+                int frameLength = new EndpointMessage(EndpointConnectionMessageType.Data, ReadOnlySpan<byte>.Empty).Serialize(frame);
+                peer.GetStream().Write(frame, 0, frameLength);
+
+                Assert.True(SpinWait.SpinUntil(() => server.received.Contains(""), 3000));
+            }
+            finally { client.Stop(); server.Stop(); }
+        }
+
+        [Fact]
+        public void PeerThatAnswersNoPingsIsDroppedAndAnsweringPeerStays()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                long answeringID = server.GetAllActiveConnectionIDs().Single();
+                // This peer keeps its socket open but never answers the server's pings.
+                using var silentPeer = new TcpClient();
+                silentPeer.Connect(IPAddress.Loopback, server.port);
+                Assert.True(SpinWait.SpinUntil(() => server.GetAllActiveConnectionIDs().Count() == 2, 5000));
+
+                Assert.True(SpinWait.SpinUntil(() => server.disconnected, 10000));
+                Assert.Equal(new[] { answeringID }, server.GetAllActiveConnectionIDs());
+                Assert.True(client.isConnected);
+            }
+            finally { client.Stop(); server.Stop(); }
+        }
+
+        [Fact]
+        public void StartAgainWithSameAddressKeepsConnection()
+        {
+            var (server, client) = StartConnectedPair();
+            try
+            {
+                client.Start(IPAddress.Parse("127.0.0.1"), server.port);
+
+                Assert.True(client.isConnected);
+            }
+            finally { client.Stop(); server.Stop(); }
         }
     }
 }

@@ -63,7 +63,7 @@ namespace CalnoNor.EndpointNetworking
         {
             if (initialized)
             {
-                bool forceReconnect = this.iPAddress != iPAddress || this.port != port;
+                bool forceReconnect = !Equals(this.iPAddress, iPAddress) || this.port != port;
 
                 UpdateEndpoint(iPAddress, port, forceReconnect);
                 return;
@@ -85,6 +85,7 @@ namespace CalnoNor.EndpointNetworking
                 {
                     clientConnection?.TryCloseAndCleanup("Normal stop");
                     clientConnection = null;
+                    OnDisconnected("Normal stop");
                 }
                 catch { }
             }
@@ -107,7 +108,15 @@ namespace CalnoNor.EndpointNetworking
                         }
                         clientConnection = null;
                         var tcpClient = new TcpClient();
-                        tcpClient.Connect(iPAddress, port);
+                        try
+                        {
+                            tcpClient.Connect(iPAddress, port);
+                        }
+                        catch
+                        {
+                            tcpClient.Dispose();
+                            throw;
+                        }
                         clientConnection = new ClientEndpointConnection(tcpClient, this, maxEndpointPayloadSize);
 
                         OnConnected();
@@ -142,17 +151,19 @@ namespace CalnoNor.EndpointNetworking
 
         public void SendData(Span<byte> payload)
         {
-            if (clientConnection != null && !shouldStop)
+            var connection = clientConnection;
+            if (connection != null && !shouldStop)
             {
-                clientConnection.SendMessage(new EndpointMessage(EndpointConnectionMessageType.Data, payload));
+                connection.SendMessage(new EndpointMessage(EndpointConnectionMessageType.Data, payload));
             }
         }
 
         public EndpointConnectionRequestResult SendRequest(Span<byte> payload, ref Span<byte> responsePayload, TimeSpan timeout)
         {
-            if (clientConnection != null && !shouldStop)
+            var connection = clientConnection;
+            if (connection != null && !shouldStop)
             {
-                return clientConnection.SendRequest(payload, timeout, ref responsePayload);
+                return connection.SendRequest(payload, timeout, ref responsePayload);
             }
             else
             {
@@ -166,8 +177,11 @@ namespace CalnoNor.EndpointNetworking
             this.shouldStop = true;
             try
             {
-                clientConnection?.TryCloseAndCleanup("Normal stop");
+                var connection = clientConnection;
+                connection?.TryCloseAndCleanup("Normal stop");
                 clientConnection = null;
+                if (connection != null)
+                    OnDisconnected("Normal stop");
             }
             catch { }
         }

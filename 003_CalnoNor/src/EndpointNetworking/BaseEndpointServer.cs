@@ -259,10 +259,9 @@ namespace CalnoNor.EndpointNetworking
                     }
                     if(connectedDevices > 0)
                     {
+                        // Latency is averaged per device; bytes and packets are summed over all
+                        // devices.
                         totalLatency /= connectedDevices;
-                        // Bytes are averaged per device, but packets are summed, so
-                        // totalBPerSecond is a per-device figure.
-                        totalBytes /= connectedDevices;
                     }
                     stats.averageLatency = totalLatency;
                     // Example: 3000 bytes read over 1.5 s gives 2000 B/s.

@@ -246,7 +246,8 @@ namespace CalnoNor.EndpointNetworking
                             case EndpointReadState.WaitingForPayload:
                                 int remainingBytesInPayload = currentMessageLength - currentLengthInPayload;
                                 int availableBytes = totalBytes - localPtr;
-                                if (availableBytes == 0)
+                                // A frame with an empty payload is complete without more bytes.
+                                if (availableBytes == 0 && remainingBytesInPayload > 0)
                                 {
                                     exitCondition = true;
                                     continue;
