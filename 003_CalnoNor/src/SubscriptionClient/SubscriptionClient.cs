@@ -202,7 +202,7 @@ namespace CalnoNor.SubscriptionClient
                             }
                             byte[] copiedPayload = delayedEventsArrayPool.Rent(realPayload.Length);
                             realPayload.CopyTo(copiedPayload);
-                            pendingDelayedEvents.Enqueue((callbacks[i].Item1, subscriptionName, copiedPayload.AsMemory(0, realPayload.Length), copiedPayload));
+                            pendingDelayedEvents.Enqueue((callbacksSnapshot[i].Item1, subscriptionName, copiedPayload.AsMemory(0, realPayload.Length), copiedPayload));
                             NewSubscriptionOnQueue?.Invoke();
                         }
                     }
@@ -260,9 +260,9 @@ namespace CalnoNor.SubscriptionClient
             }
             Action<string, Memory<byte>> func = (subscriptionNameCallback, obj) =>
             {
-                T realObj = MessagePackSerializer.Deserialize<T>(obj, ContractlessStandardResolver.Options);
                 try
                 {
+                    T realObj = MessagePackSerializer.Deserialize<T>(obj, ContractlessStandardResolver.Options);
                     callback(realObj);
                 }
                 catch (Exception e)
@@ -324,9 +324,9 @@ namespace CalnoNor.SubscriptionClient
             }
             Action<string, Memory<byte>> func = (subscriptionNameCallback, obj) =>
             {
-                string jsonRepresentation = MessagePackSerializer.ConvertToJson(obj);
                 try
                 {
+                    string jsonRepresentation = MessagePackSerializer.ConvertToJson(obj);
                     ephemeralCallback(subscriptionName, jsonRepresentation);
                 }
                 catch (Exception e)

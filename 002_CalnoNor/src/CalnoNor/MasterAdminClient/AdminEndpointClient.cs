@@ -373,6 +373,10 @@ namespace CalnoNor.MasterAdminClient
             {
                 throw new Exception("Request failed with status: " + requestResult);
             }
+            if (deviceResponseCode != DeviceResponseCode.OK)
+            {
+                throw new Exception("Device response code was not OK: " + deviceResponseCode);
+            }
         }
 
         /// <summary>

@@ -300,7 +300,7 @@ namespace CalnoNor.MasterAdminClient
             Console.WriteLine("OTA file sent. Sending end OTA message...");
 
             //Compute sha256 of the OTA data:
-            var crypt = System.Security.Cryptography.SHA256.Create();
+            using var crypt = System.Security.Cryptography.SHA256.Create();
             var hash = crypt.ComputeHash(OTAdata.ToArray());
 
             byte[] data = new byte[hash.Length + 1];
