@@ -101,9 +101,55 @@ namespace CyviTor.Tests
                 }, 3000);
 
                 Assert.All(channels, c => Assert.Equal(1, c[0]));
+                // Channel 0 stands for RF off
+                Assert.All(channels, c => Assert.NotEqual(0, c[1]));
                 Assert.NotEqual(channels[0][1], channels[1][1]);
                 Assert.Equal(new uint[] { 201, 202, 203, 204, 205 }, lists.SelectMany(l => l).Order());
                 Assert.InRange(Math.Abs(lists[0].Length - lists[1].Length), 0, 1);
+            }
+            finally
+            {
+                hubs.Stop();
+                StaticData.deviceEndpointServer.Stop();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ASecondHubOnTheSameManualChannelMovesToAChannelOfItsRegion()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            uint[] hubIDs = [111, 112];
+            // Both on the top channel of the world region, Japan-only channels not allowed
+            var manual17 = new Dictionary<string, string> { ["RFChannelSettings"] = "{\"forceManualChannel\":true,\"manualChannel\":17}" };
+            List<SetupDefDevice> devices = hubIDs.Select(id => new SetupDefDevice { id = id, name = "hub" + id, type = DeviceType.HUB, settingsStorage = manual17 }).ToList();
+            int port = TestMaster.FreePort();
+            TestMaster.Create(folder, JsonConvert.SerializeObject(new SetupDefinition { devices = devices }), port);
+            StaticData.deviceEndpointServer.Start();
+            var hubs = new HubStandIn();
+            try
+            {
+                hubs.Start(IPAddress.Loopback, port);
+                Assert.True(SpinWait.SpinUntil(() => hubs.isConnected, 3000));
+                foreach (uint hub in hubIDs)
+                {
+                    hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
+                    hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
+                }
+                Assert.True(SpinWait.SpinUntil(() => hubIDs.All(h => hubs.lastReceived.ContainsKey((h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_CHANNEL))), 4000));
+
+                StaticData.RFGlobalController.RecalculateAllHUBStuff();
+
+                byte[][] channels = [];
+                SpinWait.SpinUntil(() =>
+                {
+                    channels = hubIDs.Select(h => hubs.lastReceived[(h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_CHANNEL)]).ToArray();
+                    // Until the recalculation each hub has its session's first channel message, channel 0
+                    return channels.All(c => c[0] == 1 && c[1] != 0) && channels[0][1] != channels[1][1];
+                }, 3000);
+
+                Assert.Contains(channels, c => c[1] == 17);
+                Assert.All(channels, c => Assert.False(StaticData.RFGlobalController.IsChannelForbidden(c[1], false), $"channel {c[1]}"));
             }
             finally
             {
@@ -123,6 +169,8 @@ namespace CyviTor.Tests
             Environment.CurrentDirectory = folder;
             try
             {
+                // A warning still going when the recording starts is written once, under its own device
+                LogRepeatableWarning(8, MasterLoggerRepeatableWarningType.MagReceiver_NoTXOnlineOnRXData);
                 StaticData.demoLogger.StartDemoRecording();
                 Info("demo text", "test");
                 LogEvent(7, MasterLoggerEventType.ButtonPress);
@@ -153,6 +201,7 @@ namespace CyviTor.Tests
             Assert.Contains(records, r => r.type == DemoLogger.DemoLogType.Text && Encoding.UTF8.GetString(r.body).EndsWith("demo text"));
             Assert.Contains(records, r => r.type == DemoLogger.DemoLogType.EventHappened && r.device == 7 && BitConverter.ToInt32(r.body) == (int)MasterLoggerEventType.ButtonPress);
             Assert.Contains(records, r => r.type == DemoLogger.DemoLogType.WarningStarted && r.device == 7 && BitConverter.ToInt32(r.body) == (int)MasterLoggerRepeatableWarningType.MagReceiver_NoTXOnlineOnRXData);
+            Assert.Single(records, r => r.type == DemoLogger.DemoLogType.WarningStarted && r.device == 8);
         }
     }
 }

@@ -38,6 +38,8 @@ namespace SolvaBex.Logger
         }
 
         private BinaryWriter _writer;
+        // Guards _writer and isRecording; the writer itself is nulled on stop, so it cannot be the lock.
+        private readonly object writerLock = new object();
         private bool isRecording = false;
 
         public void StartDemoRecording()
@@ -50,7 +52,7 @@ namespace SolvaBex.Logger
 
             _writer = new BinaryWriter(new GZipStream(new FileStream("demo.dat", FileMode.Create), CompressionMode.Compress));
 
-            lock(_writer)
+            lock (writerLock)
             {
                 isRecording = true;
                 WriteStopwatchFrequency();
@@ -91,7 +93,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -127,7 +129,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -273,7 +275,7 @@ namespace SolvaBex.Logger
                 return;
             }
 
-            lock (writer)
+            lock (writerLock)
             {
                 AddHomeState();
                 AddDeviceStates();
@@ -294,7 +296,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return false;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 return WantToAcceptSubscription(subscription.deviceID, subscription.subscriptionName);
             }
@@ -334,7 +336,7 @@ namespace SolvaBex.Logger
             var adminServer = CyviTor.StaticData.adminServer;
             var homeState = adminServer.GetHomeState();
             var homeStateStr = JsonConvert.SerializeObject(homeState, Formatting.None);
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -365,7 +367,7 @@ namespace SolvaBex.Logger
             var adminServer = CyviTor.StaticData.adminServer;
             var deviceViewerState = adminServer.GetDeviceViewerState(deviceID);
             var deviceViewerStateStr = JsonConvert.SerializeObject(deviceViewerState, Formatting.None);
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -393,7 +395,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -411,7 +413,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -429,7 +431,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;
@@ -448,7 +450,7 @@ namespace SolvaBex.Logger
             if (!isRecording)
                 return;
 
-            lock (_writer)
+            lock (writerLock)
             {
                 if (!isRecording)
                     return;

@@ -23,14 +23,16 @@ namespace  SolvaBex.DeviceCommunication.RoleHandlers
 
 
         /// <summary>
-        /// Returns the role given by the class's DeviceRoleAttribute.
+        /// Returns the role given by the class's DeviceRoleAttribute. A class with several roles
+        /// returns the one its device holds this handler under, else its first role.
         /// </summary>
         /// <exception cref="InvalidDataException"></exception>
         public CalnoNor.DeviceHandler GetRole()
         {
-            // Looked up on the runtime type, so the decorator on the concrete handler class is
+            // Looked up on the runtime type, so the decorators on the concrete handler class are
             // used.
-            return (GetType().GetCustomAttribute<DeviceRoleAttribute>() ?? throw new InvalidDataException($"A class deriving from DeviceRoleHandler does not have a DeviceRoleAttribute decorator!")).role;
+            var attributes = GetType().GetCustomAttributes<DeviceRoleAttribute>();
+            return (attributes.FirstOrDefault(p => device?.hanlderByRole?.GetValueOrDefault(p.role) == this) ?? attributes.FirstOrDefault() ?? throw new InvalidDataException($"A class deriving from DeviceRoleHandler does not have a DeviceRoleAttribute decorator!")).role;
         }
 
         /// <summary>

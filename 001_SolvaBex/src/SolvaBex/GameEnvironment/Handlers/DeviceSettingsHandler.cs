@@ -298,21 +298,31 @@ namespace SolvaBex.GameEnvironment.Handlers
                             try
                             {
                                 // Remote replies are in the compact text format, not JSON. A parse
-                                // failure is only logged, and the request is still marked
-                                // complete.
+                                // failure is logged and the request is marked errored.
                                 DeserializeMasterObjectIntoSubscription(newData, request.objectInfo);
                             }
                             catch (Exception ex)
                             {
                                 MasterLogger.Error($"Failed to deserialize setting value for {request.objectInfo.subscriptionPath} on device {request.objectInfo.deviceID}. Exception: {ex}", "SettingsRequestWorker");
+                                MarkAsErrored(request, device);
+                                continue;
                             }
                         }
                         else
                         {
-                            // Local storage holds JSON, so the current object is populated in
-                            // place, which needs a non-null current value.
-                            UpdateMasterObjectWithJSON(newData, request.objectInfo);
-                            request.objectInfo.underlyingObject.SubmitChanges();
+                            // Local storage holds JSON. As in SetSubscriptionValueAndSaveSettingFromJSON,
+                            // value types, strings and arrays are replaced, and other objects are
+                            // populated in place, which needs a non-null current value.
+                            var currentType = request.objectInfo.underlyingObject.GetValue()?.GetType();
+                            if (currentType != null && (currentType.IsValueType || currentType == typeof(string) || currentType.IsArray))
+                            {
+                                request.objectInfo.underlyingObject.SubmitChanges(DeserializeMasterObjectFromJSON(newData, request.objectInfo));
+                            }
+                            else
+                            {
+                                UpdateMasterObjectWithJSON(newData, request.objectInfo);
+                                request.objectInfo.underlyingObject.SubmitChanges();
+                            }
                         }
 
                         MasterLogger.Info($"Setting {request.objectInfo.subscriptionPath} on device {request.objectInfo.deviceID} was updated with value {newData}", "SettingsRequestWorker");

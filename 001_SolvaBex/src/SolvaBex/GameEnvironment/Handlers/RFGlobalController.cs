@@ -17,7 +17,8 @@ namespace SolvaBex.GameEnvironment.Handlers
     public class RFGlobalController
     {
         public static readonly int[] ADVERTISING_CHANNELS = { 1, 6, 15 };
-        public static readonly int[] FORBIDDEN_CHANNELS = { 1 };
+        // Channel 0 stands for RF turned off, so no hub is given it as a channel
+        public static readonly int[] FORBIDDEN_CHANNELS = { 0, 1 };
 
         public const int MAX_RF_DEVICES_PER_HUB = 10;
         public const int MAX_RF_DEVICES_PER_HUB_TO_IGNORE_EVENING_OUT = 4;
@@ -84,8 +85,8 @@ namespace SolvaBex.GameEnvironment.Handlers
 
         public bool IsChannelForbidden(int channel, bool isJapanAllowed)
         {
-            // A channel is forbidden if it is listed in FORBIDDEN_CHANNELS or lies above the
-            // regional end: 17 normally, 20 when Japan-only channels are allowed.
+            // A channel is forbidden if it is listed in FORBIDDEN_CHANNELS (0, RF off, among them) or
+            // lies above the regional end: 17 normally, 20 when Japan-only channels are allowed.
             return FORBIDDEN_CHANNELS.Contains(channel) || channel > GetChannelEndDependingOnRegulatoryData(isJapanAllowed);
         }
 
@@ -341,12 +342,12 @@ namespace SolvaBex.GameEnvironment.Handlers
                     {
                         byte channelSelected = RFChannelSettings.Value.manualChannel;
                         // If the manual channel is taken, the search moves upward and wraps to 0
-                        // after the last channel. The first search skips used and advertising
-                        // channels.
+                        // after the last channel. The first search skips used, advertising and
+                        // forbidden channels.
                         if (channelsUsed[channelSelected])
                         {
                             channelSelected = (byte)((channelSelected + 1) % CHANNEL_COUNT_MAX);
-                            while (channelsUsed[channelSelected] || IsChannelForAdvertising(channelSelected))
+                            while (channelsUsed[channelSelected] || IsChannelForAdvertising(channelSelected) || IsChannelForbidden(channelSelected, hubHandler.RFChannelSettings.Value.allowJapanOnlyChannels))
                             {
                                 channelSelected++;
                                 if (channelSelected >= CHANNEL_COUNT_MAX)

@@ -23,8 +23,9 @@ public class RemoteLogging
         if (!enabledRemoteLoggers.ContainsKey(deviceID))
             return;
 
-        if (!logsAvailable.ContainsKey(deviceID))
-            logsAvailable.TryAdd(deviceID, new ConcurrentQueue<LogLine>());
+        // Taken once, so a StopDeviceLogging on another thread cannot remove it between a check
+        // and a lookup.
+        var deviceLogs = logsAvailable.GetOrAdd(deviceID, _ => new ConcurrentQueue<LogLine>());
 
         // Pooled instances are reused, so every field that is read later must be overwritten here.
         var logLine = logLinePool.Get();
@@ -44,21 +45,18 @@ public class RemoteLogging
         // to 255 bytes, which gives 255 chars.
         logLine.messageLengthChars = System.Text.Encoding.UTF8.GetChars(data.Slice(0, byteCount), logLine.messageBuffer);
 
-        lock (logsAvailable[deviceID])
-            logsAvailable[deviceID].Enqueue(logLine);
+        lock (deviceLogs)
+            deviceLogs.Enqueue(logLine);
     }
 
     public void KeepDeviceLoggingEnabled(uint deviceID, LogLine.LogLevel minLogLevel, TimeSpan duration)
     {
         CyviTor.MasterLogger.Debug($"KeepDeviceLoggingEnabled: {deviceID} {minLogLevel} {duration}", "KeepDeviceLoggingEnabled");
         // Ensure that the device is in the enabledRemoteLoggers dictionary, and set / update it.
-        if (!enabledRemoteLoggers.TryGetValue(deviceID, out var existingEntry))
-        {
-            existingEntry = new();
-            enabledRemoteLoggers[deviceID] = existingEntry;
-        }
-        existingEntry.minLogLevel = minLogLevel;
-        existingEntry.enabledUntil = DateTime.UtcNow + duration;
+        // A new entry replaces the old one, so the keep-alive thread's removal of an expired
+        // entry (by key and entry) cannot drop this extension.
+        enabledRemoteLoggers.TryGetValue(deviceID, out var existingEntry);
+        enabledRemoteLoggers[deviceID] = new() { minLogLevel = minLogLevel, enabledUntil = DateTime.UtcNow + duration, lastTimeKeepAliveSent = existingEntry?.lastTimeKeepAliveSent ?? default };
     }
 
     void RemoteLoggerKeepAliveThread()
@@ -73,7 +71,7 @@ public class RemoteLogging
                     // device are then ignored by AddLogLine.
                     if (pair.Value.enabledUntil < DateTime.UtcNow)
                     {
-                        enabledRemoteLoggers.TryRemove(pair.Key, out _);
+                        enabledRemoteLoggers.TryRemove(pair);
                         continue;
                     }
 

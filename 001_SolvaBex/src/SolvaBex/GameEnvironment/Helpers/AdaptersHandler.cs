@@ -31,6 +31,9 @@ namespace SolvaBex.GameEnvironment.Helpers
             if (!reload)
             {
                 HMDadapterFiles.Clear();
+                HMDadapterFiles_ReducedINFO_UIONLY.Clear();
+                ControllerAdapterFiles.Clear();
+                ControllerAdapterFiles_ReducedINFO_UIONLY.Clear();
                 HMDadapterFiles.Add(NONE_ADAPTER_GUID, new FPAdapterDefinitionFile()
                 {
                     id = NONE_ADAPTER_GUID,
@@ -53,9 +56,9 @@ namespace SolvaBex.GameEnvironment.Helpers
                     // Any read, parse or icon error for one file is caught below and logged, so
                     // one bad file never stops the rest from loading.
                     FPAdapterDefinitionFile adapterFile = JsonConvert.DeserializeObject<FPAdapterDefinitionFile>(File.ReadAllText(file));
-                    adapterFile.filePath = file;
                     if (adapterFile != null)
                     {
+                        adapterFile.filePath = file;
                         string invalidReason;
                         if (!adapterFile.IsValid(out invalidReason))
                         {

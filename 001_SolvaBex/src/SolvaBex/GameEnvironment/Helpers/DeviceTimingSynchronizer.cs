@@ -496,7 +496,7 @@ namespace SolvaBex.GameEnvironment.Helpers
             // The ban is stored as an absolute TickCount64 deadline in milliseconds. A later call
             // replaces any earlier deadline.
             TXbanTimes[deviceID] = Environment.TickCount64 + (long)timeSpan.TotalMilliseconds;
-            MasterLogger.Info(nameof(DeviceTimingSynchronizer), "TX " + deviceID + " has been banned from timing sampling for " + timeSpan.TotalMilliseconds + "ms");
+            MasterLogger.Info("TX " + deviceID + " has been banned from timing sampling for " + timeSpan.TotalMilliseconds + "ms", nameof(BanTXTimingSampling));
         }
 
         public void ClearAllDataForDevice(uint deviceID)

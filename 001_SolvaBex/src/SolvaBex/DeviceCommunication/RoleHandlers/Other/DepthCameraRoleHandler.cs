@@ -243,9 +243,9 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
             });
 
             feetRotationFilter.Reset();
-            // Set without SubmitChanges or the assigned-devices refresh that
-            // SetFeetTrackingIsPresent performs.
-            lidarFeetTrackingPresent.Value = true;
+            // Cleared without SubmitChanges or the assigned-devices refresh, so the session's
+            // first sample sets it through SetFeetTrackingIsPresent, which does both.
+            lidarFeetTrackingPresent.Value = false;
         }
 
         public record DepthCameraMagneticSettings(bool enabled, bool lowResMode, byte frequencyHz, byte integrationTimeMS, byte sharpenerStrengthPercent);

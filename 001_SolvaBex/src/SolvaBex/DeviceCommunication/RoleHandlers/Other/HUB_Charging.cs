@@ -91,12 +91,13 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers.Other
             }
             //calculate checksum of all bytes in entire data
             message.ResetReader();
-            // The XOR of all bytes is a cheap change check, not a validation. Two different
-            // payloads can XOR to the same value, which is why the slot count is compared as well.
+            // A running hash of all bytes in order is a cheap change check, not a validation, so a
+            // device moving to another slot changes it. Two different payloads can still hash to
+            // the same value, which is why the slot count is compared as well.
             int checksum = 0;
             while (message.ReaderGetNumberBytesRemaining() > 0)
             {
-                checksum = checksum ^ message.ReadByte();
+                checksum = checksum * 31 + message.ReadByte();
             }
 
             // On a match, the slot array has still been rewritten above, but no change is
