@@ -1,6 +1,8 @@
+using System.Net;
 using System.Security.Cryptography;
 using CalnoNor.MasterAdminClient;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
+using SolvaBex.AdminSystem;
 using Xunit;
 using static CalnoNor.MasterAdminClient.SharedAdminClasses;
 
@@ -62,6 +64,40 @@ namespace CyviTor.Tests
 
             Assert.Equal(DFUUpgrade.DFUUpgradeStep.EndERROR, steps[^1]);
             Assert.DoesNotContain(sender.sent, p => p.type == DeviceMessageType.DCH_MESSAGE_TYPE_OTA_END);
+        }
+
+        [Fact]
+        public void AVersionListFetchedAfterAFailedOneIsNoLongerReportedAsFailed()
+        {
+            string folder = Directory.CreateTempSubdirectory("cyvitor-firmware").FullName;
+            TestMaster.Create(folder, """{"devices":[],"profiles":[],"currentProfileName":"Default"}""");
+            int port = TestMaster.FreePort();
+            StaticData.options.firmwareUpdateServer = $"http://127.0.0.1:{port}";
+            try
+            {
+                // the update server is not up yet
+                FirmwareUpdaterHelper.lastCachedDataTimestamp = DateTime.MinValue;
+                Assert.True(SpinWait.SpinUntil(() => !FirmwareUpdaterHelper.GetState().loading, 10000));
+                Assert.True(FirmwareUpdaterHelper.GetState().failedToFetch);
+
+                using var server = new HttpListener();
+                server.Prefixes.Add($"http://127.0.0.1:{port}/");
+                server.Start();
+                _ = Task.Run(() =>
+                {
+                    var context = server.GetContext();
+                    context.Response.OutputStream.Write("[]"u8);
+                    context.Response.Close();
+                });
+                // a day later the list is fetched again
+                FirmwareUpdaterHelper.lastCachedDataTimestamp = DateTime.MinValue;
+                Assert.True(SpinWait.SpinUntil(() => !FirmwareUpdaterHelper.GetState().loading, 10000));
+                Assert.False(FirmwareUpdaterHelper.GetState().failedToFetch);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

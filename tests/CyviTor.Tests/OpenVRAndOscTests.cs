@@ -114,6 +114,22 @@ namespace CyviTor.Tests
             }
         }
 
+        [Fact]
+        public void ALegTrackerKeepsItsSlotWhenItsKneeSlotIsBelowIt()
+        {
+            TestMaster.Create(folder, """{"devices":[{"name":"waist","type":1,"id":7},{"name":"leg","type":1,"id":8}],"profiles":[{"waist":7,"leftLeg":8,"editableSettings":{"name":"Default","trackingMode":"DOF6"}}],"currentProfileName":"Default"}""");
+            var assignedDevices = StaticData.gameEnvironmentHandler.assignedDevices;
+            var osc = StaticData.oscHandler;
+            osc.OnAssignedDevicesChanged(); // slot 1 waist, slot 2 leg
+            assignedDevices.UnassignDevice(7);
+            // the knee slot of 6DoF+ takes the freed slot 1
+            assignedDevices.SetActiveProfileEditableSettings("""{"trackingMode":"DOF6PLUS"}""");
+            osc.OnAssignedDevicesChanged();
+
+            Assert.True(osc.GetAssignedTrackerIndex(8, false, out string normal) & osc.GetAssignedTrackerIndex(8, true, out string knee));
+            Assert.Equal(("2", "1"), (normal, knee));
+        }
+
         public void Dispose()
         {
             Directory.Delete(folder, true);

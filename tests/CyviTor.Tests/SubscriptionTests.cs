@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using CalnoNor;
+using CalnoNor.EndpointNetworking;
 using CalnoNor.SubscriptionClient;
 using CyviTor.DataSubscription;
 using CyviTor.DataSubscription.Sinks;
@@ -72,6 +73,10 @@ namespace CyviTor.Tests
             {
                 Assert.Equal(["7", "battery", "dev", "pose"], client.GetTags().Order());
                 Assert.Equal(["dev/battery", "dev/pose"], client.GetSubscriptionsWithTag("dev").Order());
+                // ListAllSubscriptions, which the library does not send, lists each path of the tag once
+                var reply = new byte[256];
+                Assert.Equal(EndpointConnection.EndpointConnectionRequestResult.OK, new SubscriptionServer(IPAddress.Loopback, 0).HandleRequest(0, 0, [(byte)SubscriptionMessageType.ListAllSubscriptions, .. "dev"u8], reply, out int replySize));
+                Assert.Equal(["dev/battery", "dev/pose"], System.Text.Encoding.UTF8.GetString(reply, 0, replySize).Split('\n', StringSplitOptions.RemoveEmptyEntries).Order());
                 Assert.Equal(42, client.GetCurrentSubscriptionValue<int>("dev/battery"));
                 Assert.Equal([1f, 2f, 3f], client.GetCurrentSubscriptionValue<float[]>("dev/pose"));
             });

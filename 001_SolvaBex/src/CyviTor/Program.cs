@@ -197,9 +197,13 @@ public class Program
 
         // Console command loop. Commands compare case-insensitively, except "help", which must
         // match exactly. An exception from one command is logged and the loop keeps reading.
+        // At the end of standard input (a UI may start the master with it redirected) no command
+        // can come any more, so this thread sleeps while the servers and tracking keep running.
         while (true)
         {
             var input = Console.ReadLine();
+            if (input == null)
+                Thread.Sleep(Timeout.Infinite);
             try
             {
                 if (input == "help")

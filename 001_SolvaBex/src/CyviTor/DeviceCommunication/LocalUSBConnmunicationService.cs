@@ -90,7 +90,7 @@ namespace CyviTor.DeviceCommunication
                 }
                 catch (Exception ex)
                 {
-                    MasterLogger.Error("Error in USB lookup thread: {0}", ex.Message);
+                    MasterLogger.Error($"Error in USB lookup thread: {ex.Message}", "USBLookupThreadWorker");
                 }
                 finally
                 {

@@ -159,7 +159,16 @@ namespace CyviTor.DeviceEndpoint
                 this.server = server;
                 this.connectionID = server.ReserveExternalLockNewConnectionID();
                 this.running = true;
-                InitializeInternal(arg);
+                try
+                {
+                    InitializeInternal(arg);
+                }
+                catch
+                {
+                    // Nothing holds the channel yet, so its connection ID is released here.
+                    Dispose();
+                    throw;
+                }
 
                 return this.connectionID;
             }

@@ -338,9 +338,10 @@ namespace CyviTor.GameEnvironment
                     //Rollback
                     foreach (var deviceId in addedDevices)
                     {
-                        // This uses the parent-only check, so rolling back a child whose parent is
-                        // still present throws from inside the catch block.
-                        RemoveDevice(deviceId);
+                        // A child is removed with its parent, so only devices still present are
+                        // removed here, past the parent-only check.
+                        if (devicesByInternalID.ContainsKey(deviceId))
+                            RemoveDevice(deviceId, true);
                     }
 
                     throw;

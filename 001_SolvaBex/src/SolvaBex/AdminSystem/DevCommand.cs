@@ -61,10 +61,10 @@ namespace SolvaBex.AdminSystem
                         }
                         else
                         {
-                            var devicesOfType = StaticData.gameEnvironmentHandler.GetDevicesByType(deviceType).Where(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected).ToList();
+                            var devicesOfType = StaticData.gameEnvironmentHandler.GetDevicesByType(deviceType).Where(p => p.Status == GameEnvironmentDevice.DeviceStatus.Connected && (deviceIDFilterList.Count == 0 || deviceIDFilterList.Contains(p.deviceID))).ToList();
                             _ = Task.Run(() =>
                             {
-                                CalnoNor.MasterAdminClient.DFUUpgrade.DoMultiDFUUpgrade(filePath, skipFWInfoChecks, devicesOfType.Select(p => p.deviceID).Where(p => deviceIDFilterList.Count == 0 || deviceIDFilterList.Contains(p)).ToList(), StaticData.adminServer);
+                                CalnoNor.MasterAdminClient.DFUUpgrade.DoMultiDFUUpgrade(filePath, skipFWInfoChecks, devicesOfType.Select(p => p.deviceID).ToList(), StaticData.adminServer);
                             });
 
                             AdminEndpointServer.SerializeNoGarbage($"Firmware upgrade to {devicesOfType.Count} device(s) started", responsePayload, out responsePayloadSize);

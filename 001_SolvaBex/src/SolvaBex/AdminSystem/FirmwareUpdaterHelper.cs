@@ -445,6 +445,8 @@ namespace SolvaBex.AdminSystem
                 {
                     lastCachedDataTimestamp = DateTime.UtcNow;
                     loading = true;
+                    // A new fetch clears the failure of an earlier one; it sets it again if it fails too.
+                    failedToFetch = false;
                     Task.Run(() =>
                     {
                         lastCachedData = FetchAvailableFirmwareImages();

@@ -205,6 +205,9 @@ namespace SolvaBex.DeviceCommunication
                                     logWriter($"Error sending message of size {messageSize}: wrong incomingEchoType ({responseEchoType})");
                                     continue;
                                 }
+                                // A data or checksum mismatch below is counted as failed, so
+                                // the request is not counted as OK as well.
+                                int packetsFailedBefore = packetsReceivedFailed;
                                 switch (responseEchoType) 
                                 {
                                     case DCHStressTestRequestECHOType.EchoContents:
@@ -260,7 +263,8 @@ namespace SolvaBex.DeviceCommunication
                                         logWriter($"Error sending message of size {messageSize}: unknown incomingEchoType ({responseEchoType})");
                                         continue;
                                 }
-                                packetsReceivedOK++;
+                                if (packetsReceivedFailed == packetsFailedBefore)
+                                    packetsReceivedOK++;
                             }
                             else
                             {

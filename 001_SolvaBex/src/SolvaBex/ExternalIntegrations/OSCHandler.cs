@@ -266,9 +266,9 @@ namespace SolvaBex.ExternalIntegrations
                     bool isKneeAlreadyAssigned = !isKneeMost;
                     for (int j = 0; j < trackerOutputSlots.Length; j++)
                     {
-                        // The first matching slot is taken as the normal one; a second match is
-                        // only accepted as the fake slot when flagged isFakeAdditionalTracker.
-                        if (!isAlreadyAssigned && trackerOutputSlots[j].assigned && trackerOutputSlots[j].deviceID == deviceID)
+                        // A matching slot not flagged isFakeAdditionalTracker is the normal one; a
+                        // flagged match is only accepted as the fake slot.
+                        if (!isAlreadyAssigned && trackerOutputSlots[j].assigned && trackerOutputSlots[j].deviceID == deviceID && !trackerOutputSlots[j].isFakeAdditionalTracker)
                         {
                             isAlreadyAssigned = true;
                             trackerOutputSlots[j].usedThisTime = true;

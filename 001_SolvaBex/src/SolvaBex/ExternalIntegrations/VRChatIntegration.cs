@@ -422,6 +422,8 @@ namespace SolvaBex.ExternalIntegrations
             {
                 return wrongSettingsList;
             }
+            // Cleared before the list is read, so a mark made while it is built is kept.
+            wrongSettingsListDirty = false;
 
             StringBuilder incorrectSettings = new StringBuilder();
             foreach (var setting in intSettings.Values)
@@ -434,7 +436,6 @@ namespace SolvaBex.ExternalIntegrations
                 }
             }
             wrongSettingsList = incorrectSettings.ToString();
-            wrongSettingsListDirty = false;
             return wrongSettingsList;
         }
 

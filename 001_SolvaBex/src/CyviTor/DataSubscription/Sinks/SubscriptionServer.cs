@@ -141,14 +141,16 @@ namespace CyviTor.DataSubscription.Sinks
                         responsePayloadSize = 0;
                         return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                    var curSendingWriter = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096);
-                    foreach (var val in StaticData.subscriptionHandler.subscriptionsByTag[tag])
+                    using (var curSendingWriter = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096))
                     {
-                        Encoding.UTF8.GetBytes(val.Key.AsSpan(), curSendingWriter);
-                        Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter);
+                        foreach (var val in StaticData.subscriptionHandler.subscriptionsByTag[tag])
+                        {
+                            Encoding.UTF8.GetBytes(val.Key.AsSpan(), curSendingWriter);
+                            Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter);
+                        }
+                        if (!TryCopyResponse(curSendingWriter.WrittenSpan, responsePayload, out responsePayloadSize))
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                    if (!TryCopyResponse(curSendingWriter.WrittenSpan, responsePayload, out responsePayloadSize))
-                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     return EndpointConnection.EndpointConnectionRequestResult.OK;
                 case SubscriptionMessageType.ListAllSubscriptions:
                     string tag2 = Encoding.UTF8.GetString(rawSubscriptionPath);
@@ -157,14 +159,16 @@ namespace CyviTor.DataSubscription.Sinks
                         responsePayloadSize = 0;
                         return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                    var curSendingWriter2 = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096);
-                    foreach (var val2 in (StaticData.subscriptionHandler.subscriptionsByTag[tag2]))
+                    using (var curSendingWriter2 = new ArrayPoolBufferWriter<byte>(subscriptionSendingMemoryPool, 4096))
                     {
-                        Encoding.UTF8.GetBytes(val2.Key.AsSpan(), curSendingWriter2);
-                        Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter2);
+                        foreach (var val2 in (StaticData.subscriptionHandler.subscriptionsByTag[tag2]))
+                        {
+                            Encoding.UTF8.GetBytes(val2.Key.AsSpan(), curSendingWriter2);
+                            Encoding.UTF8.GetBytes("\n".AsSpan(), curSendingWriter2);
+                        }
+                        if (!TryCopyResponse(curSendingWriter2.WrittenSpan, responsePayload, out responsePayloadSize))
+                            return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     }
-                    if (!TryCopyResponse(curSendingWriter2.WrittenSpan, responsePayload, out responsePayloadSize))
-                        return EndpointConnection.EndpointConnectionRequestResult.Not_OK;
                     return EndpointConnection.EndpointConnectionRequestResult.OK;
                 case SubscriptionMessageType.GetCurrentSubscriptionValue:
                     string subscriptionPath2 = subscriptionStringPool.GetOrAdd(rawSubscriptionPath, Encoding.UTF8);

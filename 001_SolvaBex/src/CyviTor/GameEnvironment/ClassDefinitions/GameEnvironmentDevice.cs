@@ -249,8 +249,8 @@ namespace CyviTor.GameEnvironment.ClassDefinitions
             // Queue up delayed remote updates
             foreach (KeyValuePair<string, string> itemToUpdate in delayedRemoteSettingUpdates)
             {
-                // Lookup is by full subscription name, so after a rename the stored keys using the
-                // old name no longer match and get dropped as missing.
+                // Lookup is by subscription name, the field name without the device name, so the
+                // stored keys still match after a rename.
                 SubscriptionInfo subscriptionInfo = settingsCache.FirstOrDefault(p => p.subscriptionName == itemToUpdate.Key);
                 if (subscriptionInfo != null)
                 {
