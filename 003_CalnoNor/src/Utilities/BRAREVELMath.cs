@@ -411,13 +411,15 @@ namespace CalnoNor.Utilities
         {
             Quaternion cumulative = new(0, 0, 0, 0);
             Quaternion first = sNRRotationBuffer.First();
+            Quaternion average = first;
             int i = 0;
             foreach (var rotation in sNRRotationBuffer)
             {
-                cumulative = AverageQuaternionINTERNAL(ref cumulative, rotation, first, ++i);
+                // The running sum stays in cumulative; only the returned average is normalized.
+                average = AverageQuaternionINTERNAL(ref cumulative, rotation, first, ++i);
             }
 
-            return cumulative;
+            return average;
         }
 
         private static Quaternion AverageQuaternionINTERNAL(ref Quaternion cumulative, Quaternion newRotation, Quaternion firstRotation, int addAmount)
@@ -469,12 +471,12 @@ namespace CalnoNor.Utilities
 
             foreach (var position in sNRPositionBuffer)
             {
-                total += Vector3.Distance(position, positionAverage);
+                total += Vector3.DistanceSquared(position, positionAverage);
                 count++;
             }
 
-            // The sum is of distances, not squared distances, and its mean is then square-rooted.
-            // This sum is divided by count, so empty input yields NaN.
+            // The mean of the squared distances is square-rooted. This sum is divided by count, so
+            // empty input yields NaN.
             total /= count;
 
             return (float)Math.Sqrt(total);
@@ -487,7 +489,8 @@ namespace CalnoNor.Utilities
 
             foreach (var rotation in sNRRotationBuffer)
             {
-                total += QuaternionAbsoluteAngleDiff(rotation, rotationAverage);
+                float angle = QuaternionAbsoluteAngleDiff(rotation, rotationAverage);
+                total += angle * angle;
                 count++;
             }
 
