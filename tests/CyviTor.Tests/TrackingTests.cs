@@ -110,6 +110,20 @@ namespace CyviTor.Tests
             Assert.Equal(new Vector3(0.01f, -0.02f, 0.03f), received.dV);
         }
 
+        [Fact]
+        public void EachSampleOfAPacketSpanningTwoSamplesIsTurnedOnlyByItsOwnReferenceRotation()
+        {
+            var link = StartMaster("chest", "DOF6", out _, out var rx);
+            link.Send(RX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(Quaternion.Identity, Quaternion.Identity, Vector3.Zero, 0, 1000));
+            // Two samples in 312 ticks: the first turned by 45 degrees, the second by 90 degrees
+            link.Send(RX, DeviceMessageType.DCH_MESSAGE_TYPE_IMU_UPDATE, IMUUpdate(Quaternion.Identity, Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2), new Vector3(0.01f, 0, 0), 2, 1312));
+
+            var outputs = rx.tracking_RoleHandler.debuggingOutputs.Value;
+            outputs.UpdateEstimates(out _, SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDeviceRole.Chest);
+            // Each sample holds dV / (1 + 0.99) over dt = 312 * 64 us / 2; two of them 45 degrees apart average to cos(22.5°) of one
+            Assert.Equal(0.01f / 1.99f / 0.009984f * MathF.Cos(MathF.PI / 8), outputs.averageRemainingAcceleration, 3);
+        }
+
         // A subscription sink that keeps the receiver's last published pose
         private class PoseSink : ISubscriptionSink
         {

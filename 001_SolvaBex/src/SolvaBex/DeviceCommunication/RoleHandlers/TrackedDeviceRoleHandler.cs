@@ -163,7 +163,7 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                 return;
             }
             DualTimestamp currentTimestamp = GetAccurateDualTimestamp(messageTimestamp);
-            if (DualTimestamp.SystemFromTo(currentTimestamp, previousTimestamp).TotalSeconds > 0.1f)
+            if (DualTimestamp.SystemFromTo(previousTimestamp, currentTimestamp).TotalSeconds > 0.1f)
             {
                 MasterLogger.LogEvent(device.deviceID, MasterLogger.MasterLoggerEventType.IMUDataTimestampTooFar);
             }
@@ -227,14 +227,13 @@ namespace SolvaBex.DeviceCommunication.RoleHandlers
                     // Each sample is rotated by a reference orientation interpolated between the
                     // previous and current packet, reaching the current one on the last sample.
                     Quaternion rotationAtApplicationToPrevFrame = Quaternion.Slerp(previousReferenceOrientation, referenceOrientation, (float)(i+1) / (float)packetCounterDelta);
-                    // deltaV and deltaS are transformed again on every pass, so each later sample
-                    // carries all earlier rotations as well.
-                    deltaV = Vector3.Transform(deltaV, rotationAtApplicationToPrevFrame);
-                    deltaS = Vector3.Transform(deltaS, rotationAtApplicationToPrevFrame);
+                    // Each sample rotates the per-sample deltaV and deltaS by its own rotation only.
+                    Vector3 sampleDeltaV = Vector3.Transform(deltaV, rotationAtApplicationToPrevFrame);
+                    Vector3 sampleDeltaS = Vector3.Transform(deltaS, rotationAtApplicationToPrevFrame);
 
-                    Vector3 averageAccel = deltaV / (float)dt.TotalSeconds;
+                    Vector3 averageAccel = sampleDeltaV / (float)dt.TotalSeconds;
 
-                    MagneticTracking_IMUData simulatedIMUPacket = new MagneticTracking_IMUData(deltaV, deltaS, orientationUpdateToApply, rotationAtApplicationToPrevFrame, averageAccel, previousTimestamp.AddTimeSpan(dt * (i+1)), dt, accelFS, gyroFS);
+                    MagneticTracking_IMUData simulatedIMUPacket = new MagneticTracking_IMUData(sampleDeltaV, sampleDeltaS, orientationUpdateToApply, rotationAtApplicationToPrevFrame, averageAccel, previousTimestamp.AddTimeSpan(dt * (i+1)), dt, accelFS, gyroFS);
                     
                     debuggingOutputs.Value.AddIMUSample(simulatedIMUPacket.averageAccel, simulatedIMUPacket.timestamp);
                     // Any sample over 0.5 acceleration restarts the static measurements, so they
