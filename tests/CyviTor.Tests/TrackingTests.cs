@@ -3,18 +3,22 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
+using System.Runtime.InteropServices;
 using CalnoNor;
+using CalnoNor.EndpointNetworking;
 using CyviTor.DataSubscription;
 using CyviTor.DeviceEndpoint;
 using CyviTor.DeviceEndpoint.MessageDefinitions;
 using CyviTor.GameEnvironment;
 using CyviTor.GameEnvironment.ClassDefinitions;
 using Newtonsoft.Json;
+using SolvaBex.DeviceCommunication.RoleHandlers;
 using SolvaBex.DeviceCommunication.RoleHandlers.Magnetic;
 using SolvaBex.ExternalIntegrations;
 using SolvaBex.GameEnvironment.Tracking;
 using SolvaBex.OpenVR;
 using Xunit;
+using static CalnoNor.EndpointNetworking.EndpointConnection;
 using static SolvaBex.GameEnvironment.Tracking.DeviceTrackingAlgorithm;
 
 namespace CyviTor.Tests
@@ -122,6 +126,59 @@ namespace CyviTor.Tests
             outputs.UpdateEstimates(out _, SolvaBex.GameEnvironment.Helpers.AssignedDevices.AssignedDeviceRole.Chest);
             // Each sample holds dV / (1 + 0.99) over dt = 312 * 64 us / 2; two of them 45 degrees apart average to cos(22.5°) of one
             Assert.Equal(0.01f / 1.99f / 0.009984f * MathF.Cos(MathF.PI / 8), outputs.averageRemainingAcceleration, 3);
+        }
+
+        // The driver's side of the OpenVR endpoint: answers GetHMDPose with a headset 1.6 m up
+        private class HMDDriver : BaseEndpointClient
+        {
+            public override void InternalMessageHandler(Span<byte> payload) { }
+            public override void OnConnected() { }
+            public override void OnDisconnected(string reason) { }
+            public override void OnConnectionError() { }
+            public override EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
+            {
+                float[] hmdPose = { 0, 1.6f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+                MemoryMarshal.AsBytes(hmdPose.AsSpan()).CopyTo(responsePayload);
+                responsePayloadSize = hmdPose.Length * 4;
+                return EndpointConnectionRequestResult.OK;
+            }
+        }
+
+        [Fact]
+        public void AutoHemisphereWorkSettlesTheFeetPastAChestWithNoOppositeHemispherePose()
+        {
+            int port = TestMaster.FreePort();
+            TestMaster.Create(folder, $$$"""{"devices":[{"name":"head","type":"RX","id":{{{RX}}}},{"name":"waist","type":"TX","id":{{{TX}}}},{"name":"chest","type":"RX","id":3},{"name":"foot","type":"RX","id":4}],"profiles":[{"head":{{{RX}}},"waist":{{{TX}}},"chest":3,"leftFoot":4,"editableSettings":{"name":"Default","trackingMode":"DOF6","powerMode":"Saving"}}],"currentProfileName":"Default"}""", openVRPort: port);
+            var link = StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<DeviceLink>(null);
+            var openVR = StaticData.localOpenVRDriverHandler;
+            openVR.Start();
+            var driver = new HMDDriver();
+            try
+            {
+                driver.Start(IPAddress.Loopback, port);
+                Assert.True(SpinWait.SpinUntil(() => openVR.isPoseUpToDate, 3000));
+                // All four connected and tracking; head and waist settled, the chest without any magnetic update
+                foreach (uint id in new uint[] { RX, TX, 3, 4 })
+                {
+                    Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(id, out GameEnvironmentDevice device));
+                    link.Send(id, DeviceMessageType.PING, new byte[7]);
+                    link.Send(id, DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, new byte[8]);
+                    device.DoDeviceNowReadyWork();
+                    device.tracking_RoleHandler.debuggingOutputs.Value.summarizedTrackingQuality = TrackingDebuggingOutputs.SummarizedTrackingQualityEnum.Good;
+                    if (id == RX || id == TX)
+                        device.tracking_RoleHandler.trackingSystem.GiveHemisphereCertainty();
+                    if (id == 4) // 0.8 m below the waist
+                        device.tracking_RoleHandler.trackingSystem.UNSAFE_ForceSetPositionAndResetFilters(new Pose(new Vector3(0, -0.8f, 0), Quaternion.Identity), Vector3.Zero, Quaternion.Identity);
+                }
+
+                StaticData.gameEnvironmentHandler.trackingCoordinator.DoAutoHemisphereWork();
+                Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(4, out GameEnvironmentDevice foot) && foot.tracking_RoleHandler.trackingSystem.HasHemisphereCertainty());
+            }
+            finally
+            {
+                driver.Stop();
+                openVR.Stop();
+            }
         }
 
         // A subscription sink that keeps the receiver's last published pose

@@ -653,9 +653,9 @@ namespace SolvaBex.GameEnvironment.Helpers
                     // waist). The flipped pose uses a narrow one (radius 0.4 m, trimmed 0.03 m and
                     // 0.10 m). If both match, the result is ambiguous and nothing is decided.
                     var conecheckChest_sternumNormal = CheckDeviceCilinder(hmdPose, waistPose_normal!, chestPose_normal!, 0.25f, 0.25f, 0.15f);
-                    // chestPose_OtherHemisphere can be null. The null-forgiving operator then
-                    // passes default, and its position is read as default as well.
-                    var conecheckChest_sternumFlipped = CheckDeviceCilinder(hmdPose, waistPose_normal!, chestPose_OtherHemisphere!, 0.4f, 0.03f, 0.10f);
+                    // chestPose_OtherHemisphere is null when the solver cannot estimate it; the
+                    // flipped pose then counts as outside.
+                    var conecheckChest_sternumFlipped = chestPose_OtherHemisphere == null ? ZoneCheckResult.OutsideZones : CheckDeviceCilinder(hmdPose, waistPose_normal!, chestPose_OtherHemisphere, 0.4f, 0.03f, 0.10f);
                     if (conecheckChest_sternumNormal == ZoneCheckResult.InsideZone && conecheckChest_sternumFlipped == ZoneCheckResult.InsideZone)
                     {
                         MasterLogger.Warn("Auto Hemisphere: Chest inside both head-waist cilinders!!!");
