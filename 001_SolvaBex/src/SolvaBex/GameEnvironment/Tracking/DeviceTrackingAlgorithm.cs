@@ -1955,7 +1955,11 @@ namespace SolvaBex.GameEnvironment.Tracking {
 
 			long iterationCount = 0;
 			bool terminationRequested = false;
-			Dof6PlusCalibrationSample calibSample = last6DofPlusSample;
+			Dof6PlusCalibrationSample calibSample;
+			// Under the instance lock, as the IMU thread writes the sample and uses the calibration under it
+			lock (this) {
+				calibSample = last6DofPlusSample;
+			}
 
 
 			Dof6PlusCalibrationDataRuntime runtimeData = new Dof6PlusCalibrationDataRuntime();
@@ -2033,7 +2037,9 @@ namespace SolvaBex.GameEnvironment.Tracking {
 			Quaternion post_Madgwick_ChangeQuat = Quaternion.Normalize(new Quaternion((float)res[2], (float)res[3], (float)res[4], 1 - (float)res[2] * (float)res[2] - (float)res[3] * (float)res[3] - (float)res[4] * (float)res[4]));
 
 			
-			calibrationDataRuntime.RecalculateRuntimeData(pre_Madgwick_ChangeQuat, post_Madgwick_ChangeQuat);
+			lock (this) {
+				calibrationDataRuntime.RecalculateRuntimeData(pre_Madgwick_ChangeQuat, post_Madgwick_ChangeQuat);
+			}
 		}
 
 		private Dof6PlusCalibrationState current6DOFPlusCalibrationState = Dof6PlusCalibrationState.None;

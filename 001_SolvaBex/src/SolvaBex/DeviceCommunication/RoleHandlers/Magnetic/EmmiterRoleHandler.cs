@@ -212,8 +212,9 @@ public class EmmiterRoleHandler : BASE_DeviceRoleHandler
         // If the last history slot is still all zero, the buffer has not wrapped yet, so only
         // entries before the write index count toward the statistics; once the last slot holds
         // data, the whole buffer is used. A real reading of exactly zero on all three axes in the
-        // last slot is treated as not yet filled.
-        int historyLastNotEmptyIndex = currentFeedback.Value.currentHistory[^1].X == 0 && currentFeedback.Value.currentHistory[^1].Y == 0 && currentFeedback.Value.currentHistory[^1].Z == 0
+        // last slot is treated as not yet filled, unless it was just written there (the index
+        // wrapped to zero).
+        int historyLastNotEmptyIndex = currentFeedback.Value.currentHistoryIndex != 0 && currentFeedback.Value.currentHistory[^1].X == 0 && currentFeedback.Value.currentHistory[^1].Y == 0 && currentFeedback.Value.currentHistory[^1].Z == 0
             ? currentFeedback.Value.currentHistoryIndex : currentFeedback.Value.currentHistory.Length;
 
         float xSum = 0, ySum = 0, zSum = 0;
