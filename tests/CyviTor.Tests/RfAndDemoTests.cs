@@ -97,7 +97,8 @@ namespace CyviTor.Tests
                     // 10 slots of u32 device ID and enabled byte
                     lists = hubIDs.Select(h => hubs.lastReceived[(h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_DEVICEIDS)])
                         .Select(p => Enumerable.Range(0, 10).Where(i => p[i * 5 + 4] == 1).Select(i => BitConverter.ToUInt32(p, i * 5)).ToArray()).ToArray();
-                    return channels[0][1] != channels[1][1] && lists.Sum(l => l.Length) == 5;
+                    // Until the recalculation a hub may still hold its session's first channel message, channel 0
+                    return channels.All(c => c[1] != 0) && channels[0][1] != channels[1][1] && lists.Sum(l => l.Length) == 5;
                 }, 3000);
 
                 Assert.All(channels, c => Assert.Equal(1, c[0]));
