@@ -310,19 +310,8 @@ namespace SolvaBex.GameEnvironment.Handlers
                         }
                         else
                         {
-                            // Local storage holds JSON. As in SetSubscriptionValueAndSaveSettingFromJSON,
-                            // value types, strings and arrays are replaced, and other objects are
-                            // populated in place, which needs a non-null current value.
-                            var currentType = request.objectInfo.underlyingObject.GetValue()?.GetType();
-                            if (currentType != null && (currentType.IsValueType || currentType == typeof(string) || currentType.IsArray))
-                            {
-                                request.objectInfo.underlyingObject.SubmitChanges(DeserializeMasterObjectFromJSON(newData, request.objectInfo));
-                            }
-                            else
-                            {
-                                UpdateMasterObjectWithJSON(newData, request.objectInfo);
-                                request.objectInfo.underlyingObject.SubmitChanges();
-                            }
+                            // Local storage holds JSON.
+                            SubmitJSONValue(newData, request.objectInfo);
                         }
 
                         MasterLogger.Info($"Setting {request.objectInfo.subscriptionPath} on device {request.objectInfo.deviceID} was updated with value {newData}", "SettingsRequestWorker");
@@ -362,12 +351,23 @@ namespace SolvaBex.GameEnvironment.Handlers
                 SaveSetting(subscriptionInfo.deviceID, subscriptionInfo.attrData.type, subscriptionInfo.subscriptionName, newDataJSON);
             }
 
+            SubmitJSONValue(newDataJSON, subscriptionInfo);
+        }
+
+        private object DeserializeMasterObjectFromJSON(string newDataJSON, SubscriptionInfo subscriptionInfo)
+        {
+            // The target type comes from the current value. If that value is null, the JSON
+            // deserializes as an untyped object.
+            return JsonConvert.DeserializeObject(newDataJSON, subscriptionInfo.underlyingObject.GetValue()?.GetType() ?? typeof(object));
+        }
+
+        private void SubmitJSONValue(string newDataJSON, SubscriptionInfo subscriptionInfo)
+        {
             // Value types, strings and arrays are replaced with a freshly deserialized value.
             // Other reference types are populated in place so that existing references to the
-            // object see the new data.
-            if (subscriptionInfo.underlyingObject.GetValue().GetType().IsValueType ||
-                subscriptionInfo.underlyingObject.GetValue().GetType() == typeof(string) ||
-                subscriptionInfo.underlyingObject.GetValue().GetType().IsArray)
+            // object see the new data; that needs a non-null current value.
+            var currentType = subscriptionInfo.underlyingObject.GetValue()?.GetType();
+            if (currentType != null && (currentType.IsValueType || currentType == typeof(string) || currentType.IsArray))
             {
                 subscriptionInfo.underlyingObject.SubmitChanges(DeserializeMasterObjectFromJSON(newDataJSON, subscriptionInfo));
             }
@@ -376,13 +376,6 @@ namespace SolvaBex.GameEnvironment.Handlers
                 UpdateMasterObjectWithJSON(newDataJSON, subscriptionInfo);
                 subscriptionInfo.underlyingObject.SubmitChanges();
             }
-        }
-
-        private object DeserializeMasterObjectFromJSON(string newDataJSON, SubscriptionInfo subscriptionInfo)
-        {
-            // The target type comes from the current value. If that value is null, the JSON
-            // deserializes as an untyped object.
-            return JsonConvert.DeserializeObject(newDataJSON, subscriptionInfo.underlyingObject.GetValue()?.GetType() ?? typeof(object));
         }
 
         private void UpdateMasterObjectWithJSON(string newDataJSON, SubscriptionInfo subscriptionInfo)
