@@ -14,9 +14,8 @@ namespace CyviTor.Tests
         // A device on the device endpoint server that answers each request with its message, the
         // last byte changed: an echo with one wrong data byte, a checksum of the wrong length, or a
         // generated reply of the wrong echo type.
-        private class MisEchoingDevice : DeviceEndpointServer.BaseFakeDeviceCommunicationChannel
+        private class MisEchoingDevice : DeviceLink
         {
-            public override void InitializeInternal(object arg) { }
             public override void SendMessage(Span<byte> messageData)
             {
                 var group = DeviceMessageGroup.CreateFromExistingPacket(messageData);
@@ -34,12 +33,6 @@ namespace CyviTor.Tests
                 byte[] bytes = answer.AsSpan().ToArray();
                 Task.Run(() => OnDataReceived(bytes));
             }
-            public void Ping()
-            {
-                var group = DeviceMessageGroup.CreateFromScratch(DeviceID, new byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE]);
-                group.AddMessage(new DeviceMessageGroup.Message(DeviceMessageType.PING, new byte[7]));
-                OnDataReceived(group.AsSpan());
-            }
         }
 
         [Fact]
@@ -48,7 +41,7 @@ namespace CyviTor.Tests
             TestMaster.Create(folder, $"{{\"devices\":[{{\"name\":\"Tracker\",\"type\":\"TX\",\"id\":{DeviceID}}}],\"profiles\":[],\"currentProfileName\":\"Default\"}}");
             Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(DeviceID, out var tracker));
             using var device = StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<MisEchoingDevice>(null);
-            device.Ping();
+            device.Send(DeviceID, DeviceMessageType.PING, new byte[7]);
             Assert.True(SpinWait.SpinUntil(() => tracker.commonRoleHandler.IsAlive(), 2000));
 
             // The request spam test as StartNetworkStressTest runs it, 100 ms per echo type and size

@@ -28,26 +28,6 @@ namespace CyviTor.Tests
             return tracker;
         }
 
-        // The driver's side: answers GetHMDPose with 13 floats and keeps every Data message.
-        private class Driver : BaseEndpointClient
-        {
-            public readonly float[] hmdPose = { 0.1f, 1.6f, 0.2f, 0, 0.6f, 0, 0.8f, 0, 0, 0, 0, 0, 0 };
-            public readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
-            public override void InternalMessageHandler(Span<byte> payload) => received.Add(payload.ToArray());
-            public override void OnConnected() { }
-            public override void OnDisconnected(string reason) { }
-            public override void OnConnectionError() { }
-            public override EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
-            {
-                responsePayloadSize = 0;
-                if (receivedPayload[0] != 0) // GetHMDPose
-                    return EndpointConnectionRequestResult.NotHandled;
-                MemoryMarshal.AsBytes(hmdPose.AsSpan()).CopyTo(responsePayload);
-                responsePayloadSize = hmdPose.Length * 4;
-                return EndpointConnectionRequestResult.OK;
-            }
-        }
-
         [Fact]
         public void TrackerPosesReachTheDriverAndItsHMDPoseIsKept()
         {
@@ -56,7 +36,7 @@ namespace CyviTor.Tests
             var openVR = StaticData.localOpenVRDriverHandler;
             openVR.Start();
             StaticData.subscriptionsSinks.Add(openVR);
-            var driver = new Driver();
+            var driver = new OpenVRDriver();
             try
             {
                 driver.Start(IPAddress.Loopback, port);

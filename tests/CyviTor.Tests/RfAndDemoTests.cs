@@ -61,14 +61,12 @@ namespace CyviTor.Tests
             }
         }
 
-        [Fact]
-        public void TwoHubsGetDistinctChannelsAndBalancedDeviceLists()
+        // A master with the given devices and the hub stand-in on its device endpoint. Two pings start
+        // each hub's session; once its settings are read the hub is Connected and sends out its channel
+        // and device list.
+        private static void WithSessionsOfHubs(List<SetupDefDevice> devices, uint[] hubIDs, Action<HubStandIn> test)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            uint[] hubIDs = [101, 102];
-            List<SetupDefDevice> devices = hubIDs.Select(id => new SetupDefDevice { id = id, name = "hub" + id, type = DeviceType.HUB }).ToList();
-            for (uint id = 201; id <= 205; id++)
-                devices.Add(new SetupDefDevice { id = id, name = "tracker" + id, type = DeviceType.Basic, remoteConnectionNeeded = true });
             int port = TestMaster.FreePort();
             TestMaster.Create(folder, JsonConvert.SerializeObject(new SetupDefinition { devices = devices }), port);
             StaticData.deviceEndpointServer.Start();
@@ -77,12 +75,30 @@ namespace CyviTor.Tests
             {
                 hubs.Start(IPAddress.Loopback, port);
                 Assert.True(SpinWait.SpinUntil(() => hubs.isConnected, 3000));
-                // Two pings start a session; once its settings are read the hub is Connected and sends out its channel and device list
                 foreach (uint hub in hubIDs)
                 {
                     hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
                     hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
                 }
+                test(hubs);
+            }
+            finally
+            {
+                hubs.Stop();
+                StaticData.deviceEndpointServer.Stop();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void TwoHubsGetDistinctChannelsAndBalancedDeviceLists()
+        {
+            uint[] hubIDs = [101, 102];
+            List<SetupDefDevice> devices = hubIDs.Select(id => new SetupDefDevice { id = id, name = "hub" + id, type = DeviceType.HUB }).ToList();
+            for (uint id = 201; id <= 205; id++)
+                devices.Add(new SetupDefDevice { id = id, name = "tracker" + id, type = DeviceType.Basic, remoteConnectionNeeded = true });
+            WithSessionsOfHubs(devices, hubIDs, hubs =>
+            {
                 Assert.True(SpinWait.SpinUntil(() => hubIDs.All(h => hubs.lastReceived.ContainsKey((h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_CHANNEL))
                     && hubs.lastReceived.ContainsKey((h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_DEVICEIDS))), 4000));
 
@@ -107,36 +123,18 @@ namespace CyviTor.Tests
                 Assert.NotEqual(channels[0][1], channels[1][1]);
                 Assert.Equal(new uint[] { 201, 202, 203, 204, 205 }, lists.SelectMany(l => l).Order());
                 Assert.InRange(Math.Abs(lists[0].Length - lists[1].Length), 0, 1);
-            }
-            finally
-            {
-                hubs.Stop();
-                StaticData.deviceEndpointServer.Stop();
-                Directory.Delete(folder, true);
-            }
+            });
         }
 
         [Fact]
         public void ASecondHubOnTheSameManualChannelMovesToAChannelOfItsRegion()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
             uint[] hubIDs = [111, 112];
             // Both on the top channel of the world region, Japan-only channels not allowed
             var manual17 = new Dictionary<string, string> { ["RFChannelSettings"] = "{\"forceManualChannel\":true,\"manualChannel\":17}" };
             List<SetupDefDevice> devices = hubIDs.Select(id => new SetupDefDevice { id = id, name = "hub" + id, type = DeviceType.HUB, settingsStorage = manual17 }).ToList();
-            int port = TestMaster.FreePort();
-            TestMaster.Create(folder, JsonConvert.SerializeObject(new SetupDefinition { devices = devices }), port);
-            StaticData.deviceEndpointServer.Start();
-            var hubs = new HubStandIn();
-            try
+            WithSessionsOfHubs(devices, hubIDs, hubs =>
             {
-                hubs.Start(IPAddress.Loopback, port);
-                Assert.True(SpinWait.SpinUntil(() => hubs.isConnected, 3000));
-                foreach (uint hub in hubIDs)
-                {
-                    hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
-                    hubs.Send(hub, DeviceMessageType.PING, new byte[7]);
-                }
                 Assert.True(SpinWait.SpinUntil(() => hubIDs.All(h => hubs.lastReceived.ContainsKey((h, DeviceMessageType.DCH_MESSAGE_TYPE_HUB_SET_CHANNEL))), 4000));
 
                 StaticData.RFGlobalController.RecalculateAllHUBStuff();
@@ -151,13 +149,7 @@ namespace CyviTor.Tests
 
                 Assert.Contains(channels, c => c[1] == 17);
                 Assert.All(channels, c => Assert.False(StaticData.RFGlobalController.IsChannelForbidden(c[1], false), $"channel {c[1]}"));
-            }
-            finally
-            {
-                hubs.Stop();
-                StaticData.deviceEndpointServer.Stop();
-                Directory.Delete(folder, true);
-            }
+            });
         }
 
         [Fact]

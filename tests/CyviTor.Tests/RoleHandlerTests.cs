@@ -19,18 +19,6 @@ namespace CyviTor.Tests
         private const uint DepthTracker = 0x7A000301;
         private readonly string folder = Directory.CreateTempSubdirectory("cyvitor-roles").FullName;
 
-        private class DeviceLink : DeviceEndpointServer.BaseFakeDeviceCommunicationChannel
-        {
-            public override void InitializeInternal(object arg) { }
-            public override void SendMessage(Span<byte> messageData) { }
-            public void Send(uint deviceID, DeviceMessageType type, byte[] payload)
-            {
-                var group = DeviceMessageGroup.CreateFromScratch(deviceID, new byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE]);
-                group.AddMessage(new DeviceMessageGroup.Message(type, payload));
-                OnDataReceived(group.AsSpan());
-            }
-        }
-
         // One class may carry several roles
         [DeviceRole(DeviceHandler.HUB_Common)]
         [DeviceRole(DeviceHandler.HUB_Charging)]
@@ -55,9 +43,7 @@ namespace CyviTor.Tests
             int submitted = 0;
             depthCamera.lidarFeetTrackingPresent.RegisterLocalOnChangeEvent(p => submitted++);
 
-            link.Send(DepthTracker, DeviceMessageType.PING, new byte[7]);
-            link.Send(DepthTracker, DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, new byte[8]);
-            device.DoDeviceNowReadyWork();
+            link.StartSession(device);
             Assert.False(depthCamera.lidarFeetTrackingPresent.Value);
 
             // A low resolution sample: timestamp and 16 zones of 12 bits

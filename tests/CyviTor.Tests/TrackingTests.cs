@@ -38,27 +38,6 @@ namespace CyviTor.Tests
             return StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<DeviceLink>(null);
         }
 
-        // The devices' side of a connection: sends message groups into the master's device router and
-        // keeps the types of the messages the master sends back.
-        private class DeviceLink : DeviceEndpointServer.BaseFakeDeviceCommunicationChannel
-        {
-            public readonly ConcurrentQueue<DeviceMessageType> sent = new ConcurrentQueue<DeviceMessageType>();
-            public override void InitializeInternal(object arg) { }
-            public override void SendMessage(Span<byte> messageData)
-            {
-                var messages = DeviceMessageGroup.CreateFromExistingPacket(messageData).GetMessages();
-                DeviceMessageGroup.Message message = default;
-                while (messages.GetNext(ref message))
-                    sent.Enqueue((DeviceMessageType)message.messageType);
-            }
-            public void Send(uint deviceID, DeviceMessageType type, byte[] payload)
-            {
-                var group = DeviceMessageGroup.CreateFromScratch(deviceID, new byte[DeviceMessageGroup.MAX_DCH_MESSAGE_SIZE]);
-                group.AddMessage(new DeviceMessageGroup.Message(type, payload));
-                OnDataReceived(group.AsSpan());
-            }
-        }
-
         // "Smallest three" with 18-bit components: 2-bit index of the largest, then the others,
         // little-endian, as Message.ReadCompressedQuaternion(18) reads them.
         private static byte[] Compress(Quaternion q)
@@ -128,22 +107,6 @@ namespace CyviTor.Tests
             Assert.Equal(0.01f / 1.99f / 0.009984f * MathF.Cos(MathF.PI / 8), outputs.averageRemainingAcceleration, 3);
         }
 
-        // The driver's side of the OpenVR endpoint: answers GetHMDPose with a headset 1.6 m up
-        private class HMDDriver : BaseEndpointClient
-        {
-            public override void InternalMessageHandler(Span<byte> payload) { }
-            public override void OnConnected() { }
-            public override void OnDisconnected(string reason) { }
-            public override void OnConnectionError() { }
-            public override EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
-            {
-                float[] hmdPose = { 0, 1.6f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
-                MemoryMarshal.AsBytes(hmdPose.AsSpan()).CopyTo(responsePayload);
-                responsePayloadSize = hmdPose.Length * 4;
-                return EndpointConnectionRequestResult.OK;
-            }
-        }
-
         [Fact]
         public void AutoHemisphereWorkSettlesTheFeetPastAChestWithNoOppositeHemispherePose()
         {
@@ -152,7 +115,8 @@ namespace CyviTor.Tests
             var link = StaticData.deviceEndpointServer.CreateNewFakeCommunicationChannel<DeviceLink>(null);
             var openVR = StaticData.localOpenVRDriverHandler;
             openVR.Start();
-            var driver = new HMDDriver();
+            // A headset 1.6 m up
+            var driver = new OpenVRDriver { hmdPose = [0, 1.6f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0] };
             try
             {
                 driver.Start(IPAddress.Loopback, port);
@@ -161,9 +125,7 @@ namespace CyviTor.Tests
                 foreach (uint id in new uint[] { RX, TX, 3, 4 })
                 {
                     Assert.True(StaticData.gameEnvironmentHandler.TryGetDeviceByID(id, out GameEnvironmentDevice device));
-                    link.Send(id, DeviceMessageType.PING, new byte[7]);
-                    link.Send(id, DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, new byte[8]);
-                    device.DoDeviceNowReadyWork();
+                    link.StartSession(device);
                     device.tracking_RoleHandler.debuggingOutputs.Value.summarizedTrackingQuality = TrackingDebuggingOutputs.SummarizedTrackingQualityEnum.Good;
                     if (id == RX || id == TX)
                         device.tracking_RoleHandler.trackingSystem.GiveHemisphereCertainty();
@@ -199,9 +161,7 @@ namespace CyviTor.Tests
             // Alive (PING), a session (lifetime info) and ready; the emitter's session start turns its periodic emission on
             foreach (var device in new[] { tx, rx })
             {
-                link.Send(device.deviceID, DeviceMessageType.PING, new byte[7]);
-                link.Send(device.deviceID, DeviceMessageType.DCH_MESSAGE_TYPE_DEVICE_LIFETIME_INFO, new byte[8]);
-                device.DoDeviceNowReadyWork();
+                link.StartSession(device);
             }
             Assert.True(SpinWait.SpinUntil(() => link.sent.Contains(DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_STARTSTOP_PERIODIC), 2000));
             link.Send(TX, DeviceMessageType.DCH_MESSAGE_TYPE_MAGNETIC_EMMITTER_CURRENT_FEEDBACK, [0, 0x80, 0, 0x80, 0, 0x80]);
